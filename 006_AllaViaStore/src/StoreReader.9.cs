@@ -1,0 +1,127 @@
+/*
+ * Reads a calibration store file and turns its current register rows into the choice lists used
+ * when editing a gage, or loads one gage's record view. ReadGageTermOptions opens one connection
+ * and makes every read through it. It maps pick list, status, person, place, organization,
+ * procedure and custom field rows into option records. When retired rows are excluded, it tops up
+ * the status, kind and unit lists with built-in defaults. Person, organization and place rows are
+ * indexed by kind and revision id so that SortTargets can order the target lists.
+ */
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using DomainMigrationAssessment = AllaVia.Domain.Migration.MigrationAssessment;
+using DomainCustomFieldValueKind = AllaVia.Domain.CustomFieldValueKind;
+
+namespace AllaVia.Store;
+
+public static partial class StoreReader
+{
+    /// <summary>
+    /// With includeRetired false, retired or inactive rows are filtered out and built-in defaults
+    /// are added. With it true, every row is kept and no defaults are added.
+    /// </summary>
+    public static GageTermOptions ReadGageTermOptions(string path, bool includeRetired = false)
+    {
+        using var connection = Open(path);
+        // Maps each current pick list revision id to its purpose, so TermsForPickList can select
+        // items by purpose such as "kind" or "measurement_unit".
+        var purposeByPickList = Current(ReadRows<PickListRevision>(connection)).ToDictionary(row => row.RevisionId, row => row.Purpose, StringComparer.Ordinal);
+        var pickListItems = Current(ReadRows<PickListItemRevision>(connection));
+        var statusRows = Current(ReadRows<StatusDefinitionRevision>(connection));
+        var statuses = statusRows.Where(row => includeRetired || !row.IsRetired).Select(row => new GageTermOption("status", row.RevisionId, row.Name, "status", row.IsRetired, row.ParticipatesInDueList, null, null, null, row.EntityId)).ToList();
+        if (!includeRetired)
+        {
+            // Names are compared ignoring case, so a stored "active" status suppresses the default
+            // "Active". A default has a null revision id, counts toward the due list and is never
+            // retired.
+            if (!statusRows.Any(row => StringComparer.OrdinalIgnoreCase.Equals(row.Name, "Active")))
+                statuses.Add(new GageTermOption("status", null, "Active", "status", false, true, null, null, null, null));
+            if (!statusRows.Any(row => StringComparer.OrdinalIgnoreCase.Equals(row.Name, "Awaiting initial calibration")))
+                statuses.Add(new GageTermOption("status", null, "Awaiting initial calibration", "status", false, true, null, null, null, null));
+        }
+        var kinds = TermsForPickList(pickListItems, purposeByPickList, "kind", true).ToArray();
+        // Only options whose Source is "pick_list_item" are kept for the kind list. AddSynthetic
+        // receives both this list and the full kinds array.
+        var intervalKinds = kinds.Where(row => row.Source == "pick_list_item").ToList();
+        if (!includeRetired)
+            foreach (var kind in IntervalReferenceCatalog.Rows.Select(row => row.Kind).Concat(new[] { "Micrometer", "Caliper", "Dial indicator", "Torque wrench", "Fixture", "Other" }))
+                AddSynthetic(intervalKinds, kinds, "kind", kind, "pick_list_item");
+        var activePeople = Current(ReadRows<PersonRevision>(connection));
+        var people = activePeople.Where(row => includeRetired || row.IsActive).Select(row => new GageTermOption("assignment", row.RevisionId, row.DisplayName, "person", !row.IsActive)).ToArray();
+        var activePlaces = Current(ReadRows<PlaceRevision>(connection));
+        var places = activePlaces.Where(row => includeRetired || row.IsActive).Select(row => new GageTermOption("assignment", row.RevisionId, row.DisplayName, "place", !row.IsActive)).ToArray();
+        var activeOrganizations = Current(ReadRows<OrganizationRevision>(connection));
+        var organizations = activeOrganizations.Where(row => includeRetired || row.IsActive).Select(row => new GageTermOption("assignment", row.RevisionId, row.DisplayName, "organization", !row.IsActive)).ToArray();
+        // One assignment list mixes people, places and organizations. Each option keeps its own
+        // kind tag so SortTargets can look it up.
+        var assignmentTargets = people.Concat(places).Concat(organizations).ToArray();
+        // Manufacturers are organizations whose Kind is "manufacturer" in any letter case.
+        // Calibrators, owners and suppliers below take organizations of every Kind.
+        var manufacturers = activeOrganizations.Where(row => StringComparer.OrdinalIgnoreCase.Equals(row.Kind, "manufacturer")).Where(row => includeRetired || row.IsActive).Select(row => new GageTermOption("manufacturer", row.RevisionId, row.DisplayName, "organization", !row.IsActive)).ToArray();
+        var measurements = TermsForPickList(pickListItems, purposeByPickList, "measurement_unit", true).ToArray();
+        var intervalUnits = measurements.Where(row => row.Source == "pick_list_item").ToList();
+        if (!includeRetired)
+            foreach (var unit in new[] { "in", "mm", "°F", "°C", "psi" })
+                AddSynthetic(intervalUnits, measurements, "measurement_unit", unit, "pick_list_item");
+        var storageLocations = activePlaces.Where(row => includeRetired || row.IsActive).Select(row => new GageTermOption("storage_location", row.RevisionId, row.DisplayName, "place", !row.IsActive)).ToArray();
+        var owners = activePeople.Where(row => includeRetired || row.IsActive).Select(row => new GageTermOption("owner", row.RevisionId, row.DisplayName, "person", !row.IsActive)).Concat(activeOrganizations.Where(row => includeRetired || row.IsActive).Select(row => new GageTermOption("owner", row.RevisionId, row.DisplayName, "organization", !row.IsActive))).ToArray();
+        var calibrators = activeOrganizations.Where(row => includeRetired || row.IsActive).Select(row => new GageTermOption("calibrator", row.RevisionId, row.DisplayName, "organization", !row.IsActive)).ToArray();
+        var suppliers = activeOrganizations.Where(row => includeRetired || row.IsActive).Select(row => new GageTermOption("supplier", row.RevisionId, row.DisplayName, "organization", !row.IsActive)).ToArray();
+        var gageRevisions = Current(ReadRows<GageRevision>(connection));
+        var schedules = ReadRows<ScheduleRevision>(connection, true);
+        var gageRevisionToUuid = ReadRows<GageRevision>(connection).ToDictionary(row => row.RevisionId, row => row.GageUuid, StringComparer.Ordinal);
+        // For each gage, only due dates that have not been superseded are considered. The newest
+        // PostedOn wins, and a tie goes to the ordinally larger RevisionId: of postings "a" and
+        // "b" on the same day, "b" supplies LocalDueDate.
+        var latestDueByGage = Current(ReadRows<PostedDueDate>(connection)).Where(row => !row.SupersededByRevisionId.HasValue).GroupBy(row => row.GageUuid).ToDictionary(group => group.Key, group => group.OrderByDescending(row => row.PostedOn).ThenByDescending(row => row.RevisionId, StringComparer.Ordinal).First().LocalDueDate);
+        var latestCalibrationDueByGage = Current(ReadRows<CalibrationRevision>(connection)).Where(row => !row.SupersededByRevisionId.HasValue).GroupBy(row => row.GageUuid).ToDictionary(group => group.Key, group => group.OrderByDescending(row => row.PerformedOn).ThenByDescending(row => row.RecordedAtUtc).First().DueDateAtCompletion!.Value);
+        var referenceStandards = gageRevisions.Where(row => row.IsReferenceStandard).Select(row =>
+        {
+            // A reference standard with no posted due date keeps the default value, and the next
+            // line turns that into a null due date.
+            latestDueByGage.TryGetValue(row.GageUuid, out var due);
+            return new GageReferenceStandardOption(row.HumanGageId, row.Name, due == default ? null : due);
+        }).OrderBy(row => row.HumanGageId, StringComparer.OrdinalIgnoreCase).ToArray();
+        // Unless retired rows are included, only procedures with Current status are offered. They
+        // are ordered by title, then by revision code, both ignoring case.
+        var procedures = Current(ReadRows<ProcedureRevision>(connection)).Where(row => includeRetired || row.Status == ProcedureStatus.Current).OrderBy(row => row.Title, StringComparer.OrdinalIgnoreCase).ThenBy(row => row.RevisionCode, StringComparer.OrdinalIgnoreCase).Select(row => new GageProcedureOption(row.EntityId, row.RevisionId, row.Title, row.RevisionCode, row.Version, row.Status, ReferenceStandardKindTerms.Decode(row.ReferenceStandardKind))).ToArray();
+        var customAllowed = Current(ReadRows<CustomFieldAllowedItem>(connection));
+        // Only definitions whose target type is exactly "gage" are used; this match is
+        // case-sensitive.
+        var customDefinitions = Current(ReadRows<CustomFieldDefinitionRevision>(connection)).Where(row => StringComparer.Ordinal.Equals(row.TargetEntityType, "gage")).Where(row => includeRetired || row.Status == PayloadFieldStatus.Current).OrderBy(row => row.Name, StringComparer.OrdinalIgnoreCase).Select(row =>
+        {
+            // Allowed values are linked to their definition by revision id, and retired values are
+            // dropped unless includeRetired is set.
+            var values = customAllowed.Where(item => item.DefinitionRevisionId == row.RevisionId && (includeRetired || item.Status == PayloadFieldStatus.Current)).Select(item => item.Value).ToArray();
+            var valueKind = CustomFieldValueKind.Decode(row.ValueKind);
+            return new GageCustomFieldDefinitionOption(row.EntityId, row.RevisionId, row.Name, row.Description, row.Required, values, ReferenceStandardKindTerms.Decode(row.ReferenceStandardKind), row.Status, valueKind);
+        }).ToArray();
+        // Person, organization and place rows are keyed by kind and revision id. Add throws if two
+        // rows of the same kind share a revision id.
+        var namedRows = activePeople.ToDictionary(r => ("person", r.RevisionId), r => (RegisterRow)r);
+        foreach (var row in activeOrganizations) namedRows.Add(("organization", row.RevisionId), row);
+        foreach (var row in activePlaces) namedRows.Add(("place", row.RevisionId), row);
+        // A second lookup with the same key shape, built from CurrentSavedNames. SortTargets
+        // receives it together with namedRows.
+        var currentNames = CurrentSavedNames<PersonRevision>(connection).ToDictionary(p => ("person", p.Key), p => p.Value as RegisterRow);
+        foreach (var row in CurrentSavedNames<OrganizationRevision>(connection)) currentNames.Add(("organization", row.Key), row.Value);
+        foreach (var row in CurrentSavedNames<PlaceRevision>(connection)) currentNames.Add(("place", row.Key), row.Value);
+        // Statuses, kinds and units go through SortTerms. Every person, place or organization list
+        // goes through SortTargets with both lookups. Skip calendar rows are read with the same
+        // flag as the schedules.
+        return new GageTermOptions(SortTerms(statuses), SortTerms(intervalKinds), SortTargets(assignmentTargets, namedRows, currentNames), SortTargets(manufacturers, namedRows, currentNames), SortTerms(intervalUnits), SortTargets(storageLocations, namedRows, currentNames), SortTargets(owners, namedRows, currentNames), SortTargets(calibrators, namedRows, currentNames), SortTargets(suppliers, namedRows, currentNames), referenceStandards, procedures, customDefinitions, ReadRows<SkipCalendarRevision>(connection, true));
+    }
+
+    /// <summary>
+    /// Opens the store and delegates to the connection-based overload, passing true as its last
+    /// argument.
+    /// </summary>
+    public static GageRecordView ReadGageRecord(string path, Guid gageUuid, bool includeHistoricalPhotoBytes = true)
+    {
+        using var connection = Open(path);
+        // A deferred transaction takes its read lock at the first query, so every query in the
+        // overload sees the same database state. Disposing it uncommitted rolls it back, which
+        // changes nothing after reads alone.
+        using var transaction = connection.BeginTransaction(deferred: true);
+        return ReadGageRecord(connection, gageUuid, includeHistoricalPhotoBytes, true);
+    }
+}
