@@ -37,7 +37,7 @@ public sealed partial class ForeignDatabaseReader
     /// </summary>
     public ForeignDatabaseInspection InspectSchema(string sourcePath) => WithStagedSource(
         sourcePath,
-        path => SqliteInspection.Read(path, observer, 200_000L, 268_435_456L, ignoreRows: true));
+        path => SqliteInspection.Read(path, observer, 200_000L, 268_435_456L, metadataOnly: true));
 
     /// <summary>
     /// Reads the selected tables from one staged copy and keeps their rows.
@@ -69,7 +69,7 @@ public sealed partial class ForeignDatabaseReader
                 200_000L,
                 268_435_456L,
                 selectedTables: wanted.Keys.ToHashSet(StringComparer.Ordinal),
-                rowObserver: (table, cells) => wanted[table.Name].Add(new ForeignTransferRow(cells))));
+                onRow: (table, cells) => wanted[table.Name].Add(new ForeignTransferRow(cells))));
 
         foreach (var name in tableNames)
         {
