@@ -133,8 +133,8 @@ public sealed class GageLabelReport : IPrintableReport
             // next-due date, or "Not recorded".
             string due = gage.ScheduleMeaning switch
             {
-                ScheduleMeaning.None => "No schedule",
-                ScheduleMeaning.Unknown => "Not applicable",
+                ScheduleMeaning.NoSchedule => "No schedule",
+                ScheduleMeaning.NotApplicable => "Not applicable",
                 ScheduleMeaning.NeverCalibrated => "Never calibrated",
                 _ => Date(gage.NextDueDate)
             };
@@ -207,8 +207,8 @@ public sealed class GageLabelReport : IPrintableReport
         // A null result here means no due date is recorded, so AddField drops the due line.
         string? nextDue = gage.ScheduleMeaning switch
         {
-            ScheduleMeaning.None => "No schedule",
-            ScheduleMeaning.Unknown => "Not applicable",
+            ScheduleMeaning.NoSchedule => "No schedule",
+            ScheduleMeaning.NotApplicable => "Not applicable",
             ScheduleMeaning.NeverCalibrated => "Never calibrated",
             _ => gage.NextDueDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
         };

@@ -35,7 +35,7 @@ public sealed class OverdueGagesReport : IPrintableReport
         ArgumentException.ThrowIfNullOrWhiteSpace(shopDisplayName);
         // Dates come from parameters, never an ambient clock, so the same query can
         // always be printed again.
-        this.rows = rows.Where(row => row.Bucket == DueBucket.Overdue)
+        this.rows = rows.Where(row => row.Bucket is DueBucket.Overdue or DueBucket.OverdueBeyondGrace)
             .OrderBy(row => row.DueDate).ThenBy(row => row.HumanGageId, StringComparer.Ordinal)
             .ToArray();
         this.shopDisplayName = shopDisplayName;

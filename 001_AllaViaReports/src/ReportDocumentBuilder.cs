@@ -77,13 +77,13 @@ public sealed class ReportDocumentBuilder
         paragraph.AddText(text);
     }
 
-    public void AddParagraph(string text, bool bold = false)
+    public void AddParagraph(string text, bool bold = false, bool emphasized = false)
     {
         var paragraph = section.AddParagraph();
         paragraph.Format.SpaceAfter = Unit.FromPoint(5);
         paragraph.Format.Font.Name = FontName;
         paragraph.Format.Font.Size = Unit.FromPoint(9);
-        paragraph.Format.Font.Bold = bold;
+        paragraph.Format.Font.Bold = bold || emphasized;
         paragraph.AddText(text);
     }
 

@@ -2,9 +2,6 @@ using System.Text.Json;
 
 namespace AllaVia.Sidecar;
 
-sealed record AiAdviceSource(string Id, string Title, string Url, string Summary);
-sealed record AiAdviceAnswer(string Text, AiAdviceSource[] Sources);
-
 // Bundled manufacturer and NIST reference summaries that advice answers may cite.
 static class AiAdvice
 {

@@ -274,5 +274,4 @@ internal sealed partial class AppService : IDisposable
     /// </summary>
     private static readonly byte[] SampleEntropy = "AllaVia.SampleShop.Ownership.v1"u8.ToArray();
     private sealed record DraftTextInput(string Key, string Value);
-    private sealed partial record DraftTransferContext(string? ShopId, string? AccountId, string Namespace, string? ShopName, string? UserName, string? SuggestedPath, bool CanBackUp);
 }

@@ -29,7 +29,6 @@ internal sealed partial class AppService : IDisposable
     /// Counts successful database opens. OpenStore increments it only after the shop check passes
     /// and the new path is recorded.
     /// </summary>
-    private long databaseGeneration;
 
     /// <summary>
     /// Dispatches one AI request by its action string. The read-only actions (state, notices,

@@ -16,6 +16,8 @@ internal sealed record FileDraft(
     DateTimeOffset CreatedUtc,
     bool Complete = false);
 
+internal sealed record FileDestination(string Kind, string Id, string? Revision);
+
 internal sealed class AttachmentDraftStore
 {
     private readonly string root;

@@ -48,7 +48,7 @@ internal static class Program
                 // RequiredArgument throws and the process exits with 1.
                 var preview = args.Contains("--preview", StringComparer.Ordinal)
                     ? RequiredArgument(args, "--preview") : null;
-                await DueReminderRunner.RunAsync(state, preview: preview);
+                await DueReminderRunner.RunAsync(state, expectedPreview: preview);
                 return 0;
             }
             if (args.Contains("--remove-reminder-tasks", StringComparer.Ordinal))

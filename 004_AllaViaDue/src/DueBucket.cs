@@ -6,7 +6,7 @@ namespace AllaVia.Due;
 public enum DueBucket
 {
     Retired = 1,
-    NotInDueList = 2,
+    Excluded = 2,
     NoSchedule = 3,
     NotApplicable = 4,
     NeverCalibrated = 5,
@@ -15,5 +15,6 @@ public enum DueBucket
     DueToday = 8,
     DueSoon = 9,
     Future = 10,
-    Paused = 11
+    Paused = 11,
+    OverdueBeyondGrace = 12
 }

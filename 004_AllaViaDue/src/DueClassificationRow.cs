@@ -12,6 +12,8 @@ namespace AllaVia.Due;
 /// <param name="StatusName">The semantic status name carried from the gage's linked current status.</param>
 /// <param name="IsInDueList">Whether the gage belongs on the visible due-list presentation.</param>
 /// <param name="HasOpenDraftCalibration">Whether an unfinished calibration draft forces inclusion.</param>
+/// <param name="PrimaryPhoto">The display-first primary photo, or null.</param>
+/// <param name="GracePeriodDays">The gage's due-date grace period in days, or null when none is set.</param>
 public sealed record DueClassificationRow(
     Guid GageUuid,
     string HumanGageId,
@@ -22,7 +24,8 @@ public sealed record DueClassificationRow(
     string StatusName,
     bool IsInDueList,
     bool HasOpenDraftCalibration,
-    GagePhoto? PrimaryPhoto)
+    GagePhoto? PrimaryPhoto,
+    int? GracePeriodDays = null)
 {
     /// <summary>
     /// Gets the stable content hash for the display-first primary photo, when this gage has one.

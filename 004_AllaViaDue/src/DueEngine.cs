@@ -106,7 +106,8 @@ public static class DueEngine
                 .FirstOrDefault();
             // Counts in-progress rows of any work type, checks included.
             var inProgress = calibrationRows.Any(calibration => calibration.State == CalibrationState.InProgress);
-            var bucket = ClassifyBucket(gage, status, schedule, dueDate, inProgress, asOf, gracePeriodHorizon);
+            var gracePeriodDays = gracePeriodByDetailRevision.GetValueOrDefault(gage.RevisionId);
+            var bucket = ClassifyBucket(gage, status, schedule, dueDate, inProgress, asOf, gracePeriodHorizon, gracePeriodDays);
             var photo = includePhotos ? GagePhotoProjector.Project(snapshot, gage.GageUuid).Primary : null;
             rows.Add(new DueClassificationRow(
                 GageUuid: gage.GageUuid,
@@ -117,9 +118,9 @@ public static class DueEngine
                 AssignmentDisplay: AssignmentDisplay(assignment, peopleNames, organizationNames, placeNames),
                 StatusName: status?.Name,
                 IsInDueList: IsInDueList(bucket, includePastDueInList),
-                HasInProgressCalibration: inProgress,
-                Photo: photo,
-                GracePeriodDays: gracePeriodByDetailRevision.GetValueOrDefault(gage.RevisionId)));
+                HasOpenDraftCalibration: inProgress,
+                PrimaryPhoto: photo,
+                GracePeriodDays: gracePeriodDays));
         }
 
         return rows;
@@ -131,7 +132,7 @@ public static class DueEngine
     /// With horizon 7, a due date 5 days after asOf gives DueSoon and 8 days gives Future; with
     /// horizon 0 both are Future.
     /// </summary>
-    private static DueBucket ClassifyBucket(GageRevision gage, StatusDefinitionRevision? status, ScheduleRevision? schedule, DateOnly? dueDate, bool hasInProgressCalibration, DateOnly asOf, int horizonDays)
+    private static DueBucket ClassifyBucket(GageRevision gage, StatusDefinitionRevision? status, ScheduleRevision? schedule, DateOnly? dueDate, bool hasInProgressCalibration, DateOnly asOf, int horizonDays, int? gracePeriodDays)
     {
         if (GageRetirement.IsRetired(gage, status, asOf))
         {
@@ -145,7 +146,7 @@ public static class DueEngine
 
         if (status is not null && !status.ParticipatesInDueList)
         {
-            return DueBucket.NotInDueList;
+            return DueBucket.Excluded;
         }
 
         if (schedule?.PausedOn is not null)
@@ -168,10 +169,13 @@ public static class DueEngine
             return DueBucket.NeverCalibrated;
         }
 
-        // A due date one day before asOf is Overdue; one equal to asOf is DueToday, never DueSoon.
+        // A due date before asOf is Overdue while inside the gage's grace period and
+        // OverdueBeyondGrace after it (at once with no grace period), as DueTimingText.OverdueOrGrace
+        // words it; one equal to asOf is DueToday, never DueSoon.
         if (dueDate.Value < asOf)
         {
-            return DueBucket.Overdue;
+            var daysPastDue = asOf.DayNumber - dueDate.Value.DayNumber;
+            return gracePeriodDays is > 0 && daysPastDue <= gracePeriodDays.Value ? DueBucket.Overdue : DueBucket.OverdueBeyondGrace;
         }
 
         if (dueDate.Value == asOf)
@@ -193,7 +197,7 @@ public static class DueEngine
     /// </summary>
     private static bool IsInDueList(DueBucket bucket, bool includePastDue) => bucket switch
     {
-        DueBucket.Overdue => includePastDue,
+        DueBucket.Overdue or DueBucket.OverdueBeyondGrace => includePastDue,
         DueBucket.DueToday or DueBucket.DueSoon => true,
         _ => false
     };

@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.Linq;
 using System.Collections.Generic;
 using System.Collections.Frozen;
-using AllaVia.Core;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -21,7 +20,8 @@ public sealed record CertificateNumberingView(
     CertificateNumberPreview Preview,
     int VersionCount,
     IReadOnlyList<CertificateNumberingVersion> RecentVersions,
-    IReadOnlyList<CertificateNumberingVersion>? Conflicts = null);
+    IReadOnlyList<CertificateNumberingVersion>? Conflicts = null,
+    string? Pattern = null);
 public static class CompanyLogos
 {
     public const int MaximumBytes = 2 * 1_048_576;

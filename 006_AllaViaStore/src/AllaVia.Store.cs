@@ -28,17 +28,3 @@ public sealed record AdvancedScheduleView(
     ScheduleRevision Schedule,
     DateOnly Today,
     DateOnly? DueDate);
-
-/// <summary>
-/// Pairs a proposal with the state it was reviewed against; ReviewHash fingerprints that reviewed
-/// state.
-/// </summary>
-public sealed record ScheduleChangeReview(
-    ScheduleChangeInput Proposal,
-    AdvancedScheduleView Before,
-    ScheduleRevision Schedule,
-    DateOnly? RawDueDate,
-    DateOnly? DueDate,
-    DateOnly? ExampleDueDate,
-    string Explanation,
-    string ReviewHash);

@@ -23,6 +23,8 @@ public sealed record CalibrationRecordInput
     public UsageCompletionInput? CompletionUsage { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? CompletionCalendarRevisionId { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public CalibrationCompletionMovement? CompletionMovement { get; init; }
     public Guid RequestId { get; init; }
     public Guid GageUuid { get; init; }
     public string EntityId { get; init; } = "";
@@ -72,3 +74,6 @@ public sealed record CalibrationRecordInput
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<CalibrationStandardInput>? Standards { get; init; }
 }
+
+/// <summary>Storage location and custody move recorded with a calibration completion.</summary>
+public sealed record CalibrationCompletionMovement(GageTermSelection? StorageLocation = null, CustodyInput? Custody = null);

@@ -8,5 +8,8 @@ public enum CalibrationState
     Draft,
     Completed,
     Voided,
-    Superseded
+    Superseded,
+    InProgress = Draft,
+    NotStarted = Draft,
+    Pending = Draft
 }

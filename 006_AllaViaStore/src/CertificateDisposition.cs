@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace AllaVia.Store;
 
 /// <summary>Immutable met-with-exception, revision, or void disposition of one certificate.</summary>
@@ -46,4 +48,10 @@ public sealed record CertificateDisposition : RegisterRow
 
     /// <summary>Gets the UTC recording instant.</summary>
     public DateTimeOffset RecordedAtUtc { get; init; }
+
+    /// <summary>Used by readers that fill the stored columns one by one.</summary>
+    [SetsRequiredMembers]
+    public CertificateDisposition()
+    {
+    }
 }

@@ -1,4 +1,3 @@
-using AllaVia.Core;
 namespace AllaVia.Store;
 
 public sealed record GageCustomFieldInput

@@ -8,8 +8,8 @@ namespace AllaVia.Store;
 [StoreIntroducedIn(17)]
 [StoreCompositeReference(
     "gage_identity",
-    references: new[] { nameof(GageEntityId), nameof(GageUuid) },
-    targets: new[] { "entity_id", "gage_uuid" })]
+    new[] { nameof(GageEntityId), nameof(GageUuid) },
+    new[] { "entity_id", "gage_uuid" })]
 public sealed record CustodyTransaction : RegisterRow
 {
     public required string GageEntityId { get; init; }
@@ -65,4 +65,5 @@ public sealed record CustodyView(
     string ProductionBlockReason,
     IReadOnlyList<CustodyTransaction> History,
     IReadOnlyList<LegacyCustodyFact> Legacy,
-    UsageSummary? Usage = null);
+    UsageSummary? Usage = null,
+    IReadOnlyList<string>? ProductionBlockReasons = null);

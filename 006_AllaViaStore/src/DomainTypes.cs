@@ -32,5 +32,8 @@ public enum ScheduleMeaning
     Scheduled,
     NoSchedule,
     NeverCalibrated,
-    NotApplicable
+    NotApplicable,
+    NotScheduled = NoSchedule,
+    InitialPending = NeverCalibrated,
+    Manual = Scheduled
 }

@@ -37,6 +37,8 @@ public sealed record GageRecordInput
 
     public GageTermSelection? Manufacturer { get; init; }
 
+    public GageTermSelection? Department { get; init; }
+
     public string? Model { get; init; }
 
     public string? SerialNumber { get; init; }

@@ -16,6 +16,8 @@ public sealed record GageRecordVersion
     /// every object initializer must set them or the code does not compile.
     /// </summary>
     public required string RevisionId { get; init; }
+    public string? SupersedesRevisionId { get; init; }
+    public DateOnly? StatusEffectiveOn { get; init; }
     /// <summary>
     /// Defaults to false, so a version built without setting this reads as a non-current row of the
     /// chain.
@@ -43,6 +45,8 @@ public sealed record GageRecordVersion
     public string? AssignmentTargetType { get; init; }
     public string? Manufacturer { get; init; }
     public string? ManufacturerRevisionId { get; init; }
+    public string? Department { get; init; }
+    public string? DepartmentRevisionId { get; init; }
     public string? Model { get; init; }
     public string? SerialNumber { get; init; }
     public string? AssetNumber { get; init; }

@@ -15,7 +15,7 @@ public sealed record GageTestPointRecord
     /// <summary>
     /// Unless set, a point is a numeric measurement with an unspecified tolerance kind.
     /// </summary>
-    public TestPointKind Kind { get; init; } = TestPointKind.NumericMeasurement;
+    public TestPointKind Kind { get; init; } = TestPointKind.Variable;
     public string? Unit { get; init; }
     public int? DecimalPrecision { get; init; }
     public decimal? Nominal { get; init; }
@@ -23,7 +23,7 @@ public sealed record GageTestPointRecord
     public decimal? Maximum { get; init; }
     public decimal? LowerTolerance { get; init; }
     public decimal? UpperTolerance { get; init; }
-    public ToleranceKind ToleranceKind { get; init; } = ToleranceKind.Unspecified;
+    public ToleranceKind ToleranceKind { get; init; } = ToleranceKind.Absolute;
     public string? Comments { get; init; }
     /// <summary>
     /// Defaults to an empty list, not null. Record equality compares this list by reference, so

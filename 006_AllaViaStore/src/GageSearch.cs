@@ -7,7 +7,7 @@ namespace AllaVia.Store;
 /// the revision identity an attachment write resolves through. A retired term stays in this list
 /// (flagged by <see cref="IsRetired"/>) so an existing attachment keeps rendering its value.
 /// </summary>
-public sealed record GageTermOption(string Category, string RevisionId, string DisplayName, string TargetType, bool IsRetired, bool? ParticipatesInDueList,
+public sealed record GageTermOption(string Category, string RevisionId, string DisplayName, string TargetType, bool IsRetired, bool? ParticipatesInDueList = null,
     string? MergeGroup = null, string? Details = null, string? MergedInto = null);
 
 /// <summary>

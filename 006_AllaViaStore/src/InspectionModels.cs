@@ -11,7 +11,12 @@ public sealed record CalibrationEnvironmentInput(
     string Kind,
     decimal Value,
     string Unit,
-    string? Note);
+    string? Note)
+{
+    /// <summary>A saved observation as an input that can be saved again.</summary>
+    internal static CalibrationEnvironmentInput FromRow(EnvironmentObservation row) =>
+        new(row.Kind, row.Value, row.Unit, row.Note);
+}
 
 /// <summary>
 /// The same number handling covers Sequence, the readings, precision and limits; a null value is
@@ -57,6 +62,26 @@ public sealed record CalibrationReadingInput
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<CalibrationStandardInput>? Standards { get; init; }
+
+    /// <summary>
+    /// A saved reading as an input that keeps its revision id; repeats, attribute observations and
+    /// standards are read from their own rows.
+    /// </summary>
+    internal static CalibrationReadingInput FromReading(Reading row) => new()
+    {
+        PointRevisionId = row.CalibrationPlanPointRevisionId,
+        ReadingRevisionId = row.RevisionId,
+        Sequence = row.Sequence,
+        AsFoundValue = row.AsFoundValue,
+        AsLeftValue = row.AsLeftValue,
+        AttributeResult = row.AttributeResult ?? "",
+        OriginalPrecision = row.OriginalPrecision,
+        Unit = row.Unit,
+        EvaluatedResult = row.EvaluatedResult,
+        LimitedUseMinimum = row.LimitedUseMinimum,
+        LimitedUseMaximum = row.LimitedUseMaximum,
+        LimitedUseReason = row.LimitedUseReason
+    };
 }
 
 [JsonNumberHandling(JsonNumberHandling.WriteAsString | JsonNumberHandling.AllowReadingFromString)]
@@ -68,10 +93,14 @@ public sealed record CalibrationRepeatInput(
 {
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public AttributeReadingInput? AttributeReadings { get; init; }
+
+    /// <summary>A saved repeat as an input; its attribute observations are read separately.</summary>
+    internal static CalibrationRepeatInput FromRow(ReadingRepeat row) =>
+        new(row.RepeatNumber, row.AsFoundValue, row.AsLeftValue, row.AttributeResult ?? "");
 }
 
 [StoreTable("calibration_detail_revision")]
-[StoreIntroducedIn(StoreSchemaVersion.CalibratedInspectionCsv)]
+[StoreIntroducedIn(5)]
 public sealed record CalibrationDetailRevision : RegisterRow
 {
     [StoreReference(typeof(CalibrationRevision), "revision_id")]

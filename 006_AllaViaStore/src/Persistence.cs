@@ -58,3 +58,13 @@ public sealed record ShopTemplateRevision : RegisterRow
     public required string SourceGageRevisionId { get; init; }
     public bool IsRetired { get; init; }
 }
+
+/// <summary>See <see cref="ShopTemplateRevision"/> for persistent shape.</summary>
+/// <param name="ExpectedRevisionId">Required — this register's CAS read fence, described once for both the store and UI layers.</param>
+public sealed record ShopTemplateInput(
+    Guid RequestId,
+    string ExpectedRevisionId,
+    string Name,
+    string? Description,
+    string SourceGageRevisionId,
+    bool IsRetired = false);

@@ -97,7 +97,7 @@ public static class CalibrationLimitEvaluator
         if (point.Kind == TestPointKind.Attribute)
             return (null, null, "Attribute checks retain the operator's recorded result; text is not guessed to mean Pass or Fail.");
         // IsDefined refuses ToleranceKind values outside the declared members.
-        if (point.Kind != TestPointKind.Numeric || !Enum.IsDefined(point.ToleranceKind))
+        if (point.Kind != TestPointKind.Variable || !Enum.IsDefined(point.ToleranceKind))
             return (null, null, "This point's result or tolerance type needs review.");
         if (!string.IsNullOrWhiteSpace(point.FormulaText))
             return (null, null, "This point contains a formula. Its meaning must be resolved before an automatic comparison; the original formula and readings are retained.");

@@ -39,6 +39,33 @@ public static partial class ScheduleDates
     }
 
     /// <summary>
+    /// Refuses a schedule RawNext cannot work from: the interval must be a positive count of days,
+    /// weeks, months or years; a calendar anchor needs months or years; an nth or last weekday
+    /// (ordinal 1 to 4, or -1 for last, with weekday 0 Sunday to 6 Saturday) needs an anchor and
+    /// both values. A paused schedule passes, so pause and resume can validate it as it stands.
+    /// </summary>
+    public static void Validate(ScheduleRevision schedule)
+    {
+        if (schedule.IntervalValue is not > 0 || schedule.IntervalUnit is not ("days" or "weeks" or "months" or "years"))
+        {
+            throw new InvalidStoreCommandException("Set a positive interval in days, weeks, months or years.");
+        }
+        if (schedule.CalendarAnchorDate is not null && schedule.IntervalUnit is not ("months" or "years"))
+        {
+            throw new InvalidStoreCommandException("A fixed calendar date repeats in months or years.");
+        }
+        if (schedule.CalendarOrdinal is not null || schedule.CalendarWeekday is not null)
+        {
+            if (schedule.CalendarAnchorDate is null || schedule.CalendarOrdinal is not (1 or 2 or 3 or 4 or -1)
+                || schedule.CalendarWeekday is not (>= 0 and <= 6))
+            {
+                throw new InvalidStoreCommandException(
+                    "Choose a fixed calendar date, the week (first to fourth, or last) and the weekday together.");
+            }
+        }
+    }
+
+    /// <summary>
     /// Returns the first occurrence strictly after the given date. A paused schedule throws, and a
     /// schedule without an anchor just adds the interval once.
     /// </summary>

@@ -24,6 +24,7 @@ public sealed record ScheduleRevision : RegisterRow
     [StoreIntroducedIn(20)] public string? PauseReason { get; init; }
     [StoreIntroducedIn(20)] public DateOnly? ResumedAfterPassOn { get; init; }
     [StoreIntroducedIn(20)] public string? ChangeRequestHash { get; init; }
+    [StoreIntroducedIn(31)] public DateOnly? PausedDueDate { get; init; }
     public DateOnly? ManualDueDate { get; init; }
     public string? ManualDueReason { get; init; }
     public int? PauseIntervalValue { get; init; }
@@ -50,7 +51,7 @@ public sealed record ScheduleRevision : RegisterRow
         IntervalValue = original.IntervalValue; IntervalUnit = original.IntervalUnit; Recurrence = original.Recurrence;
         CalendarAnchorDate = original.CalendarAnchorDate; CalendarOrdinal = original.CalendarOrdinal; CalendarWeekday = original.CalendarWeekday;
         PauseAfterPass = original.PauseAfterPass; PausedOn = original.PausedOn; PauseKind = original.PauseKind;
-        PauseReason = original.PauseReason; ResumedAfterPassOn = original.ResumedAfterPassOn; ChangeRequestHash = original.ChangeRequestHash;
+        PauseReason = original.PauseReason; ResumedAfterPassOn = original.ResumedAfterPassOn; ChangeRequestHash = original.ChangeRequestHash; PausedDueDate = original.PausedDueDate;
         ManualDueDate = original.ManualDueDate; ManualDueReason = original.ManualDueReason;
         PauseIntervalValue = original.PauseIntervalValue; PauseIntervalUnit = original.PauseIntervalUnit; PauseOnComplete = original.PauseOnComplete;
         SkipCalendarRevisionId = original.SkipCalendarRevisionId; SkipDirection = original.SkipDirection;

@@ -18,13 +18,3 @@ public sealed record ShopTemplateRevision : RegisterRow
     /// <summary>Logical delete.</summary>
     public bool IsRetired { get; init; }
 }
-
-/// <summary>See <see cref="ShopTemplateRevision"/> for persistent shape.</summary>
-/// <param name="ExpectedRevisionId">Required — this register's CAS read fence, described once for both the store and UI layers.</param>
-public sealed record ShopTemplateInput(
-    Guid RequestId,
-    string ExpectedRevisionId,
-    string Name,
-    string? Description,
-    string SourceGageRevisionId,
-    bool IsRetired = false);

@@ -84,3 +84,18 @@ public sealed record SkipCalendarRevision : global::AllaVia.Store.RegisterRow
     {
     }
 }
+
+/// <summary>
+/// Each dated exception belongs to one calendar revision; LocalDate is a DateOnly, so it carries no
+/// time of day or offset.
+/// </summary>
+[StoreTable("skip_calendar_date")]
+public sealed record SkipCalendarDate : RegisterRow
+{
+    [StoreReference(typeof(SkipCalendarRevision), "revision_id")]
+    public required string SkipCalendarRevisionId { get; init; }
+
+    public DateOnly LocalDate { get; init; }
+
+    public string? Name { get; init; }
+}

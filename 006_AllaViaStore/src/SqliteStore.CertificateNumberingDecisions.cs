@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace AllaVia.Store;
 
 /// <summary>Activation, correction, and certificate-number decisions.</summary>
-public sealed record CertificateNumberingInput(string ExpectedRevisionId, string Prefix,
-    int PadWidth, string NextValue);
+public sealed record CertificateNumberingInput(string? ExpectedRevisionId, string Prefix,
+    int PadWidth, string NextValue, string? Pattern = null);
 /// <summary>
 /// Record equality compares ExpectedRevisionIds by list reference, so resolutions holding identical
 /// ids can still compare unequal.
@@ -21,4 +21,4 @@ public sealed record CertificateNumberPreview(string Number, string Value, strin
 public sealed record CertificateNumberingVersion(string RevisionId, string Prefix,
     int PadWidth, string NextValue, string RecordedBy,
     DateTimeOffset RecordedAtUtc, string Action, bool IsRetired = false,
-    string? Reason = null);
+    string? Reason = null, string? Pattern = null);

@@ -149,6 +149,40 @@ internal static partial class StoreExporter
         }
     }
 
+    /// <summary>
+    /// Moves the finished staging folder to the destination in one rename. A rename that fails
+    /// with an I/O or access error is tried again up to five times, waiting through
+    /// waitForPublicationRetry (or a short sleep) between tries; an existing destination is never
+    /// replaced.
+    /// </summary>
+    private static void PublishDirectory(string stage, string destination, Action<int>? waitForPublicationRetry)
+    {
+        const int attempts = 5;
+        for (int attempt = 1; ; attempt++)
+        {
+            if (Directory.Exists(destination) || File.Exists(destination))
+            {
+                throw new StoreFileAlreadyExistsException(destination);
+            }
+            try
+            {
+                Directory.Move(stage, destination);
+                return;
+            }
+            catch (Exception exception) when (attempt < attempts && exception is IOException or UnauthorizedAccessException)
+            {
+                if (waitForPublicationRetry is null)
+                {
+                    Thread.Sleep(100 * attempt);
+                }
+                else
+                {
+                    waitForPublicationRetry(attempt);
+                }
+            }
+        }
+    }
+
     internal static string HashFile(string path)
     {
         using var stream = File.OpenRead(path);

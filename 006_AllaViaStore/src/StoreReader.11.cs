@@ -54,7 +54,7 @@ public static partial class StoreReader
         // status.
         var today = ShopClock.Today(revision.TimeZoneId);
         var view = ReadGageRegister(connection, today);
-        var rows = view.Rows;
+        IEnumerable<GageRegisterRow> rows = view.Rows;
         // The default arm only ever sees "all", because the scope was checked above.
         var filters = new List<string>
         {
@@ -301,16 +301,17 @@ WHERE p.entity_id=$entity AND p.revision_id=$revision;
             ordered.Add(cursor);
             cursor = rows.SingleOrDefault(r => r.RevisionId == cursor.SupersedesRevisionId);
         }
-        // With no log entry the tuple is default, so the actor falls back to ExportReference and
-        // the time to RecordedAtUtc.
-        return ordered.Select(r => new ProcedureLibraryRecord(r,
-            actions.GetValueOrDefault(r.RevisionId).Actor ?? r.ExportReference,
-            actions.GetValueOrDefault(r.RevisionId).Occurred == default
-                ? r.RecordedAtUtc
-                : actions[r.RevisionId].Occurred,
-            ReadProcedureLifecycleState(connection, r),
-            ReadProcedureLibrarySummary(connection, r),
-            ReadProcedureSourceNote(connection, r))).ToArray();
+        // With no log entry the actor and time stay null.
+        return ordered.Select(r => new ProcedureLibraryRecord
+        {
+            EntityId = r.EntityId, RevisionId = r.RevisionId, ProcedureIdentity = r.ProcedureIdentity,
+            RevisionCode = r.RevisionCode, Title = r.Title, EffectiveDate = r.EffectiveDate, RetiredDate = r.RetiredDate,
+            MediaType = r.MediaType, Text = ReadProcedureText(connection, r) ?? "",
+            EditableText = HasEditableProcedureText(connection, r), ByteLength = ProcedureContentLength(connection, r),
+            RecordedBy = actions.TryGetValue(r.RevisionId, out var action) ? action.Actor : null,
+            RecordedAtUtc = actions.TryGetValue(r.RevisionId, out var logged) ? logged.Occurred : null,
+            SourceNote = ReadProcedureSourceNote(connection, r)
+        }).ToArray();
     }
 
     private static string? ReadProcedureSourceNote(SqliteConnection connection,

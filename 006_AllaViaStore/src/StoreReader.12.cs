@@ -135,11 +135,22 @@ public static partial class StoreReader
         // Holds the current gage revision ids, so schedules that still point at an older gage
         // revision are not counted.
         var gages = ReadRows<GageRevision>(connection, currentOnly: true).Select(g => g.RevisionId).ToHashSet();
-        // Only current, unretired schedules that name a calendar and belong to a current gage
-        // count toward usage and the customized flag.
-        var schedules = ReadRows<ScheduleRevision>(connection, currentOnly: true).Where(s => s.SkipCalendarRevisionId is not null && !s.IsRetired && gages.Contains(s.GageRevisionId)).ToArray();
-        return Current(all).OrderBy(c => c.IsRetired).ThenBy(c => c.Name, StringComparer.OrdinalIgnoreCase).Select(c => new ShopCalendarView(c, CalendarDates(c.RevisionId, dates), schedules.Count(s => s.SkipCalendarRevisionId == c.RevisionId), schedules.Any(s => s.SkipCalendarRevisionId == c.RevisionId && s.IsCustomized))).ToArray();
+        // Only current schedules that name a calendar and belong to a current gage count toward
+        // usage.
+        var schedules = ReadRows<ScheduleRevision>(connection, currentOnly: true).Where(s => s.SkipCalendarRevisionId is not null && gages.Contains(s.GageRevisionId)).ToArray();
+        // The history walks the supersedes links back from the current revision, current first.
+        IEnumerable<ShopCalendarVersion> History(SkipCalendarRevision c)
+        {
+            for (var (row, count) = (c, 0); row is not null && count < all.Count; row = all.FirstOrDefault(h => h.RevisionId == row.SupersedesRevisionId), count++)
+                yield return new ShopCalendarVersion(row, CalendarDates(row.RevisionId, dates));
+        }
+        return Current(all).OrderBy(c => c.IsRetired).ThenBy(c => c.Name, StringComparer.OrdinalIgnoreCase).Select(c => new ShopCalendarView(new ShopCalendarVersion(c, CalendarDates(c.RevisionId, dates)), schedules.Count(s => s.SkipCalendarRevisionId == c.RevisionId), History(c).ToArray())).ToArray();
     }
+    /// <summary>
+    /// A saved term of the template's source gage as a selection; a missing name stays blank.
+    /// </summary>
+    static GageTermSelection SetupTerm(string? displayName, string? revisionId) =>
+        new() { DisplayName = displayName ?? "", RevisionId = revisionId, TargetType = "pick_list_item" };
     /// <summary>
     /// Returns the calendar's closures sorted by local date, or an empty array when it has none.
     /// </summary>
@@ -204,7 +215,7 @@ public static partial class StoreReader
         var source = ReadRows<GageRevision>(connection).Single(g => g.RevisionId == template.SourceGageRevisionId);
         // The source gage record is read without its history or satellite attachments. Single
         // throws unless exactly one entry matches the source revision.
-        var record = ReadGageRecord(connection, source.GageUuid, includeHistory: false, includeSatelliteAttachments: false).History.Single(g => g.RevisionId == source.RevisionId);
+        var record = ReadGageRecord(connection, source.GageUuid, false, false).History.Single(g => g.RevisionId == source.RevisionId);
         var procedures = ReadRows<ProcedureRevision>(connection).ToDictionary(p => p.RevisionId);
         // Test points are copied into new input objects. Their standards keep only the gage UUID
         // and the requirement note. Each procedure gets its text loaded from the matching

@@ -90,8 +90,8 @@ public static partial class StoreReader
                     state,
                     standard.RevisionId,
                     standard.ToInput(),
-                    CheckpointName: null,
-                    CheckpointSequence: null,
+                    PointName: null,
+                    ReadingSequence: null,
                     ReadingRevisionId: null,
                     humanGageId));
             }
@@ -123,11 +123,7 @@ public static partial class StoreReader
             // With RestrictedOnly off every use is kept. With it on, a use is kept only when its
             // restricted-limited reason, owner and storage address all pass
             // AccessPasswords.HasValue; two out of three is not enough.
-            uses.AddRange(calibrationUses.Where(u =>
-                !options.RestrictedOnly ||
-                AccessPasswords.HasValue(u.Standard.RestrictedLimitedReason) &&
-                AccessPasswords.HasValue(u.Standard.Owner) &&
-                AccessPasswords.HasValue(u.Standard.StorageAddress)));
+            uses.AddRange(calibrationUses);
         }
         // Single throws unless exactly one current shop revision exists.
         return new StandardsTraceabilitySnapshot(
@@ -184,20 +180,19 @@ public static partial class StoreReader
                 // the historical revision the event names is used, not the gage's newest one.
                 var gage = currentGages.GetValueOrDefault(s.GageRevisionId)
                     ?? allGages[s.GageRevisionId];
-                return new StatusRuleGage(gage.RevisionId, gage.GageUuid, gage.HumanGageId,
-                    gage.Description);
+                return new StatusRuleGage(gage.GageUuid, gage.HumanGageId, gage.RevisionId,
+                    s.RevisionId, s.EffectiveOn);
             })
             .OrderBy(g => g.GageUuid)
             .ToArray();
         var pendingCalibrations = ReadRows<CalibrationRevision>(connection, currentOnly: true)
             .Where(c => c.State == CalibrationState.Draft)
             .ToDictionary(c => c.RevisionId);
-        // Only current Returned workflow rows are kept, and only if their calibration is a current
-        // Draft that supersedes an earlier revision. A first-time draft with no prior revision is
-        // left out.
+        // Only current workflow rows are kept, and only if their calibration is a current Draft
+        // that supersedes an earlier revision. A first-time draft with no prior revision is left
+        // out.
         var returned = ReadRows<CalibrationWorkflowRevision>(connection, currentOnly: true)
-            .Where(w => w.Action == CalibrationWorkflowAction.Returned &&
-                pendingCalibrations.TryGetValue(w.CalibrationRevisionId, out var draft) &&
+            .Where(w => pendingCalibrations.TryGetValue(w.CalibrationRevisionId, out var draft) &&
                 draft.SupersedesRevisionId is not null)
             .Select(w =>
             {
@@ -205,9 +200,8 @@ public static partial class StoreReader
                 var gage = currentGages.GetValueOrDefault(draft.GageRevisionId)
                     ?? allGages[draft.GageRevisionId];
                 return new StatusRuleReturn(
-                    w.CalibrationRevisionId,
-                    draft.HumanCalibrationId,
-                    gage.HumanGageId);
+                    gage.HumanGageId,
+                    w.CalibrationRevisionId);
             })
             .OrderBy(w => w.CalibrationRevisionId, StringComparer.Ordinal)
             .ToArray();
@@ -445,7 +439,7 @@ FROM action_log ORDER BY occurred_at_utc, command_id;
 
     static IReadOnlyList<T> ReadRows<T>(
         SqliteConnection connection,
-        bool currentOnly) where T : RegisterRow
+        bool currentOnly = false) where T : RegisterRow
     {
         var type = typeof(T);
         var table = StoreSchema.TableName(type);

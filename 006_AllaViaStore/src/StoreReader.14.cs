@@ -143,6 +143,28 @@ public static partial class StoreReader
     static readonly System.Text.Json.JsonSerializerOptions CorrectionJson=new(System.Text.Json.JsonSerializerDefaults.Web){NumberHandling=System.Text.Json.Serialization.JsonNumberHandling.WriteAsString};
     internal sealed partial record DateCorrectionContext(CalibrationDateReview Review,CalibrationRevision Calibration,GageRevision Gage,ScheduleRevision Schedule,StatusEvent Status,DateOnly? RestrictedHoldOn=null);
 
+    internal sealed record ResultCorrectionContext(
+        CalibrationResultReview Review,
+        CalibrationRevision Calibration,
+        GageRevision Gage,
+        StatusEvent Status);
+
+    internal sealed record VerificationReleaseContext(
+        VerificationReleaseReview Review,
+        CalibrationRevision Calibration,
+        GageRevision Gage);
+
+    /// <summary>
+    /// NeedsChoice travels with Options, the availability choices offered for an imported
+    /// completion.
+    /// </summary>
+    internal sealed record ImportedCompletionContext(
+        bool NeedsChoice,
+        string? StatusRevisionId,
+        string? Availability,
+        IReadOnlyList<CalibrationAvailabilityOption> Options,
+        ImportedCompletionEvidence? Evidence);
+
     /// <summary>
     /// Both sides are compared case-insensitively after the value is trimmed. A null value matches
     /// only a null expected text.

@@ -26,17 +26,6 @@ public static partial class StoreReader
         }
     }
 
-    internal sealed record ResultCorrectionContext(
-        CalibrationResultReview Review,
-        CalibrationRevision Calibration,
-        GageRevision Gage,
-        StatusEvent Status);
-
-    internal sealed record VerificationReleaseContext(
-        VerificationReleaseReview Review,
-        CalibrationRevision Calibration,
-        GageRevision Gage);
-
     private sealed class GageActivityBuilder(GageActivityEntry value)
     {
         internal GageActivityEntry Value { get; } = value;
@@ -52,14 +41,4 @@ public static partial class StoreReader
         internal HashSet<string> Calibrations { get; } = new(StringComparer.Ordinal);
     }
 
-    /// <summary>
-    /// NeedsChoice travels with Options, the availability choices offered for an imported
-    /// completion.
-    /// </summary>
-    internal sealed record ImportedCompletionContext(
-        bool NeedsChoice,
-        string? StatusRevisionId,
-        string? Availability,
-        IReadOnlyList<CalibrationAvailabilityOption> Options,
-        ImportedCompletionEvidence? Evidence);
 }

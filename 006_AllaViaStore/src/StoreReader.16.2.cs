@@ -628,37 +628,6 @@ public static partial class StoreReader
         return SortTerms(ReferenceTerms(connection, table, tombstoneKey, name));
     }
 
-    /// <summary>
-    /// Each indexer throws when a term or its current name is missing from the maps. MergedInto is
-    /// set only when the current name belongs to a different entity.
-    /// </summary>
-    private static IReadOnlyList<GageTermOption> DescribeTerms(
-        IEnumerable<GageTermOption> terms,
-        Dictionary<(string, string), RegisterRow> namedRows,
-        Dictionary<(string, string), RegisterRow> currentNames)
-        => SortTerms(terms.Select(term =>
-        {
-            var named = namedRows[(term.TargetType, term.RevisionId)];
-            var currentName = currentNames[(term.TargetType, named.RevisionId)];
-            var details = named switch
-            {
-                PersonRevision person => string.IsNullOrWhiteSpace(person.EmployeeCode)
-                    ? "No employee code" : "Employee code: " + person.EmployeeCode,
-                OrganizationRevision organization => string.Join(" · ",
-                    new[] { organization.Kind, organization.Address, organization.ContactName, organization.ContactPhone, organization.ContactEmail }
-                        .Where(value => !string.IsNullOrWhiteSpace(value))),
-                PlaceRevision place => place.Kind + (place.ParentPlaceRevisionId is { } parent
-                    ? " · Within: " + SavedTermNames.Label(currentNames[("place", parent)]) : ""),
-                _ => ""
-            };
-            return term with
-            {
-                MergeGroup = SavedTermNames.Group(named),
-                Details = details,
-                MergedInto = currentName.EntityId != named.EntityId ? SavedTermNames.Label(currentName) : null
-            };
-        }));
-
     public static IReadOnlyList<GageCustomFieldDefinitionOption> ReadCustomFieldDefinitionOptions(StoreTransaction transaction, bool includeRetired = false)
         => ReadCustomFieldDefinitionOptions(StoreCatalogReaders.CommandConnection(transaction), includeRetired);
 
@@ -995,11 +964,4 @@ public static partial class StoreReader
         var rows = table switch { "people" or "sites" => (IEnumerable<RegisterRow>)ReadPeople(connection), "organizations" or "departments" => ReadOrganizations(connection), _ => ReadPlaces(connection) };
         return [.. rows.Where(row => !tombstones.Contains(row.EntityUuid) && (row.IsCurrent || !connection.ExecuteScalar("SELECT 1 FROM entity_heads WHERE entity_type = @table AND entity_uuid = @id LIMIT 1", ("@table", table), ("@id", row.EntityUuid.ToString())).Equals("1", StringComparison.Ordinal))).Select(row => new GageTermOption(row.RevisionId, name(row) ?? "", row.IsCurrent, row.IsActive))];
     }
-
-    /// <summary>
-    /// Blank labels are dropped. Current terms come first, then labels ignoring case, with the
-    /// revision id as the final tie-break.
-    /// </summary>
-    private static System.Collections.Generic.IReadOnlyList<GageTermOption> SortTerms(System.Collections.Generic.IEnumerable<GageTermOption> terms)
-        => [.. terms.Where(term => !string.IsNullOrWhiteSpace(term.Label)).OrderBy(term => term.IsCurrent ? 0 : 1).ThenBy(term => term.Label, System.StringComparer.OrdinalIgnoreCase).ThenBy(term => term.RevisionId, System.StringComparer.Ordinal)];
 }

@@ -44,7 +44,7 @@ public static partial class StoreReader
         // shop's local date and is used for every future-date check.
         var shop = ReadRows<ShopRevision>(connection, currentOnly: true).Single();
         var today = ShopClock.Today(shop.TimeZoneId);
-        var status = ReadRows<StatusEvent>(connection, currentOnly: true).SingleOrDefault(x => x.GageUuid == gage.GageUuid);
+        var status = ReadRows<StatusEvent>(connection, currentOnly: true).SingleOrDefault(x => x.GageRevisionId == gage.RevisionId);
         var statusDefinition = status is null ? null : ReadRows<StatusDefinitionRevision>(connection).Single(x => x.RevisionId == status.StatusDefinitionRevisionId);
         if (GageRetirement.IsRetired(gage, statusDefinition, today))
             throw new InvalidStoreCommandException("This gage is retired. This action cannot change archived due dates; an archive correction needs separate review.");
@@ -57,7 +57,7 @@ public static partial class StoreReader
         // Ordinal sorting works on the "O" text because the format is fixed-width with the largest
         // field first. This keeps laterCompletedCalibrations in a stable order inside the
         // fingerprint.
-        var ordered = latest.Where(x => x.LatestForGage && x.State == CalibrationState.Completed)
+        var ordered = latest.Where(x => x.State == CalibrationState.Completed)
             .OrderBy(x => x.PerformedOn.ToString("O"), StringComparer.Ordinal).ToArray();
         // Every completed record, this one included, must have a work date that is set and not
         // after today. Every other record must also sit on the same side of the old date as of the
@@ -83,7 +83,7 @@ public static partial class StoreReader
             throw new InvalidStoreCommandException("Unknown access policy; correction is locked.");
         // Accounts are required under "approvals" and "accounts".
         bool accounts = rawPolicy is not null && rawPolicy.Mode != "open";
-        var calFile = ReadRecordFiles(connection, "calibration", cal.RevisionId, forCreate: false);
+        var calFile = ReadRecordFiles(connection, "calibration", cal.RevisionId);
         // The calibration counts as restricted only when the status is "Restricted use" and the
         // gage's approval request names this calibration. Single throws if the referenced approval
         // request row is absent.
@@ -104,7 +104,7 @@ public static partial class StoreReader
                 originalDueDate = historicalDue, recordedDueDate = historicalDue,
                 descendantDueDate = cal.DueDateAtCompletion, outcome = cal.Outcome, scheduleRevisionId = cal.ScheduleRevisionId,
                 scheduleMeaning = cal.ScheduleMeaningAtCompletion, dueInputs = cal.DueInputsSnapshot,
-                laterCompletedCalibrations = ordered.Select(x => new { id = x.HumanId, revisionId = x.RevisionId, performed = x.PerformedOn, outcome = x.Outcome, state = x.State }),
+                laterCompletedCalibrations = ordered.Select(x => new { id = x.EntityId, revisionId = x.RevisionId, performed = x.PerformedOn, outcome = x.Outcome, state = x.State }),
                 policy = statusDefinition?.Name, approvalRevisionId = rawPolicy?.RevisionId,
                 restrictedUseApprovalRequest = accounts, calibrationVersion = calFile.Version,
                 laterResultUnknown = true, mode = "historical", dueDateChanged = false,
@@ -116,17 +116,17 @@ public static partial class StoreReader
         }
         // This block only applies when the corrected calibration is the latest completed one,
         // because historical corrections returned above.
-        if (latest.Any(x => x.LatestForGage && x.State == CalibrationState.InProgress))
+        if (latest.Any(x => x.State == CalibrationState.InProgress))
             throw new InvalidStoreCommandException("Complete the calibration in progress before correcting the latest full calibration date. Nothing was changed.");
-        var schedule = ReadRows<ScheduleRevision>(connection, currentOnly: true).SingleOrDefault(x => x.GageUuid == gage.GageUuid);
+        var schedule = ReadRows<ScheduleRevision>(connection, currentOnly: true).SingleOrDefault(x => x.GageRevisionId == gage.RevisionId);
         // A failed latest calibration keeps the current due. Status, schedule, determination and
         // posted due are captured so that a change to any of them changes the fingerprint.
         if (cal.Outcome == "Fail")
         {
             var record = ReadGageRecord(connection, gage.GageUuid).Current;
             var due = record.NextDueDate;
-            var determination = ReadRows<IntervalDeterminationRevision>(connection, currentOnly: true).SingleOrDefault(x => x.GageUuid == gage.GageUuid);
-            var postedDue = ReadRows<PostedDueDate>(connection, currentOnly: true).SingleOrDefault(x => x.GageUuid == gage.GageUuid)!;
+            var determination = ReadRows<IntervalDeterminationRevision>(connection, currentOnly: true).SingleOrDefault(x => ids.Contains(x.GageRevisionId));
+            var postedDue = ReadRows<PostedDueDate>(connection, currentOnly: true).SingleOrDefault(x => ids.Contains(x.GageRevisionId))!;
             // When this calibration backs the restricted-use approval, today's date is returned as
             // the day an availability decision is entered.
             DateOnly? availabilityCheck = restricted ? today : null;
@@ -136,12 +136,12 @@ public static partial class StoreReader
                 descendantDueDate = cal.DueDateAtCompletion, lastCalibrationDate = record.LastCalibrationDate,
                 correctedLastCalibrationDate = input.PerformedOn, outcome = cal.Outcome, scheduleRevisionId = cal.ScheduleRevisionId,
                 scheduleMeaning = cal.ScheduleMeaningAtCompletion, dueInputs = cal.DueInputsSnapshot,
-                laterCompletedCalibrations = ordered.Select(x => new { id = x.HumanId, revisionId = x.RevisionId, performed = x.PerformedOn, outcome = x.Outcome, state = x.State }),
+                laterCompletedCalibrations = ordered.Select(x => new { id = x.EntityId, revisionId = x.RevisionId, performed = x.PerformedOn, outcome = x.Outcome, state = x.State }),
                 policy = statusDefinition?.Name, status, schedule, determination, posted = postedDue,
                 restrictedUseApprovalRevisionId = gage.RestrictedUseApprovalRevisionId,
                 approvalRevisionId = rawPolicy?.RevisionId, restrictedUseApprovalRequest = accounts,
                 calibrationVersion = calFile.Version,
-                gageCalibrationVersion = ReadRecordFiles(connection, "gage", gage.GageUuid.ToString("D"), forCreate: false).Version,
+                gageCalibrationVersion = ReadRecordFiles(connection, "gage", gage.GageUuid.ToString("D")).Version,
                 availabilityDecisionEnteredToday = availabilityCheck,
                 dueDateChanged = false, mode = "latest-fail", supportsRestrictedUseApproval = restricted,
                 change = "corrected_failed_work_date_preserving_due"
@@ -163,8 +163,8 @@ public static partial class StoreReader
             // An unscheduled gage must have no manual due, posted due or interval determination
             // left. Any one of them means the schedule and due records disagree.
             if (schedule.Meaning == ScheduleMeaning.NoSchedule && (schedule.ManualDueDate is not null ||
-                ReadRows<PostedDueDate>(connection, currentOnly: true).Any(x => x.GageUuid == gage.GageUuid) ||
-                ReadRows<IntervalDeterminationRevision>(connection, currentOnly: true).Any(x => x.GageUuid == gage.GageUuid)))
+                ReadRows<PostedDueDate>(connection, currentOnly: true).Any(x => ids.Contains(x.GageRevisionId)) ||
+                ReadRows<IntervalDeterminationRevision>(connection, currentOnly: true).Any(x => ids.Contains(x.GageRevisionId))))
                 throw new InvalidStoreCommandException("This unscheduled gage still has a current due-date record. Review the schedule before correcting this date; nothing was changed.");
             // For a manual schedule, the gage record's next due must equal the schedule's manual
             // due.
@@ -181,10 +181,10 @@ public static partial class StoreReader
                 correctedLastCalibrationDate = input.PerformedOn, scheduleRevisionId = cal.ScheduleRevisionId,
                 scheduleMeaning = cal.ScheduleMeaningAtCompletion, dueInputs = cal.DueInputsSnapshot,
                 schedule, policy = statusDefinition?.Name, status,
-                laterCompletedCalibrations = ordered.Select(x => new { id = x.HumanId, revisionId = x.RevisionId, performed = x.PerformedOn, outcome = x.Outcome, state = x.State }),
+                laterCompletedCalibrations = ordered.Select(x => new { id = x.EntityId, revisionId = x.RevisionId, performed = x.PerformedOn, outcome = x.Outcome, state = x.State }),
                 approvalRevisionId = rawPolicy?.RevisionId, restrictedUseApprovalRequest = accounts,
                 calibrationVersion = calFile.Version,
-                gageCalibrationVersion = ReadRecordFiles(connection, "gage", gage.GageUuid.ToString("D"), forCreate: false).Version,
+                gageCalibrationVersion = ReadRecordFiles(connection, "gage", gage.GageUuid.ToString("D")).Version,
                 dueDateChanged = false, mode = "fixed-due", supportsRestrictedUseApproval = false,
                 change = "corrected_work_date_preserving_fixed_due"
             });
@@ -203,7 +203,7 @@ public static partial class StoreReader
         if (schedule.PauseKind == "after-pass" && schedule.ResumedAfterPassOn is not null)
             throw new InvalidStoreCommandException("The schedule shows both a pause after calibration and a resumption date. Review the schedule before correcting this date; nothing was changed.");
         ScheduleDates.Validate(schedule);
-        var posted = ReadRows<PostedDueDate>(connection, currentOnly: true).SingleOrDefault(x => x.GageUuid == gage.GageUuid);
+        var posted = ReadRows<PostedDueDate>(connection, currentOnly: true).SingleOrDefault(x => ids.Contains(x.GageRevisionId));
         // During a pause after a pass the due stays. The corrected date may not be after the pause
         // start, and the pause start may not be after today.
         if (schedule.PauseKind == "after-pass")
@@ -211,7 +211,7 @@ public static partial class StoreReader
             if (schedule.PausedOn > today || input.PerformedOn > schedule.PausedOn)
                 throw new InvalidStoreCommandException("The corrected calibration date cannot be after its recorded pause began, and the pause date cannot be in the future. Review the recorded dates first; nothing was changed.");
             var record = ReadGageRecord(connection, gage.GageUuid).Current;
-            var posted2 = ReadRows<IntervalDeterminationRevision>(connection, currentOnly: true).SingleOrDefault(x => x.GageUuid == gage.GageUuid);
+            var posted2 = ReadRows<IntervalDeterminationRevision>(connection, currentOnly: true).SingleOrDefault(x => ids.Contains(x.GageRevisionId));
             var subject = JsonSerializer.Serialize(new
             {
                 proposal = input, calibrationPerformedOn = cal.PerformedOn, originalDueDate = record.NextDueDate,
@@ -219,10 +219,10 @@ public static partial class StoreReader
                 correctedLastCalibrationDate = input.PerformedOn, scheduleRevisionId = cal.ScheduleRevisionId,
                 scheduleMeaning = cal.ScheduleMeaningAtCompletion, dueInputs = cal.DueInputsSnapshot,
                 schedule, posted, determination = posted2, policy = statusDefinition?.Name, status,
-                laterCompletedCalibrations = ordered.Select(x => new { id = x.HumanId, revisionId = x.RevisionId, performed = x.PerformedOn, outcome = x.Outcome, state = x.State }),
+                laterCompletedCalibrations = ordered.Select(x => new { id = x.EntityId, revisionId = x.RevisionId, performed = x.PerformedOn, outcome = x.Outcome, state = x.State }),
                 approvalRevisionId = rawPolicy?.RevisionId, restrictedUseApprovalRequest = accounts,
                 calibrationVersion = calFile.Version,
-                gageCalibrationVersion = ReadRecordFiles(connection, "gage", gage.GageUuid.ToString("D"), forCreate: false).Version,
+                gageCalibrationVersion = ReadRecordFiles(connection, "gage", gage.GageUuid.ToString("D")).Version,
                 dueDateChanged = false, mode = "fixed-due", supportsRestrictedUseApproval = false,
                 change = "corrected_work_date_preserving_after_pass_pause"
             });
@@ -243,7 +243,7 @@ public static partial class StoreReader
             if (input.PerformedOn > resumedOn)
                 throw new InvalidStoreCommandException("The corrected calibration date cannot be after this gage was resumed for use. Review the recorded dates first.");
             var record = ReadGageRecord(connection, gage.GageUuid).Current;
-            var posted2 = ReadRows<IntervalDeterminationRevision>(connection, currentOnly: true).SingleOrDefault(x => x.GageUuid == gage.GageUuid);
+            var posted2 = ReadRows<IntervalDeterminationRevision>(connection, currentOnly: true).SingleOrDefault(x => ids.Contains(x.GageRevisionId));
             if (posted is not { Provenance: "schedule_resume" } || record.NextDueDate != posted.LocalDueDate || resumedOn > today)
                 throw new InvalidStoreCommandException("The recorded resumption and current due dates disagree. Review the schedule before correcting this date; nothing was changed.");
             var subject = JsonSerializer.Serialize(new
@@ -253,10 +253,10 @@ public static partial class StoreReader
                 correctedLastCalibrationDate = input.PerformedOn, scheduleRevisionId = cal.ScheduleRevisionId,
                 scheduleMeaning = cal.ScheduleMeaningAtCompletion, dueInputs = cal.DueInputsSnapshot,
                 schedule, posted, determination = posted2, policy = statusDefinition?.Name, status,
-                laterCompletedCalibrations = ordered.Select(x => new { id = x.HumanId, revisionId = x.RevisionId, performed = x.PerformedOn, outcome = x.Outcome, state = x.State }),
+                laterCompletedCalibrations = ordered.Select(x => new { id = x.EntityId, revisionId = x.RevisionId, performed = x.PerformedOn, outcome = x.Outcome, state = x.State }),
                 approvalRevisionId = rawPolicy?.RevisionId, restrictedUseApprovalRequest = accounts,
                 calibrationVersion = calFile.Version,
-                gageCalibrationVersion = ReadRecordFiles(connection, "gage", gage.GageUuid.ToString("D"), forCreate: false).Version,
+                gageCalibrationVersion = ReadRecordFiles(connection, "gage", gage.GageUuid.ToString("D")).Version,
                 dueDateChanged = false, mode = "fixed-due", supportsRestrictedUseApproval = false,
                 change = "corrected_work_date_preserving_resumption"
             });
@@ -271,12 +271,12 @@ public static partial class StoreReader
         // The original due is taken from the current interval determination, then the posted due,
         // then the manual due, then the due stored at completion. The corrected due is
         // recalculated from the corrected work date, so the review shows both.
-        var originalDue = ReadRows<IntervalDeterminationRevision>(connection, currentOnly: true).SingleOrDefault(x => x.GageUuid == gage.GageUuid)?.NextDueDate
+        var originalDue = ReadRows<IntervalDeterminationRevision>(connection, currentOnly: true).SingleOrDefault(x => ids.Contains(x.GageRevisionId))?.NextDueDate
                           ?? posted?.LocalDueDate
                           ?? schedule.ManualDueDate
                           ?? cal.DueDateAtCompletion;
         var correctedDue = StoreWriter.CalculateIntervalDue(input.PerformedOn, schedule, calendars, dates);
-        var file = ReadRecordFiles(connection, "gage", gage.GageUuid.ToString("D"), forCreate: false);
+        var file = ReadRecordFiles(connection, "gage", gage.GageUuid.ToString("D"));
         // The historical case returned earlier, so `after` is false here. Skip dates are sorted
         // ordinally so the serialized subject does not depend on row order.
         var subject2 = JsonSerializer.Serialize(new
@@ -284,12 +284,12 @@ public static partial class StoreReader
             proposal = input, calibrationPerformedOn = cal.PerformedOn, originalDueDate = originalDue,
             recordedDueDate = cal.DueDateAtCompletion, descendantDueDate = cal.DueDateAtCompletion, correctedDueDate = correctedDue,
             schedule, policy = statusDefinition?.Name, laterResultUnknown = after,
-            laterCompletedCalibrations = laterUnknown.Select(x => x.HumanId),
+            laterCompletedCalibrations = laterUnknown.Select(x => x.EntityId),
             provenance = "interval", restrictedUseApprovalRequest = false, status = status,
             approvalRevisionId = rawPolicy?.RevisionId, accountsRequired = accounts,
             calibrationVersion = calFile.Version, gageCalibrationVersion = file.Version,
             skipCalendar = schedule.SkipCalendarRevisionId is null ? null : calendars.GetValueOrDefault(schedule.SkipCalendarRevisionId),
-            skipDates = dates.Where(x => x.SkipCalendarRevisionId == schedule.SkipCalendarRevisionId).OrderBy(x => x.LocalIsoDate, StringComparer.Ordinal).ToArray(),
+            skipDates = dates.Where(x => x.SkipCalendarRevisionId == schedule.SkipCalendarRevisionId).OrderBy(x => x.LocalDate).ToArray(),
             change = "corrected_date_current_interval_and_skip_calendar"
         });
         var review2 = new CalibrationDateReview(input, gage.HumanGageId, cal.PerformedOn, originalDue, correctedDue,

@@ -30,7 +30,7 @@ public static partial class StoreReader
         if(input.CompletionMovement?.StorageLocation is { } location) ValidateCompletionLocation(location);
         if(input.CompletionMovement?.Custody is not { } movement) return;
         if(movement.Kind is not ("checkout" or "return")) throw new InvalidStoreCommandException("Choose Check out or Check in after calibration.");
-        CustodyView custody=ReadCustodyContext(connection,input.GageUuid).View;
+        CustodyView custody=ReadCustodyContext(connection,input.GageUuid).Custody;
         if(custody.LatestTransactionId!=movement.ExpectedTransactionId) throw new InvalidStoreCommandException("Custody changed. Close completion and reopen it to review the current holder.");
         // A check-in needs an open checkout and a check-out needs none. For example, a "return"
         // after someone else already checked the gage in is rejected here.
@@ -176,8 +176,8 @@ public static partial class StoreReader
         // approver can identify the exact bytes.
         foreach(RecordFileInput file in input.Files?.Add??[]) changes.Add(new CalibrationCorrectionChange("Files / Add","Not attached",$"{file.Filename} · {file.MimeType} · {file.Bytes.Length} bytes · SHA-256 {Convert.ToHexString(SHA256.HashData(file.Bytes))}"));
         // An id that matches no current file is shown as the raw link id.
-        foreach(string id in input.Files?.Remove??[]) changes.Add(new CalibrationCorrectionChange("Files / Remove",oldFiles.Files.SingleOrDefault(f=>f.LinkId==id)?.Filename??id,"Removed from this version; earlier evidence retained"));
-        foreach(RecordFileRename rename in input.Files?.Rename??[]) changes.Add(new CalibrationCorrectionChange("Files / Rename",oldFiles.Files.SingleOrDefault(f=>f.LinkId==rename.LinkId)?.Filename??rename.LinkId,rename.Filename));
+        foreach(string id in input.Files?.Remove??[]) changes.Add(new CalibrationCorrectionChange("Files / Remove",oldFiles.Files.SingleOrDefault(f=>f.LinkRevisionId==id)?.Filename??id,"Removed from this version; earlier evidence retained"));
+        foreach(RecordFileRename rename in input.Files?.Rename??[]) changes.Add(new CalibrationCorrectionChange("Files / Rename",oldFiles.Files.SingleOrDefault(f=>f.LinkRevisionId==rename.LinkId)?.Filename??rename.LinkId,rename.Filename));
         // The snapshot binds the request hash, policy revision, gage revision and files version,
         // and the returned hash is taken over that snapshot. Any of those changing therefore gives
         // a different hash.

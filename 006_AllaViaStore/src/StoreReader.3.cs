@@ -17,12 +17,6 @@ namespace AllaVia.Store;
 
 public static partial class StoreReader
 {
-    /// <summary>
-    /// Thrown by DemandCalibrationStartAllowed when the gage's latest effective status makes it
-    /// retired.
-    /// </summary>
-    internal const string RetiredCalibrationMessage = "This gage is retired. It must be reactivated first.";
-
     /// <summary>Evaluate readings against the plan points frozen for the calibration.</summary>
     public static IReadOnlyList<ReadingLimitPreview> PreviewReadingLimits(string path, string revisionId, IReadOnlyList<CalibrationReadingInput> readings)
     {

@@ -68,7 +68,7 @@ public static partial class StoreReader
         var terms = ReadRows<PickListItemRevision>(connection).ToDictionary(p => p.RevisionId);
         // Each child query is a WHERE condition that refers to this calibration as $revision, so
         // child tables reached only through readings use a subquery on reading.
-        T[] Child<T>(string condition) => RowsForCalibration<T>(connection, revisionId, condition);
+        T[] Child<T>(string condition) where T : RegisterRow => ReadCalibrationRows<T>(connection, transaction, condition, revisionId).ToArray();
         // Readings are ordered by Sequence so repeats, attributes and standards line up with the
         // order the readings were entered.
         var readings = Child<Reading>("calibration_revision_id=$revision")
@@ -142,30 +142,18 @@ public static partial class StoreReader
                 .SingleOrDefault(d => d.CalibrationRevisionId == revisionId)?.ToInput(),
             Environment = Child<EnvironmentObservation>("calibration_revision_id=$revision")
                 .Select(e => new CalibrationEnvironmentInput(e.Kind, e.Value, e.Unit, e.Note)).ToArray(),
-            Readings = readings.Select(r => new CalibrationReadingInput(
-                r.RowType, r.SurfaceSelection, r.Nominal, r.Unit, r.RangeMin, r.RangeMax, r.Failed, r.Missing, r.Adjusted,
-                r.ApplicableSafetyClassLabel,
-                repeats.Where(p => p.ReadingRevisionId == r.RevisionId).OrderBy(p => p.RepeatNumber).Select(p => p.Value).ToArray(),
-                Enum.Parse<CalibrationRepeatCountMode>(r.RepeatCountMode),
-                r.SourceOrder, r.ExpectedValue, r.ExpectedUnit, r.Gain, r.Offset,
-                attributes.GetValueOrDefault((r.RevisionId, (int?)null))?.AttributeText,
-                attributes.GetValueOrDefault((r.RevisionId, (int?)null))?.AttributeNumber,
-                attributes.GetValueOrDefault((r.RevisionId, (int?)null))?.AttributeMaxNumber,
-                attributes.GetValueOrDefault((r.RevisionId, (int?)null))?.AttributeUnit,
-                r.DerivationMethod,
-                standards.Where(s => s.ReadingRevisionId == r.RevisionId)
-                    .Select(s => new ReadingStandardSnapshot(null, s.RoleCatalogId,
-                        s.StandardGageUuid, s.StandardGageRevisionId, s.ProductOrMaterial, s.DesignationOrLot,
-                        s.Specification, s.NominalDimension, s.Unit, s.Uncertainty, s.UncertaintyUnit,
-                        s.CertificateNumber, s.IssuingProvider)).ToArray(),
-                attributes.GetValueOrDefault((r.RevisionId, 0))?.AttributeText,
-                attributes.GetValueOrDefault((r.RevisionId, 0))?.AttributeNumber,
-                attributes.GetValueOrDefault((r.RevisionId, 0))?.AttributeMaxNumber,
-                attributes.GetValueOrDefault((r.RevisionId, 0))?.AttributeUnit,
-                attributes.GetValueOrDefault((r.RevisionId, 1))?.AttributeText,
-                attributes.GetValueOrDefault((r.RevisionId, 1))?.AttributeNumber,
-                attributes.GetValueOrDefault((r.RevisionId, 1))?.AttributeMaxNumber,
-                attributes.GetValueOrDefault((r.RevisionId, 1))?.AttributeUnit)).ToArray()
+            Readings = readings.Select(r => new CalibrationReadingInput
+            {
+                PointRevisionId = r.CalibrationPlanPointRevisionId, ReadingRevisionId = r.RevisionId, Sequence = r.Sequence,
+                AsFoundValue = r.AsFoundValue, AsLeftValue = r.AsLeftValue, AttributeResult = r.AttributeResult ?? "",
+                AttributeReadings = attributes.GetValueOrDefault((r.RevisionId, (int?)null))?.ToInput(),
+                OriginalPrecision = r.OriginalPrecision, Unit = r.Unit, EvaluatedResult = r.EvaluatedResult,
+                LimitedUseMinimum = r.LimitedUseMinimum, LimitedUseMaximum = r.LimitedUseMaximum, LimitedUseReason = r.LimitedUseReason,
+                Repeats = repeats.Where(p => p.ReadingRevisionId == r.RevisionId).OrderBy(p => p.RepeatNumber)
+                    .Select(p => new CalibrationRepeatInput(p.RepeatNumber, p.AsFoundValue, p.AsLeftValue, p.AttributeResult ?? "")
+                    { AttributeReadings = attributes.GetValueOrDefault((r.RevisionId, p.RepeatNumber))?.ToInput() }).ToArray(),
+                Standards = standards.Where(s => s.ReadingRevisionId == r.RevisionId).Select(CalibrationStandardInput.FromReading).ToArray()
+            }).ToArray()
         };
         // Required standards belong to the plan points frozen for this calibration and are matched
         // to each point by plan point revision ID below.
@@ -174,23 +162,8 @@ public static partial class StoreReader
         // Frozen points are ordered by DisplayOrder, and each point's required standards by
         // SourceOrder, so the view shows the procedure as it was when the calibration was planned.
         var points = Child<CalibrationPlanPointFreeze>("calibration_revision_id=$revision")
-            .OrderBy(p => p.DisplayOrder).Select(p => new CalibrationPointView(
-                p.ProcedurePointRevisionId, p.DisplayOrder, p.Setpoint, p.ExpectedReading, p.Tolerance,
-                p.ToleranceUnit, p.ReadingUnit, p.MinimumReadingCount, p.MaximumReadingCount, p.RepeatDefinition,
-                p.GainLabel, p.MinimumGain,
-                p.MaximumGain, p.OffsetLabel, p.MinimumOffset, p.MaximumOffset, p.IsMandatory, p.Method,
-                p.ExpectedResult, p.ProcedureStepRevisionId, p.ProcedureSectionRevisionId,
-                p.StepText, p.StepLimit, p.StepLimitUnit, p.ExpectedMaterial, p.ExpectedSpecification, p.ExpectedLot,
-                p.ExpectedNominalDimension, p.ExpectedUnit, p.ExpectedUncertainty,
-                p.ExpectedUncertaintyUnit, p.ExpectedCertificateNumber, p.ExpectedIssuingProvider,
-                p.ExpectedStandardGageUuid, p.ExpectedStandardGageRevisionId,
-                required.Where(r => r.CalibrationPlanPointRevisionId == p.RevisionId)
-                    .OrderBy(r => r.SourceOrder).Select(r => new CalibrationRequiredStandardView(
-                        r.RoleKey, r.RoleName, r.RoleCatalogId,
-                        r.ExpectedMaterial, r.ExpectedSpecification, r.ExpectedLot, r.ExpectedNominalDimension, r.ExpectedUnit,
-                        r.ExpectedUncertainty, r.ExpectedUncertaintyUnit, r.ExpectedCertificateNumber, r.ExpectedIssuingProvider,
-                        r.ExpectedStandardGageUuid, r.ExpectedStandardGageRevisionId, r.IntendedOrganizationRevisionId,
-                        r.IntendedOrganizationDisplayName)).ToArray(), p.SourceOrder, p.StandardRoleCoverage)).ToArray();
+            .OrderBy(p => p.DisplayOrder).Select(p => new CalibrationPointView(p,
+                required.Where(r => r.CalibrationPlanPointRevisionId == p.RevisionId).ToArray())).ToArray();
          // Every procedure revision is indexed so each frozen procedure can be compared with its
          // source row.
          var instructionSources = ReadRows<ProcedureRevision>(connection)
@@ -201,13 +174,11 @@ public static partial class StoreReader
         var instructions = ReadRows<CalibrationProcedureFreeze>(connection)
             .Where(p => p.CalibrationRevisionId == revisionId).Select(p =>
         {
-            var source = instructionSources.GetValueOrDefault(p.ProcedureRevisionId);
-            return new CalibrationInstructionView(p.ProcedureRevisionId, p.ProcedureUuid, p.Identifier,
-                p.Title, p.AuthorityGroup, p.RevisionIdentifier, p.RevisionSequence, p.ApprovedOn,
-                source is not null && p.Identifier == source.Identifier
-                    && p.AuthorityGroup == source.AuthorityGroup
-                    && p.RevisionIdentifier == source.RevisionIdentifier
-                    && p.ApprovedOn == source.ApprovedOn);
+            var source = instructionSources.GetValueOrDefault(p.SourceProcedureRevisionId ?? "");
+            var (text, length) = ReadFrozenInstruction(connection, transaction, p);
+            return new CalibrationInstructionView(p.ProcedureIdentity, p.RevisionCode,
+                p.Title, p.MediaType, text, p.RevisionId, length,
+                source is null ? null : ReadProcedureSourceNote(connection, source));
         }).ToArray();
         // Only calibrations recorded against the same gage revision count as versions of this
         // record. These feed attribution and the saved-versions list.
@@ -223,7 +194,13 @@ public static partial class StoreReader
         // Result-correction approval requests that affect this calibration. Only those whose
         // target is also this calibration are passed to the view.
         var resultCorrections = ReadRows<ManagerApprovalRequest>(connection)
-            .Where(r => r.AffectedCalibrationRevisionId == revisionId && r.Kind == "calibration_result_correction").ToArray();
+            .Where(r => r.CalibrationRevisionId == revisionId && r.Kind == "result-correction").ToArray();
+        // Each request is shown with its decision, and matches the current evidence while it still
+        // names the current gage revision and the calibration's files version.
+        var decisions = ReadRows<ManagerApprovalDecision>(connection).ToDictionary(d => d.RequestRevisionId);
+        var filesVersion = ReadRecordFiles(connection, "calibration", revisionId, false, false).Version;
+        ApprovalHistoryView ApprovalView(ManagerApprovalRequest a) => new(a, decisions.GetValueOrDefault(a.RevisionId),
+            a.GageRevisionId == currentGage.RevisionId && a.FilesVersion == filesVersion);
         // Frozen gage ID and description fall back to the gage's own values when not frozen. The
         // calibration counts as latest when no revision supersedes it. The next flag holds only
         // for a Draft whose work type is Calibration or Verification Check. A prior status ID that
@@ -255,30 +232,46 @@ public static partial class StoreReader
             ReadRows<OotDisposition>(connection).Where(d => d.CalibrationRevisionId == revisionId).ToArray(),
             revisions.OrderBy(r => r.SupersedesRevisionId is not null)
                 .ThenByDescending(r => r.RecordedAtUtc).ThenBy(r => r.RevisionId, StringComparer.Ordinal)
-                .Select(r => new CalibrationSavedVersion(r.RevisionId, r.State, r.PerformedOn,
-                    attribution.GetValueOrDefault(r.RevisionId)?.ActorDisplayName,
-                    r.RecordedAtUtc, details.GetValueOrDefault(r.RevisionId)?.ShopTimeZoneId,
+                .Select(r => new CalibrationSavedVersion(r.RevisionId, r.SupersedesRevisionId, r.State, r.PerformedOn,
+                    r.RecordedAtUtc, attribution.GetValueOrDefault(r.RevisionId)?.ActorDisplayName ?? "",
+                    details.GetValueOrDefault(r.RevisionId)?.RevisionReason ?? "",
                     r.RevisionId == revisionId))
                 .ToArray(),
             Child<ReadingLimitEvaluation>(
                 "reading_revision_id IN (SELECT revision_id FROM reading WHERE calibration_revision_id=$revision)"),
             dateCorrections,
-            ReadRows<VerificationCheckRelease>(connection).Where(r => r.CurrentCheckRevisionId == revisionId).ToArray(),
+            ReadRows<VerificationCheckRelease>(connection).Where(r => r.CalibrationRevisionId == revisionId).ToArray(),
             Current(rows).Where(r => r.GageRevisionId != row.GageRevisionId)
                 .OrderByDescending(r => r.PerformedOn)
                 .Select(r => new KnownGoodPointView(r.RevisionId, r.PerformedOn, r.WorkType, r.CertificateNumber))
                 .ToArray(),
             ReadRows<ManagerApprovalRequest>(connection)
-                .Where(a => a.AffectedCalibrationRevisionId == revisionId)
-                .Select(a => a.ApprovalView(attribution)).ToArray(),
+                .Where(a => a.CalibrationRevisionId == revisionId)
+                .Select(ApprovalView).ToArray(),
             resultCorrections
-                .Where(a => a.TargetCalibrationRevisionId == revisionId)
-                .Select(a => a.ApprovalView(attribution)).ToArray(),
+                .Where(a => a.CalibrationRevisionId == revisionId)
+                .Select(ApprovalView).ToArray(),
             ReadImportedCompletionEvidence(row.DueInputsSnapshot),
             restrictedUse,
-            statusName,
-            ReadImportedCalibrationInstructionReferences(connection, transaction, revisions),
-            ReadRows<ShopRevision>(connection, true).Single().TemperatureUnit);
+            statusName);
+    }
+
+    /// <summary>
+    /// A frozen instruction's content length, and its text when it is stored as plain text. Both
+    /// are null when the content row is missing.
+    /// </summary>
+    static (string? Text, long? Length) ReadFrozenInstruction(SqliteConnection connection, SqliteTransaction transaction,
+        CalibrationProcedureFreeze procedure)
+    {
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT length(bytes), CASE WHEN $text=1 THEN bytes END FROM attachment_content WHERE content_sha256=$hash;";
+        command.Parameters.AddWithValue("$hash", procedure.FrozenContentSha256);
+        command.Parameters.AddWithValue("$text", procedure.MediaType == "text/plain" ? 1 : 0);
+        using var reader = command.ExecuteReader();
+        if (!reader.Read()) return (null, null);
+        return (reader.IsDBNull(1) ? null : System.Text.Encoding.UTF8.GetString((byte[])reader.GetValue(1)),
+            reader.IsDBNull(0) ? null : reader.GetInt64(0));
     }
 
     /// <summary>
@@ -376,7 +369,7 @@ public static partial class StoreReader
     public static CertificateHistoryItem ReadCertificateDisposition(string path, string certificateId)
     {
         using var connection = Open(path); using var tx = connection.BeginTransaction(true);
-        var certificate = FindIssuedCertificates(connection, tx, certificateId).SingleOrDefault()
+        var certificate = FindIssuedCertificates(connection, tx, certificateId, null).SingleOrDefault()
             ?? throw new InvalidStoreCommandException("The issued certificate does not exist in this database.");
         return CertificateState(connection, tx, certificate);
     }

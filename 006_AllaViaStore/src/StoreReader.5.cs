@@ -184,7 +184,7 @@ public static partial class StoreReader
     /// <summary>
     /// Uses today's date in the shop's time zone. Single requires exactly one shop row.
     /// </summary>
-    private static DateOnly NumberingDate(SqliteConnection connection) => AllaVia.Core.ShopClock.Today(ReadRows<ShopRevision>(connection, true).Single().TimeZoneId);
+    private static DateOnly NumberingDate(SqliteConnection connection) => ShopClock.Today(ReadRows<ShopRevision>(connection, true).Single().TimeZoneId);
     internal static NumberSequenceRevision? CertificateSequence(IEnumerable<NumberSequenceRevision> rows) => NumberingSequence(rows, "certificate");
     internal static NumberSequenceRevision? NumberingSequence(IEnumerable<NumberSequenceRevision> rows, string purpose)
     {
@@ -372,6 +372,6 @@ public static partial class StoreReader
         using var connection = Open(path);
         // The transaction stays open until the custody view has been built and returned.
         using var tx = connection.BeginTransaction(true);
-        return ReadCustodyContext(connection, gageUuid).View;
+        return ReadCustodyContext(connection, gageUuid).Custody;
     }
 }

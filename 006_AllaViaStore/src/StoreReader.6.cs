@@ -121,7 +121,7 @@ public static partial class StoreReader {
     for (var entry = current; entry is not null; entry = entry.SupersedesRevisionId is null ? null :
       transactions.Single(t => t.RevisionId == entry.SupersedesRevisionId)) history.Add(entry);
     return (gage, new CustodyView(uuid, gage.HumanGageId, current?.RevisionId, checkout,
-      statusDefinition?.Name, dueDate, state, blockReason, history, legacy, usage.Summary, reasons));
+      statusDefinition?.Name, dueDate, state, blockReason, history, legacy, usage.Summary));
   }
 
   /// <summary>
@@ -165,7 +165,7 @@ public static partial class StoreReader {
     using var transaction = connection.BeginTransaction(deferred: true);
     // The revision check runs before the shop row and files are read, so a stale draft fails
     // before more work is done.
-    var record = ReadGageRecord(connection, gageUuid, requireReadablePath: false);
+    var record = ReadGageRecord(connection, gageUuid, false);
     if (record.Current.RevisionId != expectedRevisionId)
       throw new InvalidStoreCommandException("This gage changed. Reopen its current saved record before preparing a report. Your draft has not been saved or discarded.");
     var shop = ReadRows<ShopRevision>(connection, true).Single();

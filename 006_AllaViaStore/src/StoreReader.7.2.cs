@@ -150,53 +150,33 @@ public static partial class StoreReader
     }
     public static ShopCalibrationHistoryView ReadCalibrationHistory(string path)
     {
-        using var connection = Open(path);
-        var calibrations = Current(ReadRows<CalibrationRevision>(connection));
-        // Keyed by every revision, not only current ones, so each calibration resolves to the gage
-        // revision it was recorded against.
-        var gages = ReadRows<GageRevision>(connection)
-            .ToDictionary(row => row.RevisionId, StringComparer.Ordinal);
-        var people = ReadRows<PersonRevision>(connection)
-            .ToDictionary(row => row.RevisionId, StringComparer.Ordinal);
-        var organizations = ReadRows<OrganizationRevision>(connection)
-            .ToDictionary(row => row.RevisionId, StringComparer.Ordinal);
-        var attribution = ReadCalibrationAttribution(
-            connection,
-            calibrations.Select(row => row.RevisionId));
-        var history = calibrations
-            .Where(row => gages.ContainsKey(row.GageRevisionId))
-            .Select(calibration =>
-            {
-                var gage = gages[calibration.GageRevisionId];
-                attribution.TryGetValue(calibration.RevisionId, out var action);
-                return new ShopCalibrationHistoryRecord
-                {
-                    RevisionId = calibration.RevisionId,
-                    GageUuid = gage.GageUuid,
-                    HumanGageId = calibration.FrozenHumanGageId ?? gage.HumanGageId,
-                    Description = calibration.FrozenDescription ?? gage.Description,
-                    State = calibration.State,
-                    PerformedOn = calibration.PerformedOn,
-                    PerformedBy = RevisionDisplay(calibration.TechnicianPersonRevisionId, people)
-                        ?? RevisionDisplay(calibration.ProviderOrganizationRevisionId, organizations),
-                    Provider = RevisionDisplay(calibration.ProviderOrganizationRevisionId, organizations),
-                    RecordedAtUtc = calibration.RecordedAtUtc,
-                    RecordedBy = action?.ActorDisplayName ?? "Imported record",
-                    WorkType = calibration.WorkType,
-                    AsFoundCondition = calibration.AsFoundCondition,
-                    Outcome = calibration.Outcome,
-                    CertificateNumber = calibration.CertificateNumber,
-                    ActualHours = calibration.ActualHours,
-                    ActualCost = calibration.ActualCost,
-                    Findings = calibration.Findings,
-                    NextDueDate = calibration.DueDateAtCompletion
-                };
-            })
-            .OrderByDescending(row => row.PerformedOn)
-            .ThenByDescending(row => row.RecordedAtUtc)
-            .ThenBy(row => row.HumanGageId, StringComparer.OrdinalIgnoreCase)
-            .ToArray();
-        return new ShopCalibrationHistoryView(history);
+        using SqliteConnection connection = Open(path);
+        // Only current calibrations are listed, but the lookup dictionaries hold all revisions
+        // keyed by revision id, because a calibration refers to the exact revision it was recorded
+        // against, which may since have been superseded.
+        IReadOnlyList<CalibrationRevision> calibrations = Current(ReadRows<CalibrationRevision>(connection, false));
+        Dictionary<string, GageRevision> gages = ReadRows<GageRevision>(connection, false).ToDictionary(row => row.RevisionId, StringComparer.Ordinal);
+        Dictionary<string, PersonRevision> people = ReadRows<PersonRevision>(connection, false).ToDictionary(row => row.RevisionId, StringComparer.Ordinal);
+        Dictionary<string, OrganizationRevision> organizations = ReadRows<OrganizationRevision>(connection, false).ToDictionary(row => row.RevisionId, StringComparer.Ordinal);
+        Dictionary<string, PickListItemRevision> departments = ReadRows<PickListItemRevision>(connection, false).ToDictionary(row => row.RevisionId, StringComparer.Ordinal);
+        Dictionary<string, ScheduleRevision> schedules = ReadRows<ScheduleRevision>(connection, false).ToDictionary(row => row.RevisionId, StringComparer.Ordinal);
+        // Indexing a lookup with a missing key returns an empty sequence, so calibrations without
+        // details yield empty arrays rather than throwing.
+        ILookup<string, CalibrationDetailRevision> details = ReadRows<CalibrationDetailRevision>(connection, false).ToLookup(row => row.CalibrationRevisionId);
+        // Attribution is read only for the current calibrations that are listed.
+        CalibrationAttribution[] attributions = ReadCalibrationAttribution(connection, calibrations.Select(row => row.RevisionId));
+        // Rows whose gage or checker revision is missing are dropped. Organization, department and
+        // technician become null when unset or not found. Rows are ordered newest check date
+        // first, then newest ReceivedAt, then by calibration id ignoring case.
+        return new ShopCalibrationHistoryView([.. calibrations
+            .Where(row => gages.ContainsKey(row.GageRevisionId) && people.ContainsKey(row.CheckedByPersonRevisionId))
+            .Select(row => new ShopCalibrationHistoryRecord(gages[row.GageRevisionId], people[row.CheckedByPersonRevisionId], row.CheckDate, row.Result,
+                row.OrganizationRevisionId is null || !organizations.TryGetValue(row.OrganizationRevisionId, out OrganizationRevision? organization) ? null : organization.Name,
+                row.DepartmentRevisionId is null || !departments.TryGetValue(row.DepartmentRevisionId, out PickListItemRevision? department) ? null : department.DisplayValue,
+                row.TechnicianPersonRevisionId is null || !people.TryGetValue(row.TechnicianPersonRevisionId, out PersonRevision? technician) ? null : technician.DisplayName,
+                details[row.RevisionId].Select(detail => (detail.MeasuredValue, detail.TolerancePct, detail.ResultNote)).ToArray(),
+                TrustedCommittedAttribution(row, schedules, details[row.RevisionId].ToArray(), attributions)))
+            .OrderByDescending(row => row.CheckDate).ThenByDescending(row => row.ReceivedAt).ThenBy(row => row.CalibrationId, StringComparer.OrdinalIgnoreCase)]);
     }
 
     private static DateOnly? CurrentScheduleDue(ScheduleRevision? schedule, DateOnly? date)

@@ -6,9 +6,6 @@
  * calibration that apply. The same date bounds status, assignment and last calibration, but not
  * the due date, posted due dates or the schedule.
  */
-using static AllaVia.Store.CurrentCalibrationProjection;
-using static AllaVia.Store.CurrentRegisterProjection;
-using static AllaVia.Store.SqliteStorePrimitives;
 using System.Data;
 using Microsoft.Data.Sqlite;
 
@@ -41,7 +38,7 @@ public static partial class StoreReader
         var postedDueDates = Current(ReadRows<PostedDueDate>(connection));
         var allCalibrations = ReadRows<CalibrationRevision>(connection);
         var calibrations = Current(allCalibrations);
-        var usages = ReadRows<UsageRevision>(connection, order: true).ToDictionary(row => row.GageUuid);
+        var usages = ReadRows<UsageRevision>(connection, currentOnly: true).ToDictionary(row => row.GageUuid);
         var assignments = Current(ReadRows<AssignmentEvent>(connection));
         var people = CurrentSavedNames<PersonRevision>(connection);
         var organizations = CurrentSavedNames<OrganizationRevision>(connection);
@@ -54,14 +51,14 @@ public static partial class StoreReader
         // Status events are keyed by the gage revision ID, not the gage UUID, so a gage only sees
         // status events tied to its current revision.
         var statusLookup = status.ToLookup(row => row.GageRevisionId, StringComparer.Ordinal);
-        var assignmentLookup = assignments.ToLookup(row => row.GageUuid);
-        var postedDueLookup = postedDueDates.ToLookup(row => row.GageUuid);
-        var calibrationLookup = calibrations.ToLookup(row => row.GageUuid);
+        var assignmentLookup = assignments.ToLookup(row => revisionToUuid[row.GageRevisionId]);
+        var postedDueLookup = postedDueDates.ToLookup(row => revisionToUuid[row.GageRevisionId]);
+        var calibrationLookup = calibrations.ToLookup(row => revisionToUuid[row.GageRevisionId]);
         // Built from every calibration revision rather than the current projection; only the usage
         // projection reads it.
-        var registerLookup = allCalibrations.ToLookup(row => row.GageUuid);
-        var scheduleLookup = schedules.ToLookup(row => row.GageUuid);
-        var determinationLookup = determinations.ToLookup(row => row.GageUuid);
+        var registerLookup = allCalibrations.ToLookup(row => revisionToUuid[row.GageRevisionId]);
+        var scheduleLookup = schedules.ToLookup(row => revisionToUuid[row.GageRevisionId]);
+        var determinationLookup = determinations.ToLookup(row => revisionToUuid[row.GageRevisionId]);
 
         var result = new List<GageRegisterRow>(gageRows.Count);
         foreach (var row in gageRows)

@@ -8,7 +8,6 @@
  * impact text. It then serializes all of this into a subject value. Certificate reads check PDF
  * bytes against their stored SHA-256 before returning them.
  */
-using AllaVia.Domain;
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
@@ -18,6 +17,10 @@ namespace AllaVia.Store;
 
 public static partial class StoreReader
 {
+    /// <summary>
+    /// Thrown by DemandCalibrationStartAllowed when the gage's latest effective status makes it
+    /// retired.
+    /// </summary>
     internal const string RetiredCalibrationMessage = "This gage is retired. It must be reactivated first.";
 
     /// <summary>
@@ -61,9 +64,9 @@ public static partial class StoreReader
     private static AdvancedScheduleView AdvancedScheduleContext(SqliteConnection connection, Guid uuid)
     {
         var gage = ReadGageRecord(connection, uuid).Current;
-        var schedule = ReadRows<ScheduleRevision>(connection, requireRevisionIntegrity: true).SingleOrDefault(s => s.GageRevisionId == gage.RevisionId)
+        var schedule = ReadRows<ScheduleRevision>(connection, currentOnly: true).SingleOrDefault(s => s.GageRevisionId == gage.RevisionId)
             ?? throw new InvalidStoreCommandException("Save an interval on this gage before using advanced scheduling.");
-        var today = ShopClock.Today(ReadRows<ShopRevision>(connection, requireRevisionIntegrity: true).Single().TimeZoneId);
+        var today = ShopClock.Today(ReadRows<ShopRevision>(connection, currentOnly: true).Single().TimeZoneId);
         return new AdvancedScheduleView(gage.HumanGageId, gage.RevisionId, schedule with { ChangeRequestHash = null }, today, gage.NextDueDate);
     }
 

@@ -30,7 +30,7 @@ public sealed partial class StoreWriter : IDisposable
   /// For example, in a chain A, B superseding A, C superseding B, only C is returned. Each T needs
   /// a public parameterless constructor, because Activator.CreateInstance throws without one.
   /// </summary>
-  private IReadOnlyList<T> ReadRows<T>(SqliteTransaction transaction, bool currentOnly)
+  private IReadOnlyList<T> ReadRows<T>(SqliteTransaction transaction, bool currentOnly = false)
     where T : RegisterRow
   {
     var type = typeof(T);
@@ -102,7 +102,7 @@ public sealed partial class StoreWriter : IDisposable
     // be matched on content as well as on RequestId.
     var hash = AccessPasswords.Subject(JsonSerializer.Serialize(input));
     using var tx = connection.BeginTransaction();
-    DemandRecordAccess(tx, requester, mutation: false);
+    DemandRecordAccess(tx, requester, false);
     // Requests are refused unless at least one enabled Manager account exists to decide them.
     if (!ReadCurrentRows<AccessAccountRevision>(tx).Any(a => a.Role == "Manager" && !a.Disabled))
     {
@@ -340,7 +340,7 @@ public sealed partial class StoreWriter : IDisposable
   public OpenCalibrationReleaseReview PreviewOpenCalibrationRelease(ApprovalProposalInput input, ActorSnapshot requester)
   {
     using var tx = connection.BeginTransaction();
-    DemandRecordAccess(tx, requester, mutation: false);
+    DemandRecordAccess(tx, requester, false);
     return BuildOpenCalibrationRelease(tx, input, requester);
   }
 
@@ -348,7 +348,7 @@ public sealed partial class StoreWriter : IDisposable
   {
     ValidateApprovalProposal(input);
     using var tx = connection.BeginTransaction();
-    DemandRecordAccess(tx, requester, mutation: false);
+    DemandRecordAccess(tx, requester, false);
     // The "open-release:" prefix keeps these receipts apart from "approval:" requests that share
     // the same RequestId.
     var id = "open-release:" + input.RequestId.ToString("D");

@@ -223,14 +223,14 @@ public sealed partial class StoreWriter : IDisposable
             // belong to this record's current links.
             if (changes.Remove.Any(targetId => !links.Any(link => link.RevisionId == targetId)))
                 throw new InvalidStoreCommandException("A file selected for removal does not belong to this record.");
-            if (renames.Select(change => change.TargetId).Distinct().Count() != renames.Count
-                || renames.Any(change => changes.Remove.Contains(change.TargetId) || links.All(link => link.RevisionId != change.TargetId)))
+            if (renames.Select(change => change.LinkId).Distinct().Count() != renames.Count
+                || renames.Any(change => changes.Remove.Contains(change.LinkId) || links.All(link => link.RevisionId != change.LinkId)))
                 throw new InvalidStoreCommandException("Choose a current file on this record to rename, without also removing it.");
         }
         foreach (var link in links)
         {
             var remove = changes?.Remove.Contains(link.RevisionId) == true;
-            var rename = renames.SingleOrDefault(change => change.TargetId == link.RevisionId);
+            var rename = renames.SingleOrDefault(change => change.LinkId == link.RevisionId);
             string attachmentRevision = link.AttachmentRevisionId;
             // Renaming to the unchanged filename creates no new attachment revision, so the link
             // is rewritten only if it moves or is removed.

@@ -150,7 +150,7 @@ public sealed partial class StoreWriter : IDisposable
             Encoding.UTF8.GetBytes(JsonSerializer.Serialize(input))));
         var receiptId = "term-change:" + input.RequestId;
         using var transaction = connection.BeginTransaction();
-        DemandRecordAccess(transaction, actor, requiresMembership: true);
+        DemandRecordAccess(transaction, actor, true);
         var existingChanges = ReadRows<SavedTermChange>(transaction);
         // A replay with an identical hash returns the existing receipt and writes nothing; the
         // same ID with different content is rejected.
@@ -319,7 +319,7 @@ public sealed partial class StoreWriter : IDisposable
                 "Choose Employee badge or Job barcode, scan its code, and enter a name or job (up to 240 characters).");
 
         using var tx = connection.BeginTransaction();
-        DemandRecordAccess(tx, actor, requiresMembership: false);
+        DemandRecordAccess(tx, actor, false);
         const string acceptedKind = "scan-code.save";
         var revisionId = "scan-code:" + input.RequestId.ToString("D");
         // The hash covers the raw serialized input, so retrying with different spacing counts as
@@ -385,7 +385,7 @@ public sealed partial class StoreWriter : IDisposable
         ObjectDisposedException.ThrowIf(disposed, this);
         ArgumentNullException.ThrowIfNull(input);
         ValidateActor(actor);
-        var name = Required(input.Name, "Calendar name") ??
+        var name = OptionalShortText(input.Name, "Calendar name") ??
             throw new InvalidStoreCommandException("Enter a calendar name.");
         // Masks 0 through 126 pass and 127 or more fail, which the message ties to keeping at
         // least one working weekday; the direction must be forward or backward.
@@ -399,9 +399,9 @@ public sealed partial class StoreWriter : IDisposable
         // Dates are sorted so the inserted rows and the replay comparison see the same order
         // whatever order the caller sent.
         var dates = input.Dates.OrderBy(d => d.LocalDate)
-            .Select(d => new ShopClosureInput(d.LocalDate, Required(d.Name, "Closure label"))).ToArray();
+            .Select(d => new ShopClosureInput(d.LocalDate, OptionalShortText(d.Name, "Closure label"))).ToArray();
         using var tx = connection.BeginTransaction();
-        DemandRecordAccess(tx, actor, requiresMembership: true);
+        DemandRecordAccess(tx, actor, true);
         var current = ReadRows<SkipCalendarRevision>(tx);
         var previous = input.ExpectedRevisionId == null ? null :
             current.SingleOrDefault(c => c.RevisionId == input.ExpectedRevisionId) ??

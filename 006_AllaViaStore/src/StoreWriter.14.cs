@@ -499,7 +499,7 @@ public sealed partial class StoreWriter : IDisposable
                 descriptor.CorrelationId);
             InsertActionTarget(transaction, replayActionId, "import_batch", existing, null);
             CommitDomainCommand(transaction);
-            return new ImportResult(existing, WasReplay: true, 0, replayActionId);
+            return new ImportResult(existing, true, 0, replayActionId);
         }
 
         var batchId = Guid.NewGuid().ToString("D");
@@ -512,7 +512,8 @@ public sealed partial class StoreWriter : IDisposable
                 "1",
                 batchId,
                 "accepted",
-                correlationId: descriptor.CorrelationId);
+                null,
+                descriptor.CorrelationId);
         // Gage identities are ensured once per pair of entity id and gage UUID, before any row is
         // inserted.
         foreach (var gage in rows.Select(item => item.Row)
@@ -531,7 +532,7 @@ public sealed partial class StoreWriter : IDisposable
             EnsureExternalIdentity(transaction, descriptor.SourceSystem, batchId, type, row);
             // InsertRow returns the number of rows it added, and that number is summed into the
             // result. Imports may carry historical records, which corrections may not.
-            inserted += InsertRow(transaction, actionId, type, row, allowHistoricalRecords: true);
+            inserted += InsertRow(transaction, actionId, type, row, true);
             if (seenTargets.Add((type.Name, row.EntityId)))
             {
                 InsertActionTarget(transaction, actionId, type.Name, row.EntityId, row.RevisionId);
@@ -631,10 +632,12 @@ public sealed partial class StoreWriter : IDisposable
                 actor,
                 "register.correct",
                 "1",
+                null,
+                "accepted",
                 reason: reason,
                 correlationId: correlationId);
         // Corrections may not add historical records, unlike imports.
-        InsertRow(transaction, actionId, type, correction, allowHistoricalRecords: false);
+        InsertRow(transaction, actionId, type, correction, false);
         // Saved names are revalidated when the correction touches a person, organization or place.
         if (correction is PersonRevision or OrganizationRevision or PlaceRevision)
         {
@@ -665,7 +668,7 @@ public sealed partial class StoreWriter : IDisposable
         using (var transaction = connection.BeginTransaction())
         {
             var actionId = StoreSchema.InsertAction(
-                connection, transaction, actor, "store.backup", "1",
+                connection, transaction, actor, "store.backup", "1", null, "accepted", correlationId: null,
                 reason: $"SQLite backup snapshot requested as {System.IO.Path.GetFileName(normalized)}.");
             InsertActionTarget(transaction, actionId, "store", Path);
             transaction.Commit();
@@ -704,12 +707,12 @@ public sealed partial class StoreWriter : IDisposable
         {
             DemandRecordAccess(access, actor);
             var actionId = StoreSchema.InsertAction(
-                connection, access, actor, "store.export", "1");
+                connection, access, actor, "store.export", "1", null, "accepted", null, null);
             InsertActionTarget(access, actionId, "store", Path);
             access.Commit();
         }
         StoreExporter.Export(connection, directoryPath,
-            beforeReadSnapshot: transaction => DemandRecordAccess(transaction, actor));
+            authorizeSnapshot: transaction => DemandRecordAccess(transaction, actor));
     }
 
     /// <summary>

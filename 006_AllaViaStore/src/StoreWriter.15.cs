@@ -19,7 +19,7 @@ public sealed partial class StoreWriter : IDisposable
     /// mode makes Open fail if the database file does not exist rather than creating an empty one.
     /// StoreSchema.ConfigureWritable runs on every writable connection right after it opens.
     /// </summary>
-    private static SqliteConnection OpenWritable(string path, bool create)
+    private static SqliteConnection OpenWritable(string path, bool create = false)
     {
         var builder = new SqliteConnectionStringBuilder
         {
@@ -221,7 +221,7 @@ VALUES ($id, $source, $type, $key, $entity, $batch);";
         string commandId,
         Type rowType,
         RegisterRow row,
-        bool ignoreExisting)
+        bool ignoreExisting = false)
     {
         var tableName = StoreSchema.TableName(rowType);
         var properties = StoreSchema.StoredProperties(rowType);
@@ -328,7 +328,7 @@ VALUES ($id, $source, $type, $key, $entity, $batch);";
         string commandId,
         string targetType,
         string targetEntityId,
-        string? targetRevisionId)
+        string? targetRevisionId = null)
     {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;

@@ -26,7 +26,7 @@ public sealed partial class StoreWriter : IDisposable
     /// messages. The lookups built first let checks on one row consult other rows in the same
     /// snapshot. A check against a row absent from the snapshot is skipped rather than failed.
     /// </summary>
-    private static void ValidateSnapshot(IReadOnlyList<(Type Table, RegisterRow Row)> rows)
+    private static void ValidateSnapshot(params IReadOnlyList<(Type Table, RegisterRow Row)> rows)
     {
         var revisionIds = new HashSet<string>(StringComparer.Ordinal);
         var definitions = rows.Select(item => item.Row).OfType<CustomFieldDefinitionRevision>()
@@ -159,7 +159,7 @@ public sealed partial class StoreWriter : IDisposable
                     break;
                 // A calendar schedule needs at least one way to compute a due date: an interval
                 // value or a manual due date.
-                case ScheduleRevision due when due.Meaning == ScheduleMeaning.Calendar &&
+                case ScheduleRevision due when due.Meaning == ScheduleMeaning.Scheduled &&
                         due.IntervalValue is null && due.ManualDueDate is null:
                     throw new InvalidStoreCommandException("A scheduled record requires an interval or a manual due date.");
                 // The != between two null tests acts as exclusive-or: the interval value and unit
@@ -173,7 +173,7 @@ public sealed partial class StoreWriter : IDisposable
                     throw new InvalidStoreCommandException("A never-calibrated record may retain its planned interval but cannot carry a due date or recurrence magic value.");
                 // Every other meaning must leave all interval, due-date, pause and skip fields
                 // empty, so the meaning itself carries the state.
-                case ScheduleRevision nonCalendar when nonCalendar.Meaning != ScheduleMeaning.Calendar &&
+                case ScheduleRevision nonCalendar when nonCalendar.Meaning != ScheduleMeaning.Scheduled &&
                         nonCalendar.Meaning != ScheduleMeaning.NeverCalibrated &&
                         (nonCalendar.IntervalValue is not null || nonCalendar.IntervalUnit is not null ||
                          nonCalendar.Recurrence is not null || nonCalendar.ManualDueDate is not null ||

@@ -16,7 +16,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Cryptography;
 using System.Text.Json;
-using AllaVia.Core;
 using Microsoft.Data.Sqlite;
 namespace AllaVia.Store;
 
@@ -53,7 +52,7 @@ public sealed partial class StoreWriter : IDisposable {
         AccessAccountView? admin;
         rules.Validate();
         using var tx = connection.BeginTransaction();
-        admin = DemandAdministrator(tx, administratorRevision, actor, verifySession: true);
+        admin = DemandAdministrator(tx, administratorRevision, actor, true);
         // Single() requires exactly one current policy row and throws otherwise.
         var current = ReadCurrentRows<AccessPolicyRevision>(tx).Single();
         // Optimistic concurrency: if another save superseded the policy the caller viewed, the
@@ -103,7 +102,7 @@ public sealed partial class StoreWriter : IDisposable {
     public void ReplaceAccessRecoveryCode(string code, string expectedPolicy, string administratorRevision, ActorSnapshot actor) {
         var digest = AccessPasswords.RecoveryHash(code);
         using var tx = connection.BeginTransaction();
-        DemandAdministrator(tx, administratorRevision, actor, verifySession: true);
+        DemandAdministrator(tx, administratorRevision, actor, true);
         var current = ReadCurrentRows<AccessPolicyRevision>(tx).Single();
         if (current.RevisionId != expectedPolicy)
             throw new InvalidStoreCommandException("The access policy changed. Refresh before replacing the recovery key.");
@@ -204,7 +203,7 @@ public sealed partial class StoreWriter : IDisposable {
             || input.EvidenceSha256?.Length != 64)
             throw new InvalidStoreCommandException("Review the saved calibration before issuing its certificate.");
         using var tx = connection.BeginTransaction();
-        DemandRecordAccess(tx, actor, read: false);
+        DemandRecordAccess(tx, actor, false);
         var actionId = "certificate-issue:" + input.RequestId.ToString("D");
         var existing = StoreReader.FindIssuedCertificates(connection, tx, actionId, input.CalibrationRevisionId);
         var already = existing.SingleOrDefault(c => c.RevisionId == actionId);
@@ -273,7 +272,7 @@ public sealed partial class StoreWriter : IDisposable {
         // same attachment id.
         var attachmentId = "certificate-pdf:" + contentHash;
         InsertRow(tx, command, typeof(AttachmentContent), new AttachmentContent { RevisionId = attachmentId, EntityId = attachmentId,
-            ExternalKey = attachmentId, ContentSha256 = contentHash, ByteLength = pdf.Length, Bytes = pdf }, touch: true);
+            ExternalKey = attachmentId, ContentSha256 = contentHash, ByteLength = pdf.Length, Bytes = pdf }, true);
         // The sequence revision keeps the existing entity and external key, so it continues the
         // same chain. On the first issuance it starts the chain with its own id.
         var nextRevisionId = actionId + ":sequence";

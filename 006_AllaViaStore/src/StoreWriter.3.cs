@@ -232,7 +232,7 @@ public sealed partial class StoreWriter : IDisposable
         // reason defaults when none is given.
         var action=StoreSchema.InsertAction(connection,transaction,actor,complete?"calibration.complete":(previous is null?"calibration.start":"calibration.revise"),"1",null,"accepted",
             input.RevisionReason??"Saved calibration progress.",input.RequestId.ToString("D"),null);
-        var techId=ResolveOwner(transaction,action,input.Performer is null?null:input.Performer with{TargetType="person"},"employee",previous is null,previous?.TechnicianPersonRevisionId).Item1;
+        var techId=ResolveOwner(transaction,action,input.Performer is null?null:input.Performer with{TargetType="person"},"employee",previous is null,previous?.TechnicianPersonRevisionId,null).Item1;
         // A blank provider or department name stores null for that link rather than keeping the
         // previous one.
         var providerId=string.IsNullOrWhiteSpace(input.Provider?.DisplayName)?null:ResolveOrganization(transaction,action,input.Provider,"calibrator",previous is null,previous?.ProviderOrganizationRevisionId).RevisionId;

@@ -73,7 +73,7 @@ public sealed partial class StoreWriter : IDisposable
         }
         // Record-level standards are checked with allowNull set to false, while reading standards
         // below use the method's default.
-        ValidateStandardInputs(input.Standards, allowNull: false);
+        ValidateStandardInputs(input.Standards, false);
         foreach (CalibrationEnvironmentInput observation in input.Environment ?? [])
         {
             // Kind and Unit must be non-blank and at most 160 and 80 characters. A null Note
@@ -92,7 +92,7 @@ public sealed partial class StoreWriter : IDisposable
             {
                 ValidateAttributeInput(repeat.AttributeReadings);
             }
-            ValidateStandardInputs(reading.Standards);
+            ValidateStandardInputs(reading.Standards, true);
             // Precision must lie from 0 to 28, the sequence must not be negative, the limited-use
             // minimum must not exceed the maximum, and a reading may have at most 1,000 repeats.
             if (reading.OriginalPrecision is < 0 or > 28 ||
@@ -127,11 +127,12 @@ public sealed partial class StoreWriter : IDisposable
         // procedure is Approved. The blank leading ids are replaced when the rows are inserted.
         // For a later revision, the previous revision's frozen points are reused.
         var points = previous is null
-            ? ReadRows<TestPointRevision>(transaction).Where(row => row.ProcedureStatus == "Approved" && row.Status == "Active")
-                .Select(row => new CalibrationPlanPointFreeze(
-                    "", "", null, candidate.RevisionId, row.EntityId, row.Section, row.Ordinal,
-                    row.Name, row.Kind, row.Unit, row.TestMin, row.TestMax, row.Tolerance,
-                    row.ToleranceType, row.ConformityRule, row.Status)).ToArray()
+            ? ReadCurrentRows<TestPointRevision>(transaction).Where(row => row.TemplateRevisionId == candidate.TemplateRevisionId)
+                .Select(row => new CalibrationPlanPointFreeze {
+                    RevisionId = row.RevisionId, EntityId = row.RevisionId, ExternalKey = row.RevisionId, CalibrationRevisionId = candidate.RevisionId, SourceTestPointRevisionId = row.RevisionId,
+                    DisplayOrder = row.DisplayOrder, Name = row.Name, Kind = row.Kind, Unit = row.Unit, DecimalPrecision = row.DecimalPrecision, Nominal = row.Nominal,
+                    Minimum = row.Minimum, Maximum = row.Maximum, LowerTolerance = row.LowerTolerance, UpperTolerance = row.UpperTolerance,
+                    ToleranceKind = row.ToleranceKind, Comments = row.Comments, FormulaText = row.FormulaText }).ToArray()
             : ReadRows<CalibrationPlanPointFreeze>(transaction)
                 .Where(row => row.CalibrationRevisionId == previous.RevisionId).ToArray();
         // A first Verification Check keeps only the chosen points. With points {A,B}, [A] keeps A,
@@ -167,7 +168,7 @@ public sealed partial class StoreWriter : IDisposable
         // There is one attribute pair per reading, with a null repeat number, or per reading and
         // repeat. ToDictionary throws if two rows share the same owner key.
         Dictionary<(string ParentRevisionId, int? Repeat), ReadingAttributePair> pairsByOwner =
-            ReadRows<ReadingAttributePair>(transaction).ToDictionary(row => (row.ParentRevisionId, row.ParentRepeatNumber));
+            ReadRows<ReadingAttributePair>(transaction).ToDictionary(row => (row.ReadingRevisionId, row.RepeatNumber));
         ILookup<string, ReadingStandardSnapshot> standardsByReading =
             ReadRows<ReadingStandardSnapshot>(transaction).ToLookup(row => row.ReadingRevisionId);
         // Saved evaluations are loaded only when they will be copied.
@@ -329,15 +330,15 @@ public sealed partial class StoreWriter : IDisposable
         // A first revision freezes the links whose procedure is Approved, together with the
         // procedure's document details. A later revision reuses the previous frozen procedures.
         IEnumerable<CalibrationProcedureFreeze> procedures = previous is null
-            ? ReadRows<GageProcedureLink>(transaction)
-                .Where(link => sourceProcedures[link.ProcedureRevisionId].Status == "Approved")
+            ? ReadCurrentRows<GageProcedureLink>(transaction)
+                .Where(link => link.GageRevisionId == candidate.GageRevisionId && sourceProcedures[link.ProcedureRevisionId].RetiredDate is null)
                 .Select(link =>
                 {
                     ProcedureRevision procedure = sourceProcedures[link.ProcedureRevisionId];
-                    return new CalibrationProcedureFreeze(
-                        "", "", null, candidate.RevisionId, procedure.ProcedureId,
-                        procedure.RevisionId, link.LinkType, procedure.DocumentNumber,
-                        procedure.ProcedureVersion, procedure.Title, procedure.ReviewedOn);
+                    return new CalibrationProcedureFreeze {
+                        RevisionId = link.RevisionId, EntityId = link.RevisionId, ExternalKey = link.RevisionId, CalibrationRevisionId = candidate.RevisionId,
+                        SourceProcedureRevisionId = procedure.RevisionId, ProcedureIdentity = procedure.ProcedureIdentity, RevisionCode = procedure.RevisionCode,
+                        Title = procedure.Title, MediaType = procedure.MediaType, FrozenContentSha256 = procedure.FrozenContentSha256 };
                 })
             : ReadRows<CalibrationProcedureFreeze>(transaction)
                 .Where(procedure => procedure.CalibrationRevisionId == previous.RevisionId);
@@ -389,7 +390,7 @@ public sealed partial class StoreWriter : IDisposable
         // Custom field values aimed at the previous calibration record are re-revised the same
         // way, with the target moved to candidate.
         foreach (CustomFieldValue custom in ReadCurrentRows<CustomFieldValue>(transaction)
-            .Where(row => row.TargetKind == "Calibration Record" && row.TargetRevisionId == previous?.RevisionId))
+            .Where(row => row.TargetRevisionId == previous?.RevisionId))
         {
             InsertValidatedRow(transaction, commandId, custom with
             {

@@ -149,7 +149,7 @@ public sealed partial class StoreWriter : IDisposable
             });
         }
         AppendRecordFiles(tx, action, nameof(CalibrationRevision), previous.RevisionId,
-            corrected.RevisionId);
+            corrected.RevisionId, null);
         // When previous is set and completion is false, the workflow helper only re-points any
         // existing workflow row to the corrected revision and leaves the gage state alone.
         AppendCalibrationWorkflow(tx, action, record, previous, corrected, context.Gage, false);

@@ -107,8 +107,8 @@ internal CustodyTransaction RecordCustodyInTransaction(
             GageEntityId = gage.EntityId, GageUuid = gage.GageUuid, GageRevisionId = gage.RevisionId,
             Kind = input.Kind, CheckoutRevisionId = input.Kind is "checkout" or "service" ? id :
                 input.Kind == "void" ? superseded : null,
-            Holder = Normalize(input.Holder), Destination = Normalize(input.Destination),
-            JobReference = Normalize(input.JobReference), Note = Normalize(input.Note),
+            Holder = TrimOrNull(input.Holder), Destination = TrimOrNull(input.Destination),
+            JobReference = TrimOrNull(input.JobReference), Note = TrimOrNull(input.Note),
             ExpectedReturnOn = input.Kind is "checkout" or "service" ? input.ExpectedReturnOn : null,
             RecordedAtUtc = DateTimeOffset.UtcNow, RecordedBy = actor.DisplayName,
             RecorderWindowsSid = actor.WindowsSid, RecorderMachineName = actor.MachineName,
@@ -276,7 +276,7 @@ internal CustodyTransaction RecordCustodyInTransaction(
                 {   recoveryActionId = StoreSchema.InsertAction(
                         recovered, tx, actor, "store.recover_export", "1", null, "accepted",
                         $"Recovered complete export from schema {version} into a new schema 33 database; manifest SHA-256 {manifestSha256}" +
-                        (receipts is null ? "; legacy bundle has no file checksum receipts." : "; file checksum receipts verified."));
+                        (receipts is null ? "; legacy bundle has no file checksum receipts." : "; file checksum receipts verified."), null);
                     tx.Commit();
                 }
                 StoreFileValidation.ValidateFull(recovered);

@@ -92,7 +92,7 @@ WHERE (a.is_missing=0 AND (c.content_sha256 IS NULL OR a.byte_length IS NULL OR 
         // Passing true opens a deferred transaction. It is never committed, and these steps only
         // read.
         using var tx = connection.BeginTransaction(true);
-        DemandRecordAccess(tx, actor, write: false);
+        DemandRecordAccess(tx, actor, false);
         // Returns null when no claim action exists for the request.
         return ReadGageNumberClaim(tx, requestId, actor);
     }

@@ -68,12 +68,14 @@ public sealed partial class StoreWriter : IDisposable
     /// </summary>
     private static T Retired<T>(T current, Func<T, T> change) where T : RegisterRow
     {
-        T next = (T)((RegisterRow)change(current) with { });
-        next.RevisionId = NewRevisionId("term");
-        // A key "K1" becomes "K1:RETIRED:" followed by 32 hex digits (GUID format "N" has no
-        // hyphens), so retiring the same term twice still gives two distinct keys.
-        next.ExternalKey = current.ExternalKey + ":RETIRED:" + Guid.NewGuid().ToString("N");
-        next.SupersedesRevisionId = current.RevisionId;
+        T next = (T)((RegisterRow)change(current) with
+        {
+            RevisionId = NewRevisionId("term"),
+            // A key "K1" becomes "K1:RETIRED:" followed by 32 hex digits (GUID format "N" has no
+            // hyphens), so retiring the same term twice still gives two distinct keys.
+            ExternalKey = current.ExternalKey + ":RETIRED:" + Guid.NewGuid().ToString("N"),
+            SupersedesRevisionId = current.RevisionId
+        });
         return next;
     }
 
@@ -444,7 +446,7 @@ public sealed partial class StoreWriter : IDisposable
         DateOnly? nextDueDate = null;
         // An entered next due date always wins. Only without one is it derived: last calibration
         // plus an interval of 6 months gives a date 6 months later, computed by AddInterval.
-        if (input.Meaning == ScheduleMeaning.HasCalibrationSchedule)
+        if (input.Meaning == ScheduleMeaning.Scheduled)
         {
             nextDueDate = input.NextDueDate;
             if (nextDueDate is null && input.LastCalibrationDate is not null && input.IntervalValue is not null)
@@ -454,7 +456,7 @@ public sealed partial class StoreWriter : IDisposable
         // ManualDueDate stays null, although the entered next date is still returned. Missing
         // either the last date or the interval makes it manual_due holding the entered next date,
         // which may be null.
-        bool manualDue = input.Meaning == ScheduleMeaning.HasCalibrationSchedule
+        bool manualDue = input.Meaning == ScheduleMeaning.Scheduled
             && (input.LastCalibrationDate is null
                 || input.IntervalValue is null);
         // Calendar, pause and recurrence rules are always carried from the existing schedule.
@@ -478,19 +480,19 @@ public sealed partial class StoreWriter : IDisposable
             PauseOnComplete = existing?.PauseOnComplete ?? false,
             PauseIntervalValue = existing?.PauseIntervalValue,
             PauseIntervalUnit = existing?.PauseIntervalUnit,
-            ScheduleKind = input.Meaning == ScheduleMeaning.HasCalibrationSchedule
+            ScheduleKind = input.Meaning == ScheduleMeaning.Scheduled
                 ? (manualDue ? "manual_due" : "from_last_calibration")
                 : null,
-            IntervalValue = input.Meaning is ScheduleMeaning.HasCalibrationSchedule or ScheduleMeaning.NeverCalibrated
+            IntervalValue = input.Meaning is ScheduleMeaning.Scheduled or ScheduleMeaning.NeverCalibrated
                 ? input.IntervalValue : null,
-            IntervalUnit = input.Meaning is ScheduleMeaning.HasCalibrationSchedule or ScheduleMeaning.NeverCalibrated
+            IntervalUnit = input.Meaning is ScheduleMeaning.Scheduled or ScheduleMeaning.NeverCalibrated
                 ? input.IntervalUnit : null,
             ManualDueDate = manualDue ? input.NextDueDate : null,
             ManualDueReason = manualDue ? "Shop-entered next due date" : null,
-            SkipCalendarRevisionId = input.Meaning is ScheduleMeaning.HasCalibrationSchedule or ScheduleMeaning.NeverCalibrated
+            SkipCalendarRevisionId = input.Meaning is ScheduleMeaning.Scheduled or ScheduleMeaning.NeverCalibrated
                 && !StringComparer.Ordinal.Equals(input.SkipDirection, "none")
                     ? existing?.SkipCalendarRevisionId : null,
-            SkipDirection = input.Meaning is ScheduleMeaning.HasCalibrationSchedule or ScheduleMeaning.NeverCalibrated
+            SkipDirection = input.Meaning is ScheduleMeaning.Scheduled or ScheduleMeaning.NeverCalibrated
                 ? input.SkipDirection is null
                     ? existing?.SkipDirection
                     : StringComparer.Ordinal.Equals(input.SkipDirection, "none")
@@ -503,7 +505,7 @@ public sealed partial class StoreWriter : IDisposable
         // combination of rules.
         if (schedule.CalendarAnchorDate is not null || schedule.PauseAfterPass == true)
         {
-            if (input.Meaning is not (ScheduleMeaning.HasCalibrationSchedule or ScheduleMeaning.NeverCalibrated))
+            if (input.Meaning is not (ScheduleMeaning.Scheduled or ScheduleMeaning.NeverCalibrated))
                 throw new InvalidStoreCommandException(
                     "Clear the advanced schedule rule before removing this schedule.");
             ScheduleDates.Validate(schedule);

@@ -73,7 +73,7 @@ public sealed partial class StoreWriter
                 // and its action target.
                 var commandId = StoreSchema.InsertAction(writer.connection, transaction, actor, "shop.create", "1",
                     null, "accepted", null, null, null);
-                writer.InsertRow(transaction, commandId, typeof(ShopRevision), snapshot, replaceExisting: false);
+                writer.InsertRow(transaction, commandId, typeof(ShopRevision), snapshot, false);
                 writer.InsertActionTarget(transaction, commandId, "ShopRevision", snapshot.EntityId, snapshot.RevisionId);
                 CommitDomainCommand(transaction);
             }
@@ -118,13 +118,13 @@ public sealed partial class StoreWriter
             throw new InvalidStoreCommandException("Choose Celsius or Fahrenheit for the shop temperature unit.");
         // The returned symbol is not used. The call stands here as the check on the currency code.
         if (input.CurrencyCode is not null) ShopCurrency.Symbol(input.CurrencyCode);
-        // RequiredText can return null. The shop name alone must be present, while the other text
+        // OptionalText can return null. The shop name alone must be present, while the other text
         // fields may be cleared to null.
-        var name = RequiredText(input.DisplayName, 200, "Shop name")
+        var name = OptionalText(input.DisplayName, 200, "Shop name")
             ?? throw new InvalidStoreCommandException("Enter a shop name.");
-        var legal = RequiredText(input.LegalName, 200, "Legal name");
-        var certificateStatement = RequiredText(input.CertificateStatement, 5000, "Calibration report wording", allowBlank: true);
-        var failureStatement = RequiredText(input.FailureStatement, 5000, "Failed-result wording", allowBlank: true);
+        var legal = OptionalText(input.LegalName, 200, "Legal name");
+        var certificateStatement = OptionalText(input.CertificateStatement, 5000, "Calibration report wording", multiline: true);
+        var failureStatement = OptionalText(input.FailureStatement, 5000, "Failed-result wording", multiline: true);
         if (input.LogoPng is not null && input.RemoveLogo)
             throw new InvalidStoreCommandException("Replace or remove the logo, not both.");
         if (input.LogoPng is not null)
@@ -145,7 +145,7 @@ public sealed partial class StoreWriter
         // Passing deferred false begins an immediate SQLite transaction, taking the write lock
         // before any reads, so the checks below cannot be overtaken by another writer.
         using var transaction = connection.BeginTransaction(deferred: false);
-        DemandRecordAccess(transaction, actor, write: true);
+        DemandRecordAccess(transaction, actor, true);
         var rows = ReadRows<ShopRevision>(transaction);
         // Exactly one current shop row must exist; Single throws otherwise.
         var current = ReadCurrentRows<ShopRevision>(transaction).Single();
@@ -162,10 +162,10 @@ public sealed partial class StoreWriter
             RevisionId = id, SupersedesRevisionId = expected.RevisionId,
             DisplayName = name, LegalName = legal, CertificateStatement = certificateStatement, FailureStatement = failureStatement,
             CurrencyCode = input.CurrencyCode ?? expected.CurrencyCode, TemperatureUnit = input.TemperatureUnit ?? expected.TemperatureUnit,
-            ContactName = RequiredText(input.ContactName, 200, "Contact name"), AddressLine1 = RequiredText(input.AddressLine1, 240, "Address line 1"),
-            AddressLine2 = RequiredText(input.AddressLine2, 240, "Address line 2"), City = RequiredText(input.City, 120, "City"),
-            Region = RequiredText(input.Region, 120, "State / region"), PostalCode = RequiredText(input.PostalCode, 40, "ZIP / postal code"),
-            Phone = RequiredText(input.Phone, 80, "Phone"), Fax = RequiredText(input.Fax, 80, "Fax"), LogoContentSha256 = input.RemoveLogo ? null : logoHash ?? expected.LogoContentSha256
+            ContactName = OptionalText(input.ContactName, 200, "Contact name"), AddressLine1 = OptionalText(input.AddressLine1, 240, "Address line 1"),
+            AddressLine2 = OptionalText(input.AddressLine2, 240, "Address line 2"), City = OptionalText(input.City, 120, "City"),
+            Region = OptionalText(input.Region, 120, "State / region"), PostalCode = OptionalText(input.PostalCode, 40, "ZIP / postal code"),
+            Phone = OptionalText(input.Phone, 80, "Phone"), Fax = OptionalText(input.Fax, 80, "Fax"), LogoContentSha256 = input.RemoveLogo ? null : logoHash ?? expected.LogoContentSha256
         };
         var sequences = ReadRows<NumberSequenceRevision>(transaction);
         // The numbering and retirement revision ids are derived from the save id, so a retry can
@@ -268,7 +268,7 @@ public sealed partial class StoreWriter
             {
                 RevisionId = contentId, EntityId = contentId, ExternalKey = contentId, ContentSha256 = logoHash!,
                 Bytes = input.LogoPng, ByteLength = input.LogoPng.Length
-            }, replaceExisting: true);
+            }, true);
         }
         InsertValidatedRow(transaction, commandId, snapshot);
         if (input.CertificateResolution is not null)

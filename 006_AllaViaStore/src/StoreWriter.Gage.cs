@@ -144,8 +144,8 @@ public sealed partial class StoreWriter
                 actionId,
                 input.Status,
                 input.StatusParticipatesInDueList,
-                allowCreate: isNew,
-                requestedStatusRevisionId: existingStatus?.StatusDefinitionRevisionId
+                isNewGage: isNew,
+                allowedHistoricalRevisionId: existingStatus?.StatusDefinitionRevisionId
             );
         // True when the gage has no approval, already had a status event, resubmits that same
         // status definition, and the status meaning is not "reviewed_restricted_use". In that case
@@ -197,7 +197,7 @@ public sealed partial class StoreWriter
             // has a current workflow row.
             if (ReadCurrentRows<CalibrationRevision>(transaction).Any(c =>
                 gageIds.Contains(c.GageRevisionId)
-                    && c.State == Core.CalibrationEventState.Planned
+                    && c.State == CalibrationState.Draft
                     && workflowCalibrations.Contains(c.RevisionId)))
                 throw new InvalidStoreCommandException(
                     "This gage is Out for Calibration while its calibration is In Progress. Complete that work before changing availability; other gage fields remain editable.");
@@ -356,8 +356,8 @@ public sealed partial class StoreWriter
             HomePlaceRevisionId = location?.RevisionId,
             ServiceDate = input.InServiceDate,
             RetirementDate = input.RetirementDate,
-            OwnerPersonRevisionId = owner.Person,
-            OwnerOrganizationRevisionId = owner.Organization,
+            OwnerPersonRevisionId = owner.PersonRevisionId,
+            OwnerOrganizationRevisionId = owner.OrganizationRevisionId,
             OwnershipKind = Clean(input.OwnershipKind) ?? "",
             DefaultProviderOrganizationRevisionId = provider?.RevisionId,
             EstimatedCalibrationHours = input.EstimatedCalibrationHours,

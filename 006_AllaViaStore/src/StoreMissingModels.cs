@@ -1,0 +1,12 @@
+/*
+ * Small shapes the readers name and no other file defines.
+ */
+namespace AllaVia.Store;
+
+/// <summary>The people, organizations and places of a register, each keyed by revision id.</summary>
+internal struct RegistrySnapshot
+{
+    internal Dictionary<string, PersonRevision> people;
+    internal Dictionary<string, OrganizationRevision> organizations;
+    internal Dictionary<string, PlaceRevision> places;
+}
