@@ -373,7 +373,7 @@ public static class SpreadsheetNormalizer
             CustomFields = customFields,
             Schedule = new GageScheduleInput
             {
-                Meaning = interval.Value is null && due is null ? ScheduleMeaning.Unscheduled : ScheduleMeaning.Interval,
+                Meaning = interval.Value is null && due is null ? ScheduleMeaning.NoSchedule : ScheduleMeaning.Scheduled,
                 IntervalValue = interval.Value, IntervalUnit = interval.Unit,
                 LastCalibrationDate = interval.Value is not null || due is not null ? last : null,
                 NextDueDate = dueWasSourceEntered ? due : null,

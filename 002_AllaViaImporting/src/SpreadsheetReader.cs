@@ -392,7 +392,7 @@ public static class SpreadsheetReader
     {
         var normalized = SpreadsheetNormalizer.Date(number.ToString("R", CultureInfo.InvariantCulture), number,
             date1904, "ask");
-        return normalized.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+        return normalized.Value?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
             ?? number.ToString("R", CultureInfo.InvariantCulture);
     }
 

@@ -994,10 +994,10 @@ public static class TrialImporter
                     property.SetValue(row, "");
             }
             // The record clone keeps its runtime type, so the cast back to T holds.
-            var local = (T)((RegisterRow)row with { });
-            local.EntityId = Identity(family, key);
-            local.RevisionId = Revision(family, key);
-            local.ExternalKey = family + ":" + key;
+            var local = (T)((RegisterRow)row with {
+            EntityId = Identity(family, key),
+            RevisionId = Revision(family, key),
+            ExternalKey = family + ":" + key });
             return local;
         }
 
@@ -1188,12 +1188,12 @@ public static class TrialImporter
                      Sequence = point.DisplayOrder,
                      Unit = point.Unit, OriginalPrecision = point.DecimalPrecision, AsFoundValue = asFound,
                      AsLeftValue = asLeft,
-                 };
                  // An attribute result is kept only for attribute points. Numeric values are kept
                  // for both kinds.
-                 reading.AttributeResult = kind == TestPointKind.Attribute ? row.Text("attributeResult") : null;
-                 reading.EvaluatedResult = "Imported — not reevaluated";
-                 reading.LimitedUseReason = row.Boolean("limitedUse") == true ? "Source marked limited use; original disposition needs review." : null;
+                 AttributeResult = kind == TestPointKind.Attribute ? row.Text("attributeResult") : null,
+                 EvaluatedResult = "Imported — not reevaluated",
+                 LimitedUseReason = row.Boolean("limitedUse") == true ? "Source marked limited use; original disposition needs review." : null
+                 };
                  Add(reading);
             }
         }

@@ -20,7 +20,7 @@ using System.Text.RegularExpressions;
 
 namespace AllaVia.Sidecar;
 
-internal sealed record LocalAiPack(string RuntimeDirectory, string ModelPath,
+internal sealed partial record LocalAiPack(string RuntimeDirectory, string ModelPath,
 	LocalAiProfile? Profile = null, string? ProjectorPath = null)
 {
 	/// <summary>

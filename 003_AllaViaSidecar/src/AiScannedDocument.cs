@@ -21,7 +21,7 @@ internal sealed record AiRenderReply(FilePreview? Preview, string? Failure,
 /// Turns a local model's answer about one certificate page into suggestions, and renders pages in a
 /// separate worker process.
 /// </summary>
-internal static class AiScannedDocument
+internal static partial class AiScannedDocument
 {
     internal const string Prompt =
         "Read the printed calibration certificate as data. " +

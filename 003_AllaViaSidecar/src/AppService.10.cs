@@ -18,7 +18,6 @@ using System.Reflection;
 using System.Text.Json;
 using AllaVia.Store;
 using AllaVia.Due;
-using AllaVia.Due.Letters;
 using AllaVia.Importing;
 using Microsoft.Data.Sqlite;
 

@@ -176,9 +176,9 @@ internal sealed partial class AppService : IDisposable
             if (cached.Csv is null) throw new SidecarRequestException("InvalidRequest", "CSV is available for the inventory report.");
             // The CSV reuses the PDF's file name with the extension changed, so both exports pair
             // up.
-            return attachmentAccess.ExportReport(path, Path.ChangeExtension(cached.Filename, ".csv"), cached.Csv, overwrite: true);
+            return attachmentAccess.ExportReport(path, Path.ChangeExtension(cached.Filename, ".csv"), cached.Csv, allowOverwrite: true);
         }
-        if (action == "export") return attachmentAccess.ExportReport(path, cached.Filename, cached.Pdf, overwrite: true);
+        if (action == "export") return attachmentAccess.ExportReport(path, cached.Filename, cached.Pdf, allowOverwrite: true);
         // Anything reaching this line is "preview"; a missing page means page 0.
         return AttachmentPreview.Render(cached.Pdf, "application/pdf", parameters.TryGetProperty("page", out var pageProperty) ? pageProperty.GetInt32() : 0);
     }

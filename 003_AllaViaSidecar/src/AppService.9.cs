@@ -109,7 +109,7 @@ sealed partial class AppService : IDisposable
             licensing.Inspect(installed);
             // With no store open, the installed license path is used as the export location.
             return attachmentAccess.ExportReport(storePath ?? licensing.InstalledPath,
-                "AllaVia-business.gklicense", installed, requireSave: true);
+                "AllaVia-business.gklicense", installed);
         }
         throw new SidecarRequestException("InvalidRequest", "Choose a license action.");
     }
@@ -275,7 +275,7 @@ sealed partial class AppService : IDisposable
             // With no local store open, a path under the backup state directory is passed as the
             // export location.
             string localStore = storePath ?? Path.Combine(backupStateDirectory, "not-a-database.gkdb");
-            return attachmentAccess.ExportReport(localStore, name, bytes, requireSave: true);
+            return attachmentAccess.ExportReport(localStore, name, bytes);
         }
         throw new SidecarRequestException("Viewer.ReadOnly", "Unknown Viewer action.");
     }

@@ -49,4 +49,15 @@ internal sealed record LocalAiProfile(
             "659B59DD44B73B1CD34AF6CC424669484B06DC80F4340ADF8EA84AD776EEF813"),
         _ => throw new InvalidDataException("This local model cannot read images.")
     };
+
+    /// <summary>
+    /// The largest page image sent to the vision model: 1024 image tokens of 28 by 28 pixels.
+    /// </summary>
+    internal int VisionPixels => 1024 * 28 * 28;
+
+    /// <summary>
+    /// Memory allowed to llama-server: the model's job allowance plus the image model when the
+    /// profile carries one.
+    /// </summary>
+    internal ulong ServingBytes => Id == "qwen25-7b" ? JobBytes : JobBytes + (ulong)Vision.Bytes;
 }
