@@ -27,8 +27,8 @@ public sealed record CalibrationRecordInput
     public CalibrationCompletionMovement? CompletionMovement { get; init; }
     public Guid RequestId { get; init; }
     public Guid GageUuid { get; init; }
-    public string EntityId { get; init; } = "";
-    public string ExpectedRevisionId { get; init; } = "";
+    public string? EntityId { get; init; }
+    public string? ExpectedRevisionId { get; init; }
     public string ExpectedGageRevisionId { get; init; } = "";
     public DateOnly PerformedOn { get; init; }
     public string PerformedLocalTime { get; init; } = "";

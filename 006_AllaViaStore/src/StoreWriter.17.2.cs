@@ -212,11 +212,6 @@ public sealed partial class StoreWriter : IDisposable
 	/// </summary>
 	static readonly JsonSerializerOptions ApprovalJson = new(JsonSerializerDefaults.Web) { NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.WriteAsString };
 
-	/// <summary>
-	/// The with-copy keeps the runtime type. The copy gets a fresh id and points back to the row it
-	/// supersedes.
-	/// </summary>
-	internal static T Revise<T>(T row) where T : RegisterRow { T next = (T)((RegisterRow)row with { }); next.RevisionId = NewRevisionId("cal-gage-fact"); next.SupersedesRevisionId = row.RevisionId; return next; }
 	internal static string? Normalize(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 	/// <summary>
 	/// Whitespace-only input becomes null. Length is measured before trimming.

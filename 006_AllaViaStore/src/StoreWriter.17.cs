@@ -343,6 +343,12 @@ public sealed partial class StoreWriter : IDisposable
         });
 
     /// <summary>
+    /// The with-copy keeps the runtime type. The copy gets a fresh id and points back to the row it
+    /// supersedes.
+    /// </summary>
+    internal static T Revise<T>(T row) where T : RegisterRow => (T)((RegisterRow)row with { RevisionId = NewRevisionId("cal-gage-fact"), SupersedesRevisionId = row.RevisionId });
+
+    /// <summary>
     /// Whitespace-only or null input becomes null, and anything else is trimmed.
     /// </summary>
     internal static string? TrimOrNull(string? value) =>

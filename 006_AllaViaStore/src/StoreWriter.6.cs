@@ -77,7 +77,7 @@ public sealed partial class StoreWriter : IDisposable
         // other fields and changes only the gage reference.
         foreach (var detail in ReadCurrentRows<GageDetailRevision>(tx).Where(r => r.GageRevisionId == old.RevisionId))
         {
-            InsertValidatedRow(tx, commandId, detail with { GageRevisionId = next.RevisionId });
+            InsertValidatedRow(tx, commandId, Revise(detail with { GageRevisionId = next.RevisionId }));
         }
 
         var status = ReadCurrentRows<StatusEvent>(tx)
@@ -93,7 +93,7 @@ public sealed partial class StoreWriter : IDisposable
         // statusId is ignored in that mode.
         if (preserveStatus && currentStatus is not null)
         {
-            InsertValidatedRow(tx, commandId, currentStatus with { GageRevisionId = next.RevisionId });
+            InsertValidatedRow(tx, commandId, Revise(currentStatus with { GageRevisionId = next.RevisionId }));
         }
         else if (!preserveStatus && statusId is not null)
         {
@@ -162,6 +162,7 @@ public sealed partial class StoreWriter : IDisposable
                     ManualDueReason = "Shop-entered next due date at calibration completion"
                 };
             }
+            next_schedule = Revise(next_schedule);
             InsertValidatedRow(tx, commandId, next_schedule);
         }
         foreach (var interval in ReadCurrentRows<IntervalDeterminationRevision>(tx)
@@ -170,13 +171,13 @@ public sealed partial class StoreWriter : IDisposable
             // Next due date is chosen in order: replacementDue when replaceDue is set, the
             // existing date when no calibration is given, else the calibration's due date, which
             // is null for a pause after pass.
-            InsertValidatedRow(tx, commandId, interval with
+            InsertValidatedRow(tx, commandId, Revise(interval with
             {
                 GageRevisionId = next.RevisionId,
                 ScheduleRevisionId = next_schedule!.RevisionId,
                 LastCalibrationDate = completedOn ?? interval.LastCalibrationDate,
                 NextDueDate = replaceDue ? replacementDue : passed is null ? interval.NextDueDate : passed.DueDateAtCompletion
-            });
+            }));
         }
         // current_due is the due row on the old revision. old_due falls back to the newest due
         // across all of this gage's revisions, by PostedOn and then ordinal RevisionId descending,
@@ -194,11 +195,11 @@ public sealed partial class StoreWriter : IDisposable
         // new revision gets no posted due.
         if (!replaceDue && passed is null && current_due is not null)
         {
-            InsertValidatedRow(tx, commandId, current_due with
+            InsertValidatedRow(tx, commandId, Revise(current_due with
             {
                 GageRevisionId = next.RevisionId,
                 ScheduleRevisionId = next_schedule?.RevisionId
-            });
+            }));
         }
         else if ((replaceDue ? replacementDue : passed?.DueDateAtCompletion) is { } new_due)
         {
@@ -224,19 +225,19 @@ public sealed partial class StoreWriter : IDisposable
         // revision move to the new one with only their reference changed.
         foreach (var row in ReadCurrentRows<AssignmentEvent>(tx).Where(r => r.GageRevisionId == old.RevisionId))
         {
-            InsertValidatedRow(tx, commandId, row with { GageRevisionId = next.RevisionId });
+            InsertValidatedRow(tx, commandId, Revise(row with { GageRevisionId = next.RevisionId }));
         }
         foreach (var row in ReadCurrentRows<GageProcedureLink>(tx).Where(r => r.GageRevisionId == old.RevisionId))
         {
-            InsertValidatedRow(tx, commandId, row with { GageRevisionId = next.RevisionId });
+            InsertValidatedRow(tx, commandId, Revise(row with { GageRevisionId = next.RevisionId }));
         }
         foreach (var row in ReadCurrentRows<CustomFieldValue>(tx).Where(r => r.TargetRevisionId == old.RevisionId))
         {
-            InsertValidatedRow(tx, commandId, row with { TargetRevisionId = next.RevisionId });
+            InsertValidatedRow(tx, commandId, Revise(row with { TargetRevisionId = next.RevisionId }));
         }
         foreach (var row in ReadCurrentRows<AttachmentLink>(tx).Where(r => r.TargetRevisionId == old.RevisionId))
         {
-            InsertValidatedRow(tx, commandId, row with { TargetRevisionId = next.RevisionId });
+            InsertValidatedRow(tx, commandId, Revise(row with { TargetRevisionId = next.RevisionId }));
         }
     }
 
