@@ -26,6 +26,28 @@ internal sealed record ViewerInvitation(int Version, string Address, int Port, s
         JsonSerializer.SerializeToUtf8Bytes(this, Protocol.JsonOptions));
 
     /// <summary>
+    /// Reads a code made by Encode. Only version 1 with a local address, a port in range, a
+    /// certificate fingerprint and a token is accepted.
+    /// </summary>
+    internal static ViewerInvitation Parse(string code)
+    {
+        const string prefix = "GKVIEW1.";
+        ViewerInvitation? invitation = null;
+        if (code.StartsWith(prefix, StringComparison.Ordinal) && code.Length < 8192)
+            try
+            {
+                invitation = JsonSerializer.Deserialize<ViewerInvitation>(
+                    Convert.FromBase64String(code[prefix.Length..]), Protocol.JsonOptions);
+            }
+            catch (Exception exception) when (exception is FormatException or JsonException) { }
+        if (invitation is not { Version: 1 } || !IPAddress.TryParse(invitation.Address, out var address)
+            || !IsLocalAddress(address) || invitation.Port is < 1 or > 65535
+            || string.IsNullOrWhiteSpace(invitation.Certificate) || string.IsNullOrWhiteSpace(invitation.Token))
+            throw new SidecarRequestException("Viewer.InvalidInvitation", "This viewing code is not valid. Copy the whole code from the sharing computer.");
+        return invitation;
+    }
+
+    /// <summary>
     /// Only IPv4 loopback, private ranges (10/8, 172.16/12, 192.168/16) and link-local 169.254/16
     /// pass. IPv6 is always rejected.
     /// </summary>

@@ -45,6 +45,8 @@ internal static class NativeFileDialogs
         Open("Choose the downloaded local AI model", null, ("Local AI model (*.gguf)", "*.gguf"));
     internal static string? ChooseImportSource() =>
         Open("Choose the database to import", null, ("Database files (*.db;*.sqlite;*.sqlite3;*.mdb;*.accdb)", "*.db;*.sqlite;*.sqlite3;*.mdb;*.accdb"), ("All files (*.*)", "*.*"));
+    internal static string? ChooseSpreadsheet() =>
+        Open("Choose the spreadsheet to import", null, ("Spreadsheets (*.xlsx;*.xls;*.csv)", "*.xlsx;*.xls;*.csv"));
     internal static string? ChooseImportProfile() =>
         Open("Choose an import mapping", null, ("Import mapping (*.json)", "*.json"));
     internal static string? ChooseNewImportProfile() =>

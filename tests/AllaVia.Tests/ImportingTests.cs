@@ -213,6 +213,10 @@ public sealed class ImportingTests
         var register = StoreReader.ReadGageRegister(target, Today);
         Assert.Equal(Enumerable.Range(1, 12).Select(i => $"LEG-{i:000}"), register.Rows.Select(r => r.HumanGageId).Order());
         Assert.Equal("CHANGED-7", register.Rows.Single(r => r.HumanGageId == "LEG-007").SerialNumber);
+        var history = StoreReader.ReadSnapshot(target).Calibrations;
+        Assert.Equal(11, history.Count);
+        var r1 = register.Rows.Single(r => r.HumanGageId == "LEG-001");
+        Assert.Equal((Today.AddMonths(-3), Today.AddMonths(3)), (r1.LastCalibrationDate, r1.NextDueDate));
     }
 
     [Fact]
