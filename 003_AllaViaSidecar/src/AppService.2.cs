@@ -359,7 +359,7 @@ internal sealed partial class AppService : IDisposable
             resolution = source.Resolution,
             intervalValue = source.IntervalValue,
             intervalUnit = source.IntervalUnit,
-            scheduleMeaning = ScheduleMeaning.StartingDefault,
+            scheduleMeaning = ScheduleMeaning.InitialPending,
             serialNumber = (string?)null,
             assetNumber = (string?)null,
             traceabilityIdentifier = (string?)null,
@@ -507,7 +507,7 @@ internal sealed partial class AppService : IDisposable
         var asOf = ResolveAsOf(parameters, shop);
         // The report receives every classified row together with the shop and the as-of date.
         var report = new OverdueGagesReport(DueEngine.Classify(snapshot, asOf, false), shop.DisplayName, asOf, shop);
-        var pdf = new ReportRenderer().Render(report, SampleOrLicensedCompany(), SavedCompanyLogo(RequireOpenStorePath(), shop).Bytes, ReportSampleWatermark());
+        var pdf = new ReportRenderer().Render(report, SampleOrLicensedCompany(), SavedCompanyLogo(RequireOpenStorePath(), shop).Logo, ReportSampleWatermark());
         string directory = ReportDirectory();
         Directory.CreateDirectory(directory);
         // A new GUID is added to the name so that prints for the same date never overwrite each

@@ -572,7 +572,7 @@ internal sealed partial class AppService : IDisposable
                 new ReportRenderer().Render(new CalibrationEvidenceReport(
                         certificate.Evidence, certificate.IssuedAtUtc, false, certificate),
                     certificate.Evidence.Shop.LicensedToDisplayName,
-                    SavedCompanyLogo(path, certificate.Evidence.Shop).Bytes,
+                    SavedCompanyLogo(path, certificate.Evidence.Shop).Logo,
                     ReportSampleWatermark()),
                 SampleOrLicensedCompany());
             // Only the identifiers, the filename and the PDF hash go back to the caller; the PDF
@@ -619,7 +619,7 @@ internal sealed partial class AppService : IDisposable
                 new ReportRenderer().Render(new CalibrationEvidenceReport(
                         certificate.Evidence, certificate.IssuedAtUtc, false, certificate),
                     certificate.Evidence.Shop.LicensedToDisplayName,
-                    SavedCompanyLogo(path, certificate.Evidence.Shop).Bytes,
+                    SavedCompanyLogo(path, certificate.Evidence.Shop).Logo,
                     ReportSampleWatermark()),
                 signingActor, SampleOrLicensedCompany());
             return new { RevisionId = result.RevisionId, CertificateId = result.CertificateId,

@@ -82,7 +82,7 @@ internal sealed partial class AppService : IDisposable
                 // rejected read never reaches the renderer.
                 evidence = evidence with { DaysOverdue = ages };
                 var report = new GageInventoryReport(evidence);
-                pdf = new ReportRenderer().Render(report, SampleOrLicensedCompany(), SavedCompanyLogo(path, evidence.Shop).Info, ReportSampleWatermark());
+                pdf = new ReportRenderer().Render(report, SampleOrLicensedCompany(), SavedCompanyLogo(path, evidence.Shop).Logo, ReportSampleWatermark());
                 // The CSV comes from the same report object as the PDF, so both show the same
                 // rows.
                 reportCsv = report.Csv();
@@ -93,7 +93,7 @@ internal sealed partial class AppService : IDisposable
                 var options = JsonSerializer.Deserialize<StandardsTraceabilityOptions>(parameters.GetProperty("options"), Protocol.JsonOptions)
                     ?? throw new SidecarRequestException("InvalidRequest", "Choose the standard-use report scope.");
                 var snapshot = StoreReader.ReadStandardsTraceability(path, options);
-                pdf = new ReportRenderer().Render(new StandardsTraceabilityReport(snapshot, DateTimeOffset.UtcNow), SampleOrLicensedCompany(), SavedCompanyLogo(path, snapshot.Shop).Info, ReportSampleWatermark());
+                pdf = new ReportRenderer().Render(new StandardsTraceabilityReport(snapshot, DateTimeOffset.UtcNow), SampleOrLicensedCompany(), SavedCompanyLogo(path, snapshot.Shop).Logo, ReportSampleWatermark());
                 downloadBase = "recorded-use"; downloadReport = "Standards";
             }
             else if (kind == "label-batch")
@@ -120,13 +120,13 @@ internal sealed partial class AppService : IDisposable
                     : new GageEvidenceReport(evidence, DateTimeOffset.UtcNow);
                 // As with batch labels, single label sheets are rendered without the logo; gage
                 // reports include it.
-                pdf = new ReportRenderer().Render(printable, SampleOrLicensedCompany(), kind == "label" ? null : SavedCompanyLogo(path, evidence.Shop).Info, ReportSampleWatermark());
+                pdf = new ReportRenderer().Render(printable, SampleOrLicensedCompany(), kind == "label" ? null : SavedCompanyLogo(path, evidence.Shop).Logo, ReportSampleWatermark());
                 downloadBase = evidence.Gage.Current.HumanGageId; downloadReport = kind == "label" ? "Labels" : "Gage";
             }
             else if (kind == "calibration" || kind == "failure")
             {
                 var evidence = StoreReader.ReadCalibrationEvidence(path, RequiredString(parameters, "revisionId"));
-                pdf = new ReportRenderer().Render(new CalibrationEvidenceReport(evidence, DateTimeOffset.UtcNow, kind == "failure"), SampleOrLicensedCompany(), SavedCompanyLogo(path, evidence.Shop).Info, ReportSampleWatermark());
+                pdf = new ReportRenderer().Render(new CalibrationEvidenceReport(evidence, DateTimeOffset.UtcNow, kind == "failure"), SampleOrLicensedCompany(), SavedCompanyLogo(path, evidence.Shop).Logo, ReportSampleWatermark());
                 // An affected-work report reuses calibration evidence, with the boolean flag set,
                 // and gets the "Affected-work" prefix. A missing frozen gage id falls back to
                 // "gage".
@@ -281,8 +281,8 @@ internal sealed partial class AppService : IDisposable
             current.Status,
             current.TestPoints,
             current.Procedures,
-            warnings = StoreReader.ReadCustody(path, gageUuid).CheckoutWarnings,
-            inProgressRevisionId = gage.Calibrations?.FirstOrDefault(r => r.State == CalibrationState.Started)?.RevisionId
+            warnings = StoreReader.ReadCustody(path, gageUuid).ProductionBlockReasons,
+            inProgressRevisionId = gage.Calibrations?.FirstOrDefault(r => r.State == CalibrationState.InProgress)?.RevisionId
         }, CalibrationJson);
     }
 
@@ -323,7 +323,7 @@ internal sealed partial class AppService : IDisposable
         // account's revision id and display name. Without a username, elevator stays null.
         if (parameters.TryGetProperty("username", out var username) && !string.IsNullOrEmpty(username.GetString()))
         {
-            var account = writer.AuthenticateAccess(Credentials(parameters), Program.CurrentActor(), verifyForeignSignature: true);
+            var account = writer.AuthenticateAccess(Credentials(parameters), Program.CurrentActor());
             elevator = Program.CurrentActor() with { AccountRevisionId = account.RevisionId, DisplayName = account.DisplayName };
         }
         return writer.ReleaseVerificationCheck(proposal, RequiredString(parameters, "reviewHash"), dbMark, elevator);
@@ -348,7 +348,7 @@ internal sealed partial class AppService : IDisposable
         ActorSnapshot? elevator = null;
         if (parameters.TryGetProperty("username", out var username) && !string.IsNullOrEmpty(username.GetString()))
         {
-            var account = writer.AuthenticateAccess(Credentials(parameters), Program.CurrentActor(), verifyForeignSignature: true);
+            var account = writer.AuthenticateAccess(Credentials(parameters), Program.CurrentActor());
             elevator = Program.CurrentActor() with { AccountRevisionId = account.RevisionId, DisplayName = account.DisplayName };
         }
         return writer.CorrectCalibrationDate(proposal, RequiredString(parameters, "reviewHash"), dbMark, elevator);
@@ -372,7 +372,7 @@ internal sealed partial class AppService : IDisposable
         ActorSnapshot? elevator = null;
         if (parameters.TryGetProperty("username", out var username) && !string.IsNullOrEmpty(username.GetString()))
         {
-            var account = writer.AuthenticateAccess(Credentials(parameters), Program.CurrentActor(), verifyForeignSignature: true);
+            var account = writer.AuthenticateAccess(Credentials(parameters), Program.CurrentActor());
             elevator = Program.CurrentActor() with { AccountRevisionId = account.RevisionId, DisplayName = account.DisplayName };
         }
         return writer.CorrectCalibrationResult(proposal, RequiredString(parameters, "reviewHash"), dbMark, elevator);
@@ -408,7 +408,7 @@ internal sealed partial class AppService : IDisposable
             // Approval is allowed only with "save"; for "start" or "complete" it throws before the
             // credentials are checked.
             if (action != "save") throw new SidecarRequestException("InvalidRequest", "Correction approval applies only to Save on completed work.");
-            var account = writer.AuthenticateAccess(Credentials(approval), Program.CurrentActor(), verifyForeignSignature: true);
+            var account = writer.AuthenticateAccess(Credentials(approval), Program.CurrentActor());
             correction = new CalibrationCorrectionAuthorization(RequiredString(approval, "reviewHash"), Program.CurrentActor() with
             {
                 AccountRevisionId = account.RevisionId,

@@ -53,7 +53,7 @@ internal sealed partial class AppService : IDisposable
             // the password again. If any connection field differs, Validate receives the empty
             // password as given.
             if (!forSend && draft.Password == "" && existing is not null && draft.Host == existing.Settings.Host && draft.Username == existing.Settings.Username && draft.Port == existing.Settings.Port && draft.Security == existing.Settings.Security) draft = draft with { Password = existing.Settings.Password };
-            draft = DueReminderContent.Validate(draft); var storePath = path; var preview = DueReminderContent.Preview(storePath, draft, DateTimeOffset.UtcNow); var access = StoreReader.ReadAccessState(storePath, domainUsable: false); var sender = StoreReader.ReadCurrent<ReminderSenderRevision>(storePath).SingleOrDefault();
+            draft = DueReminderContent.Validate(draft); var storePath = path; var preview = DueReminderContent.Preview(storePath, draft, DateTimeOffset.UtcNow); var access = StoreReader.ReadAccessState(storePath, includeAccounts: false); var sender = StoreReader.ReadCurrent<ReminderSenderRevision>(storePath).SingleOrDefault();
             // Suspension blocks only send previews. Enabling can still be previewed while sending
             // is suspended.
             if (forSend && existing is not null && DueReminderRunner.Suspension(existing) is { } suspension) throw new SidecarRequestException("Reminders.Suspended", suspension);
@@ -70,7 +70,7 @@ internal sealed partial class AppService : IDisposable
             // revision and policy revision, a mode that matches (a preview made without forSend
             // cannot be used for "send"), an unexpired review, and "confirmed" sent as JSON true,
             // not just a truthy value.
-            if (review is null || review.Id != RequiredString(parameters, "reviewId") || review.Expires <= DateTimeOffset.UtcNow || review.Path != path || review.AccountRevision != CurrentAccount()?.RevisionId || review.PolicyRevision != StoreReader.ReadAccessState(path, domainUsable: false).PolicyRevision || review.ForSend != (action == "send") || !(parameters.TryGetProperty("confirmed", out var confirmed) && confirmed.ValueKind == JsonValueKind.True)) throw new SidecarRequestException("Reminders.Review", "Preview the email and confirm its recipients before enabling reminders or sending.");
+            if (review is null || review.Id != RequiredString(parameters, "reviewId") || review.Expires <= DateTimeOffset.UtcNow || review.Path != path || review.AccountRevision != CurrentAccount()?.RevisionId || review.PolicyRevision != StoreReader.ReadAccessState(path, includeAccounts: false).PolicyRevision || review.ForSend != (action == "send") || !(parameters.TryGetProperty("confirmed", out var confirmed) && confirmed.ValueKind == JsonValueKind.True)) throw new SidecarRequestException("Reminders.Review", "Preview the email and confirm its recipients before enabling reminders or sending.");
             // Checked again under the lock. A changed state fingerprint, or a freshly computed
             // preview hash that differs because saved records changed, means the user approved
             // something that no longer matches.
@@ -137,7 +137,7 @@ internal sealed partial class AppService : IDisposable
     private void DemandReminderAdministrator()
     {
         // Unlike the other reads in this class, access here is read with domainUsable true.
-        var account = CurrentAccount(); var access = StoreReader.ReadAccessState(RequireOpenStorePath(), domainUsable: true);
+        var account = CurrentAccount(); var access = StoreReader.ReadAccessState(RequireOpenStorePath(), includeAccounts: true);
         // An invalidated session is refused even when the account would otherwise be allowed.
         if (sessionInvalidated || !ReminderAdministration.Allowed(access, account)) throw new SidecarRequestException("Access.AdministratorRequired", "Your shop's authorized administrator must manage email connections and recipients.");
     }
@@ -201,7 +201,7 @@ internal sealed partial class AppService : IDisposable
             ?? throw new SidecarRequestException("Files.Invalid", "A file destination is required.");
         if (destination.Kind == "gage")
         {
-            var gage = StoreReader.ReadGageRecord(RequireOpenStorePath(), Guid.Parse(destination.Id), exposeFiles: false);
+            var gage = StoreReader.ReadGageRecord(RequireOpenStorePath(), Guid.Parse(destination.Id), includeHistoricalPhotoBytes: false);
             // A gage destination must name the gage's current revision, so files staged against an
             // older revision are refused.
             if (gage.Current.RevisionId != destination.Revision)

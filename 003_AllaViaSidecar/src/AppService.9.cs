@@ -376,8 +376,8 @@ sealed partial class AppService : IDisposable
         var next = new PhoneTransfer(FileDrafts, FileScope, destination, RequiredString(parameters, "purpose"), label, endpoint,
             Environment.GetEnvironmentVariable("ALLAVIA_TEST_HOOKS") == "1" &&
             Environment.GetEnvironmentVariable("ALLAVIA_TEST_PHONE_HTTPS") == "1", keyText,
-            license: dedicatedEndpoint ? licensing : null,
-            promisedVerification: promisedVerification);
+            licensing: dedicatedEndpoint ? licensing : null,
+            licenseConsent: promisedVerification);
         // The new transfer is built before the old one is stopped, so a failing constructor leaves
         // the existing transfer in place.
         StopPhone();

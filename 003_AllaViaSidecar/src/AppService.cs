@@ -63,7 +63,7 @@ internal sealed partial class AppService : IDisposable
     AccessAccountView? CurrentAccount()
     {
         if (signedInAccount is null) return null;
-        var state = StoreReader.ReadAccessState(RequireOpenStorePath(), authoritative: true);
+        var state = StoreReader.ReadAccessState(RequireOpenStorePath(), includeAccounts: true);
         if (signedInUntil <= DateTimeOffset.UtcNow
             || state.PolicyRevision != signedInPolicy
             || !state.Accounts.Any(a => a.RevisionId == signedInAccount.RevisionId && !a.Disabled))
@@ -122,7 +122,7 @@ internal sealed partial class AppService : IDisposable
             && state.BusinessRules.CanAdminister(account, state.Mode);
         // When the caller is an administrator, state is re-read with authoritative: true, so the
         // accounts and rules returned are the ones CurrentAccount checks against.
-        if (administrator) state = StoreReader.ReadAccessState(RequireOpenStorePath(), authoritative: true);
+        if (administrator) state = StoreReader.ReadAccessState(RequireOpenStorePath(), includeAccounts: true);
         return new
         {
             Mode = state.Mode,

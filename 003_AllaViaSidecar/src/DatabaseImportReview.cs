@@ -3,6 +3,9 @@ using AllaVia.Importing;
 
 namespace AllaVia.Sidecar;
 
+/// <summary>One kind of import issue and how many rows carry it.</summary>
+internal sealed record ImportNotice(string Code, string Area, string Message, int Count);
+
 /// <summary>Everything the shop owner must be shown before an import commit.</summary>
 internal sealed record DatabaseImportReview(
     string ReviewId,

@@ -56,7 +56,7 @@ internal static class DueReminderContent
             Shops = snapshot.Shops.Select(s => s.RevisionId == shop.RevisionId ? s with { DueListHorizonDays = settings.HorizonDays } : s).ToArray()
         };
         var rows = DueEngine.Classify(snapshot, day, false)
-            .Where(r => r.Bucket is DueBucket.DueToday or DueBucket.DueSoon || settings.IncludeOverdue && r.Bucket == DueBucket.Overdue)
+            .Where(r => r.Bucket is DueBucket.DueToday or DueBucket.DueSoon || settings.IncludeOverdue && r.Bucket is DueBucket.Overdue or DueBucket.OverdueBeyondGrace)
             .OrderBy(r => r.DueDate).ThenBy(r => r.HumanGageId, StringComparer.Ordinal).ToArray();
         if (rows.Length > 10000)
             throw new SidecarRequestException("Reminders.Size", "More than 10,000 gages match. Reduce Days ahead before sending.");
@@ -90,7 +90,7 @@ internal static class DueReminderContent
         // due today and 3 due soon gives "2 overdue, 3 due soon".
         foreach (var (bucket, word) in new[] { (DueBucket.Overdue, "overdue"), (DueBucket.DueToday, "due today"), (DueBucket.DueSoon, "due soon") })
         {
-            var n = rows.Count(row => row.Bucket == bucket);
+            var n = rows.Count(row => row.Bucket == bucket || bucket == DueBucket.Overdue && row.Bucket == DueBucket.OverdueBeyondGrace);
             if (n > 0) counts.Add($"{n} {word}");
         }
         var subject = "AllaVia – " + shop.DisplayName + ": " + (counts.Count == 0 ? "no gages due" : string.Join(", ", counts));

@@ -29,7 +29,7 @@ internal sealed partial class PhoneTransfer
                     {
                         State = "waiting", ExpiresUtc = expires,
                         Message = "Scan the code with your phone. Keep both screens open.",
-                        QrUrl = new Uri(_client.BaseAddress!, "#s=" + session + "&c=" + _phoneCap + "&k=" + key).AbsoluteUri,
+                        QrUrl = new Uri(_client.BaseAddress!, "phone#s=" + session + "&c=" + _phoneCap + "&k=" + key).AbsoluteUri,
                     };
             }
             var remaining = expires - DateTimeOffset.UtcNow;

@@ -10,6 +10,7 @@ using System.Buffers.Binary;
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
+using AllaVia.Importing;
 using AllaVia.Reports;
 using AllaVia.Store;
 

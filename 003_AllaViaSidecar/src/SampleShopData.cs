@@ -157,7 +157,7 @@ internal static class SampleShopData
                         new(Guid.NewGuid(),
                             "sample-vendor-certificate.pdf",
                             "application/pdf", certificate)
-                    ]),
+                    ], []),
                 Findings =
                     "Vendor PDF is attached. Review it and enter or review the readings before completing this calibration."
             };
@@ -221,7 +221,7 @@ internal static class SampleShopData
                 var points = new[] { range / 4, range / 2, range }.Select(n => new GageTestPointInput
                 {
                     Name = n.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture) + " in",
-                    Kind = TestPointKind.Functional,
+                    Kind = TestPointKind.Variable,
                     Unit = "in",
                     DecimalPrecision = 4,
                     Nominal = n,
@@ -269,7 +269,7 @@ internal static class SampleShopData
                     TestPoints = points,
                     Schedule = new()
                     {
-                        Meaning = ScheduleMeaning.CalibrationInterval,
+                        Meaning = ScheduleMeaning.Scheduled,
                         IntervalValue = months,
                         IntervalUnit = "months"
                     },
@@ -383,7 +383,7 @@ internal static class SampleShopData
                         new(Guid.NewGuid(),
                             "sample-vendor-certificate.pdf",
                             "application/pdf", pdf)
-                    ])
+                    ], [])
         }, Actor);
     }
 

@@ -27,7 +27,8 @@ public sealed class ReportShop
         writer.SaveGage(TestStore.Gage(Standard, "STD-001", since, referenceStandard: true), TestStore.Actor);
         TestStore.Calibrate(writer, Path, Standard, new(2026, 5, 1));
         writer.SaveGage(TestStore.Gage(Caliper, "CAL-001", since, standard: Standard), TestStore.Actor);
-        CaliperCalibration = TestStore.Calibrate(writer, Path, Caliper, new(2026, 6, 1)).RevisionId;
+        CaliperCalibration = TestStore.Calibrate(writer, Path, Caliper, new(2026, 6, 1),
+            standard: new() { StandardGageUuid = Standard, HumanGageIdAtUse = "STD-001" }).RevisionId;
         writer.SaveGage(TestStore.Gage(Micrometer, "MIC-002", since), TestStore.Actor);
         TestStore.Calibrate(writer, Path, Micrometer, new(2025, 5, 15));
     }
@@ -129,7 +130,7 @@ public sealed class ReportsTests(ReportShop shop) : IClassFixture<ReportShop>
     [Fact]
     public void RecoveryKitWithAMalformedKeyIsRefused()
     {
-        Assert.ThrowsAny<Exception>(() =>
+        Assert.Throws<ArgumentException>(() =>
             new ReportRenderer().Render(new RecoveryKitReport("shop.gkdb", "not-a-key", "now"), TestStore.ShopName));
     }
 

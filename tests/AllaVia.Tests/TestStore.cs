@@ -17,7 +17,7 @@ internal static class TestStore
         return StoreWriter.CreateShop(Path.Combine(folder, "shop.gkdb"), ShopName, "UTC", Actor);
     }
 
-    internal static GageRecordInput Gage(Guid uuid, string id, DateOnly inService, int months = 12, int? graceDays = null,
+    internal static GageRecordInput Gage(Guid uuid, string id, DateOnly inService, int? graceDays = null,
         string status = "Available", bool statusInDueList = true, string? calendarRevisionId = null,
         bool referenceStandard = false, Guid? standard = null) => new()
     {
@@ -45,19 +45,19 @@ internal static class TestStore
         Schedule = new()
         {
             Meaning = ScheduleMeaning.Scheduled,
-            IntervalValue = months,
+            IntervalValue = 12,
             IntervalUnit = "months",
             Calendar = calendarRevisionId is null ? null! : new GageCalendarSelection(calendarRevisionId)
         }
     };
 
     /// <summary>Saves a calibration draft for the gage, then completes it with one reading per point.</summary>
-    internal static CalibrationWriteResult Calibrate(StoreWriter writer, string path, Guid uuid, DateOnly date, string outcome = "Pass")
+    internal static CalibrationWriteResult Calibrate(StoreWriter writer, string path, Guid uuid, DateOnly date, string outcome = "Pass",
+        CalibrationStandardInput? standard = null)
     {
         var draft = StoreReader.NewCalibrationRecord(path, uuid, date) with
         {
             RequestId = Guid.NewGuid(),
-            EntityId = null!, ExpectedRevisionId = null!, // TEMP-WORKAROUND
             Performer = new GageTermSelection { DisplayName = "Ann Tech", TargetType = "person" },
             Provider = new GageTermSelection { DisplayName = "Test Lab", TargetType = "organization" },
             Findings = "Checked."
@@ -79,7 +79,8 @@ internal static class TestStore
             RequestId = Guid.NewGuid(),
             Outcome = outcome,
             AsFoundCondition = outcome == "Fail" ? "Out" : "In",
-            Readings = readings
+            Readings = readings,
+            Standards = standard is null ? null : [standard]
         }, Actor);
     }
 }
