@@ -278,7 +278,7 @@ public static class BackupPublisher
             "=======================",
             "",
             "Each .gkdb file is one complete, unencrypted SQLite 3 database. It can be opened with stock sqlite3; no AllaVia software or licence is required.",
-            "PRAGMA application_id is 0x474B5354. PRAGMA user_version identifies the schema version (currently 26).",
+            "PRAGMA application_id is 0x474B5354. PRAGMA user_version identifies the schema version (currently " + StoreSchema.CurrentVersion + ").",
             "Attachment bytes are inside the attachment_content table in its bytes BLOB column.",
             "The .sha256 file beside a backup is an optional checksum receipt. Incomplete files end in .partial and must not be restored.",
             "A .retention.json receipt identifies copies eligible for this source database's configured cleanup. Older/unreceipted, modified and unrelated copies are left alone. Keep all disables automatic cleanup.",
@@ -360,13 +360,13 @@ internal static class BackupInspector
         if (!File.Exists(path) || new FileInfo(path).Length == 0)
             throw new BackupValidationException("The backup file is empty.");
         int version = StoreFileValidation.ValidateFull(path);
-        if (version > 26)
+        if (version > StoreSchema.CurrentVersion)
             throw new BackupValidationException(
-                $"Backup schema {version} is newer than this application supports ({26}).");
-        // A publish requires exactly schema 26; other callers accept any version up to 26.
-        if (requireCurrentSchema && version != 26)
+                $"Backup schema {version} is newer than this application supports ({StoreSchema.CurrentVersion}).");
+        // A publish requires exactly the current schema; other callers accept any older version.
+        if (requireCurrentSchema && version != StoreSchema.CurrentVersion)
             throw new BackupValidationException(
-                $"The backup schema version {version} is not the current version {26}.");
+                $"The backup schema version {version} is not the current version {StoreSchema.CurrentVersion}.");
 
         var builder = new SqliteConnectionStringBuilder
         {
@@ -391,7 +391,7 @@ internal static class BackupInspector
         {
             // Tables absent from an older schema are skipped only when the current schema is not
             // required. Otherwise the count query throws for a missing table.
-            if (!requireCurrentSchema && version < 26 && !existing.Contains(table))
+            if (!requireCurrentSchema && version < StoreSchema.CurrentVersion && !existing.Contains(table))
                 continue;
             using var command = connection.CreateCommand();
             // Embedded double quotes are doubled so each manifest name stays one quoted

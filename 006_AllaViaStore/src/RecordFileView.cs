@@ -20,4 +20,4 @@ public sealed record RecordFileInfo(
 public sealed record RecordFileView(
     string Version,
     IReadOnlyList<RecordFileInfo> Files,
-    bool ContainsHistorical);
+    bool IsHistorical);
