@@ -328,14 +328,14 @@ public sealed class CalibrationEvidenceReport : IPrintableReport
             // from the record itself, not from the snapshot.
             using var snapshot = JsonDocument.Parse(correction.SnapshotJson);
             var values = snapshot.RootElement;
-            Line("Original calibration date", values.GetProperty("originalDate").GetString());
+            Line("Original calibration date", values.GetProperty("calibrationPerformedOn").GetString());
             Line("Corrected calibration date", record.PerformedOn);
             // Due dates are left off failed certificates here too, matching the earlier rule that
             // a failed certificate assigns no due date.
             if (!certificateFail)
             {
                 Line("Previous current due date", values.GetProperty("originalDueDate").GetString());
-                Line("Recalculated next due date", values.GetProperty("nextDueDate").GetString());
+                Line("Recalculated next due date", (values.TryGetProperty("correctedDueDate", out var corrected) ? corrected : values.GetProperty("recordedDueDate")).GetString());
             }
             Line("Requested by", correction.RequestedBy);
             Line("Date correction reason", correction.Reason);

@@ -169,7 +169,7 @@ internal static class AiDocument
     internal static async Task<AiDocumentText> ExtractIsolatedAsync(byte[] bytes, CancellationToken token, Action<int>? observeChild = null)
     {
         using var child = AiChildProcess.Start(
-            Path.Combine(AppContext.BaseDirectory, "AllaVia.Sidecar.exe"),
+            Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "AllaVia.Sidecar.exe" : "AllaVia.Sidecar"),
             ["--ai-extract"]);
         observeChild?.Invoke(child.Id);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);

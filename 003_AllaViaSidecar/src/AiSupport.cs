@@ -179,7 +179,7 @@ internal static partial class AiScannedDocument
     internal static async Task<FilePreview> RenderIsolatedAsync(byte[] bytes, string mimeType, int page, CancellationToken token)
     {
         using var child = AiChildProcess.Start(
-            Path.Combine(AppContext.BaseDirectory, "AllaVia.Sidecar.exe"),
+            Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "AllaVia.Sidecar.exe" : "AllaVia.Sidecar"),
             ["--ai-render", mimeType, page.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
         deadline.CancelAfter(TimeSpan.FromSeconds(25));

@@ -255,7 +255,7 @@ sealed partial class AppService : IDisposable
             var client = new LiveViewerClient(invitation);
             var info = client.ReadAsync(new { kind = "info" }, default).GetAwaiter().GetResult();
             viewerClient = client;
-            viewerShop = info.GetProperty("shop").GetString();
+            viewerShop = info.GetProperty("customerName").GetString();
             return info;
         }
         // Every remaining action needs an established connection.
@@ -306,8 +306,8 @@ sealed partial class AppService : IDisposable
                 dispositionVersion = document.TryGetProperty("dispositionVersion", out var disposition)
                     && disposition.ValueKind == System.Text.Json.JsonValueKind.String ? disposition.GetString() : null,
             }, cancellation.Token).GetAwaiter().GetResult();
-            var value = result.GetProperty("value");
-            int resultLength = value.GetProperty("length").GetInt32();
+            var value = result.GetProperty("result");
+            int resultLength = value.GetProperty("byteLength").GetInt32();
             string resultSha = value.GetProperty("sha256").GetString()!;
             string resultFilename = value.GetProperty("filename").GetString()!;
             string resultMime = value.GetProperty("mimeType").GetString()!;
@@ -317,7 +317,7 @@ sealed partial class AppService : IDisposable
             {
                 length = resultLength; sha = resultSha; filename = resultFilename; mime = resultMime;
             }
-            byte[] chunk = value.GetProperty("bytes").GetBytesFromBase64();
+            byte[] chunk = value.GetProperty("dataBase64").GetBytesFromBase64();
             // Rejects a total outside 1 byte to 25 MiB, any change in metadata, a reply offset
             // other than the bytes held, chunks outside 1 byte to 256 KiB, and any chunk that
             // would pass the declared length.
@@ -353,7 +353,7 @@ sealed partial class AppService : IDisposable
             Environment.GetEnvironmentVariable("ALLAVIA_TEST_HOOKS") == "1", keyText);
         // On the dedicated upload endpoint the license check is handed to the transfer, which
         // requires explicit consent; any other endpoint needs a valid license right now.
-        bool dedicatedEndpoint = endpoint.AbsoluteUri == "https://upload.allavia.com/";
+        bool dedicatedEndpoint = endpoint.AbsoluteUri == PhoneTransfer.ProductionOrigin;
         bool promisedVerification = parameters.TryGetProperty("licenseConsent", out var consent) &&
             consent.ValueKind == System.Text.Json.JsonValueKind.True;
         if (dedicatedEndpoint && !promisedVerification)

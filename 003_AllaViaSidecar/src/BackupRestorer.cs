@@ -65,8 +65,19 @@ internal static class BackupRestorer
         {
             safety = Path.Combine(directory, Path.GetFileNameWithoutExtension(target)
                 + $".before-restore-{DateTimeOffset.UtcNow:yyyyMMdd'T'HHmmss'Z'}.gkdb");
-            using (var writer = StoreWriter.Open(target, actor))
-                writer.Backup(safety, actor);
+            try
+            {
+                using (var writer = StoreWriter.Open(target, actor))
+                    writer.Backup(safety, actor);
+            }
+            catch (Exception exception) when (exception is StoreException or SqliteException)
+            {
+                // A damaged database cannot be opened for a snapshot, so its files are kept as
+                // they are.
+                SqliteConnection.ClearAllPools();
+                foreach (var suffix in new[] { "", "-wal" })
+                    if (File.Exists(target + suffix)) File.Copy(target + suffix, safety + suffix, overwrite: true);
+            }
         }
         var staged = Stage(preview, directory);
         try

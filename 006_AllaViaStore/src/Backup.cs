@@ -120,7 +120,7 @@ public static class BackupDestination
 
         string? root = Path.GetPathRoot(full);
         // Past this point the root is always a lettered form such as "C:\".
-        if (string.IsNullOrWhiteSpace(root) || root.Length < 2 || root[1] != ':')
+        if (string.IsNullOrWhiteSpace(root) || OperatingSystem.IsWindows() && (root.Length < 2 || root[1] != ':'))
             throw new BackupConfigurationException(
                 "The backup destination must be an absolute local, removable, or UNC path.");
 
@@ -161,7 +161,7 @@ public static class BackupDestination
         if (full.StartsWith(@"\\", StringComparison.Ordinal))
             return;
         string? root = Path.GetPathRoot(full);
-        if (string.IsNullOrWhiteSpace(root) || root.Length < 2 || root[1] != ':')
+        if (string.IsNullOrWhiteSpace(root) || OperatingSystem.IsWindows() && (root.Length < 2 || root[1] != ':'))
             throw new BackupConfigurationException("The stored backup destination is not an absolute path.");
         // An unreadable drive is let through here, so the later write fails instead.
         try

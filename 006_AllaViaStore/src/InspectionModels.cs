@@ -80,7 +80,8 @@ public sealed record CalibrationReadingInput
         EvaluatedResult = row.EvaluatedResult,
         LimitedUseMinimum = row.LimitedUseMinimum,
         LimitedUseMaximum = row.LimitedUseMaximum,
-        LimitedUseReason = row.LimitedUseReason
+        LimitedUseReason = row.LimitedUseReason,
+        Repeats = null!
     };
 }
 

@@ -49,7 +49,7 @@ public static partial class StoreReader
         using var read = connection.BeginTransaction(deferred: true);
 
         // Single throws unless the store holds exactly one shop revision row.
-        var revision = ReadRows<ShopRevision>(connection).Single();
+        var revision = ReadRows<ShopRevision>(connection, currentOnly: true).Single();
         // The date is taken in the shop's own time zone, and the register uses it to work out
         // status.
         var today = ShopClock.Today(revision.TimeZoneId);

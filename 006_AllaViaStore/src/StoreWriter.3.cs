@@ -93,7 +93,7 @@ public sealed partial class StoreWriter : IDisposable
         if(details is not null) InsertValidatedRow(transaction,action,details with{RevisionId=commandId+":detail",SupersedesRevisionId=details.RevisionId,CalibrationRevisionId=corrected.RevisionId,RequestSha256=requestHash,RevisionReason=input.Reason.Trim()});
         // A minimal record input carrying only the gage and the new date, for the helpers that
         // expect a CalibrationRecordInput.
-        var input2=new CalibrationRecordInput{GageUuid=context.Gage.GageUuid,PerformedOn=input.PerformedOn};
+        var input2=new CalibrationRecordInput{GageUuid=context.Gage.GageUuid,PerformedOn=input.PerformedOn,Readings=null!,Environment=null!};
         CopyCalibrationEvidence(transaction,action,previous,corrected,input2,true);
         // Standards are copied with fresh ids and no SupersedesRevisionId. Each copy therefore
         // starts its own entity rather than continuing the old one.

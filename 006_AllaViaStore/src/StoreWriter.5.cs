@@ -130,7 +130,9 @@ public sealed partial class StoreWriter : IDisposable
         var record = new CalibrationRecordInput
         {
             GageUuid = context.Gage.GageUuid,
-            PerformedOn = previous.PerformedOn
+            PerformedOn = previous.PerformedOn,
+            Readings = null!,
+            Environment = null!
         };
         CopyCalibrationEvidence(tx, action, previous, corrected, record, true);
         // Each standard copy gets a fresh ID used as revision, entity and external key, and no

@@ -29,28 +29,28 @@ public sealed partial class StoreWriter : IDisposable
             throw new InvalidStoreCommandException("The pick-list category is not supported.");
         }
 
-        // Every branch passes an identity change, so the row handed on differs from the current
-        // one only in its revision id, external key and superseded link. "owner" and "assignment"
-        // each accept more than one target type, and each branch tests its own target type.
+        // Every branch marks the copy retired or inactive, so the row handed on differs from the
+        // current one in that flag, its revision id, external key and superseded link. "owner"
+        // and "assignment" each accept more than one target type, and each branch tests its own.
         RegisterRow current = input.Category switch
         {
             "status" when input.TargetType == "status" => Retired(
                 ReadRequiredRevision<StatusDefinitionRevision>(input.RevisionId),
-                row => row),
+                row => row with { IsRetired = true }),
             "kind" or "measurement_unit" when input.TargetType == "pick_list_item" =>
-                Retired(ReadRequiredRevision<PickListItemRevision>(input.RevisionId), row => row),
+                Retired(ReadRequiredRevision<PickListItemRevision>(input.RevisionId), row => row with { IsRetired = true }),
             "owner" when input.TargetType == "person" =>
-                Retired(ReadRequiredRevision<PersonRevision>(input.RevisionId), row => row),
+                Retired(ReadRequiredRevision<PersonRevision>(input.RevisionId), row => row with { IsActive = false }),
             "calibrator" or "manufacturer" or "supplier" or "owner" when input.TargetType == "organization" =>
-                Retired(ReadRequiredRevision<OrganizationRevision>(input.RevisionId), row => row),
+                Retired(ReadRequiredRevision<OrganizationRevision>(input.RevisionId), row => row with { IsActive = false }),
             "assignment" when input.TargetType == "person" =>
-            Retired(ReadRequiredRevision<PersonRevision>(input.RevisionId), row => row),
+            Retired(ReadRequiredRevision<PersonRevision>(input.RevisionId), row => row with { IsActive = false }),
             "assignment" when input.TargetType == "place" =>
-            Retired(ReadRequiredRevision<PlaceRevision>(input.RevisionId), row => row),
+            Retired(ReadRequiredRevision<PlaceRevision>(input.RevisionId), row => row with { IsActive = false }),
             "storage_location" when input.TargetType == "place" =>
-            Retired(ReadRequiredRevision<PlaceRevision>(input.RevisionId), row => row),
+            Retired(ReadRequiredRevision<PlaceRevision>(input.RevisionId), row => row with { IsActive = false }),
             "assignment" when input.TargetType == "organization" =>
-            Retired(ReadRequiredRevision<OrganizationRevision>(input.RevisionId), row => row),
+            Retired(ReadRequiredRevision<OrganizationRevision>(input.RevisionId), row => row with { IsActive = false }),
             _ => throw new InvalidStoreCommandException("The pick-list term type is not supported.")
         };
 
