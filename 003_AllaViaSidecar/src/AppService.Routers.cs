@@ -116,8 +116,6 @@ internal sealed partial class AppService
             case "readStatusRule": return StoreReader.ReadStatusRule(path, RequiredString(parameters, "revisionId"));
             case "logo":
             {
-                if (UnlicensedSampleShop())
-                    throw new SidecarRequestException("Sample.IdentityLocked", SampleIdentityLockMessage);
                 byte[] bytes;
                 try { bytes = Convert.FromBase64String(RequiredString(parameters, "bytes")); }
                 catch (FormatException) { throw new SidecarRequestException("Logo.Invalid", "The logo file is not readable."); }

@@ -69,7 +69,7 @@ public static partial class StoreReader
                              (x.PerformedOn == input.PerformedOn || (x.PerformedOn < cal.PerformedOn) != (x.PerformedOn < input.PerformedOn))))
             throw new InvalidStoreCommandException("The correction would cross or tie another completed record, or a completed date is missing or in the future. Review the recorded work dates; nothing was changed.");
         var laterUnknown = ordered
-            .Where(x => x.PerformedOn > input.PerformedOn)
+            .Where(x => x.PerformedOn > input.PerformedOn && x.RevisionId != cal.RevisionId)
             .ToArray();
         if (laterUnknown.Any(x => x.Outcome is not ("Pass" or "Fail")))
             throw new InvalidStoreCommandException("A later completed calibration has an unknown result. Review that record before correcting this date.");

@@ -11,13 +11,9 @@ public sealed class Jobs10Tests
 {
     private static string TempFolder() => Directory.CreateTempSubdirectory("allavia-jobs10-").FullName;
 
-    /// <summary>A fresh practice copy of the Sample Shop (the bundle is built beside the sidecar once).</summary>
+    /// <summary>A fresh practice copy of the Sample Shop.</summary>
     private static JsonElement ResetSample(AppService service)
     {
-        var bundle = Path.Combine(AppContext.BaseDirectory, "SampleShop");
-        if (!File.Exists(Path.Combine(bundle, "sample-manifest.json")))
-            using (var process = Sidecar.StartProcess("--build-sample-shop", bundle))
-                Assert.True(process.WaitForExit(120_000) && process.ExitCode == 0);
         var context = Sidecar.Ok(service, "databaseAction", new { action = "resetSample", confirmed = true });
         Assert.True(context.GetProperty("isSample").GetBoolean());
         return context.GetProperty("examplesPaths");

@@ -16,15 +16,8 @@ public sealed class Jobs11Tests
     private static string RepoRoot([CallerFilePath] string file = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 
-    /// <summary>The training bundle the program copies the Sample Shop from, built once beside the sidecar.</summary>
-    private static string SampleBundle()
-    {
-        var bundle = Path.Combine(AppContext.BaseDirectory, "SampleShop");
-        if (!File.Exists(Path.Combine(bundle, "sample-manifest.json")))
-            using (var process = Sidecar.StartProcess("--build-sample-shop", bundle))
-                Assert.True(process.WaitForExit(120_000) && process.ExitCode == 0);
-        return bundle;
-    }
+    /// <summary>The training bundle the program copies the Sample Shop from (the build writes it).</summary>
+    private static string SampleBundle() => Path.Combine(AppContext.BaseDirectory, "SampleShop");
 
     private static JsonElement OpenSample(AppService service)
     {

@@ -283,9 +283,6 @@ public sealed class Jobs12Tests
     public void UnsavedDraftsMoveBetweenTwoStateFolders()
     {
         var bundle = Path.Combine(AppContext.BaseDirectory, "SampleShop");
-        if (!File.Exists(Path.Combine(bundle, "sample-manifest.json")))
-            using (var process = Sidecar.StartProcess("--build-sample-shop", bundle))
-                Assert.True(process.WaitForExit(120_000) && process.ExitCode == 0);
         using var first = Sidecar.NewService();
         var sample = Sidecar.Ok(first, "databaseAction", new { action = "openSample" });
         var database = sample.GetProperty("path").GetString()!;

@@ -34,8 +34,6 @@ public sealed class Jobs14Tests
     private static LiveViewerHost Share(string path) =>
         new("127.0.0.1", 0, new LiveViewerProjection(path).Read, () => true);
 
-    private static string Invitation(ViewerInvitation invitation) => invitation.Encode();
-
     [Fact]
     public void SharingIsRefusedWithoutALicenceAndStateAndStopAnswer()
     {
@@ -62,7 +60,7 @@ public sealed class Jobs14Tests
         using var viewer = Sidecar.NewService();
 
         Assert.Equal("Viewer.NotConnected", Sidecar.Error(viewer, "viewerAction", new { action = "query", query = new { kind = "gages" } }));
-        var info = Sidecar.Ok(viewer, "viewerAction", new { action = "connect", invitation = Invitation(host.Invitation) });
+        var info = Sidecar.Ok(viewer, "viewerAction", new { action = "connect", invitation = host.Invitation.Encode() });
         var shop = StoreReader.ReadCurrent<ShopRevision>(path).Single().DisplayName;
         Assert.Equal(shop, info.GetProperty("result").GetProperty("name").GetString());
         var state = Sidecar.Ok(viewer, "viewerAction", new { action = "state" });
@@ -109,7 +107,7 @@ public sealed class Jobs14Tests
         // The save dialog is a Windows part; the program's own hook takes its place.
         var access = new AttachmentAccess(Directory.CreateTempSubdirectory("allavia-cache-").FullName, chooseCopy: _ => target);
         using var viewer = new AppService(backupStateDirectory: Directory.CreateTempSubdirectory("allavia-state-").FullName, attachmentAccess: access);
-        Sidecar.Ok(viewer, "viewerAction", new { action = "connect", invitation = Invitation(host.Invitation) });
+        Sidecar.Ok(viewer, "viewerAction", new { action = "connect", invitation = host.Invitation.Encode() });
 
         var detail = Sidecar.Ok(viewer, "viewerAction", new { action = "query", query = new { kind = "calibration", id = calibration } }).GetProperty("result");
         var pdf = detail.GetProperty("documents").EnumerateArray().First(d => d.GetProperty("mimeType").GetString() == "application/pdf" && d.GetProperty("kind").GetString() == "calibration");
@@ -134,18 +132,21 @@ public sealed class Jobs14Tests
         using var sharing = Sidecar.NewService();
         var path = OpenSample(sharing).GetProperty("path").GetString()!;
         using var viewer = Sidecar.NewService();
-        var host = Share(path);
+        using var host = Share(path);
         var invitation = host.Invitation;
         var wrongToken = invitation with { Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)) };
         var otherCertificate = invitation with { Certificate = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("other"))) };
-        Assert.Equal("Viewer.Disconnected", Sidecar.Error(viewer, "viewerAction", new { action = "connect", invitation = Invitation(wrongToken) }));
-        Assert.Equal("Viewer.Disconnected", Sidecar.Error(viewer, "viewerAction", new { action = "connect", invitation = Invitation(otherCertificate) }));
+        Assert.Equal("Viewer.Disconnected", Sidecar.Error(viewer, "viewerAction", new { action = "connect", invitation = wrongToken.Encode() }));
+        Assert.Equal("Viewer.Disconnected", Sidecar.Error(viewer, "viewerAction", new { action = "connect", invitation = otherCertificate.Encode() }));
         Assert.Equal("Viewer.InvalidInvitation", Sidecar.Error(viewer, "viewerAction", new { action = "connect", invitation = "GKVIEW1.not-a-code" }));
-        Assert.Equal("Viewer.InvalidInvitation", Sidecar.Error(viewer, "viewerAction", new { action = "connect", invitation = Invitation(invitation with { Address = "8.8.8.8" }) }));
+        Assert.Equal("Viewer.InvalidInvitation", Sidecar.Error(viewer, "viewerAction", new { action = "connect", invitation = (invitation with { Address = "8.8.8.8" }).Encode() }));
         Assert.False(Sidecar.Ok(viewer, "viewerAction", new { action = "state" }).GetProperty("connected").GetBoolean());
 
-        // A good code connects; once sharing stops, the same code reads nothing more.
-        Sidecar.Ok(viewer, "viewerAction", new { action = "connect", invitation = Invitation(invitation) });
+        // A good code connects, and a refused code later leaves that connection in place.
+        Sidecar.Ok(viewer, "viewerAction", new { action = "connect", invitation = invitation.Encode() });
+        Assert.Equal("Viewer.Disconnected", Sidecar.Error(viewer, "viewerAction", new { action = "connect", invitation = wrongToken.Encode() }));
+        Assert.True(Sidecar.Ok(viewer, "viewerAction", new { action = "state" }).GetProperty("connected").GetBoolean());
+        // Once sharing stops, the same code reads nothing more.
         host.Dispose();
         Assert.Equal("Viewer.Disconnected", Sidecar.Error(viewer, "viewerAction", new { action = "query", query = new { kind = "gages" } }));
     }
