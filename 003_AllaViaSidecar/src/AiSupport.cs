@@ -230,6 +230,7 @@ internal sealed class AiChildProcess : IDisposable, IAsyncDisposable
     private readonly Task watcher;
     private long peak;
     private int disposed;
+    private CancellationToken stopping;
 
     private AiChildProcess(Process process, ulong? memoryLimit)
     {
@@ -274,6 +275,7 @@ internal sealed class AiChildProcess : IDisposable, IAsyncDisposable
     {
         token.ThrowIfCancellationRequested();
         var child = Start(path, arguments, memoryLimit, processors);
+        child.stopping = token;
         token.Register(child.Stop);
         return Task.FromResult(child);
     }
@@ -299,8 +301,15 @@ internal sealed class AiChildProcess : IDisposable, IAsyncDisposable
         catch (Exception exception) when (exception is OperationCanceledException or InvalidOperationException or System.ComponentModel.Win32Exception) { }
     }
 
-    /// <summary>Completes when the process exits; the token's cancellation throws.</summary>
-    internal async Task ExitedBeforeAsync(CancellationToken token) => await process.WaitForExitAsync(token);
+    /// <summary>
+    /// Completes when the process exits; the token's cancellation throws, and so does an exit
+    /// caused by cancelling the token the process was started with.
+    /// </summary>
+    internal async Task ExitedBeforeAsync(CancellationToken token)
+    {
+        await process.WaitForExitAsync(token);
+        stopping.ThrowIfCancellationRequested();
+    }
 
     internal Task WaitAsync(CancellationToken token) => process.WaitForExitAsync(token);
 

@@ -188,7 +188,7 @@ internal sealed partial class AppService : IDisposable
         {
             try
             {
-                if (action == "install") AiReply.Result(job, await LocalAiInstaller.InstallAsync(aiPack, sourceDirectory, percent => job.Message = $"Installing {percent}%", job.Cancellation.Token));
+                if (action == "install") AiReply.Result(job, await LocalAiInstaller.InstallAsync(aiPack, sourceDirectory, message => job.Message = message, job.Cancellation.Token));
                 else if (action == "help")
                     AiReply.Result(job, await aiPack.AnswerAsync(new LocalAiRequest(question, advice), message => job.Message = message, job.Cancellation.Token));
                 else AiReply.Result(job, await aiPack.ReadCertificateAsync(Path.GetFileNameWithoutExtension(context), mimeType!, file!, page => job.Message = page, job.Cancellation.Token, readPageNumber));

@@ -9,19 +9,9 @@ namespace AllaVia.Tests;
 /// <summary>Issue 14: the live read-only viewer (viewerAction) between two sidecars on 127.0.0.1.</summary>
 public sealed class Jobs14Tests
 {
-    /// <summary>The training bundle the program copies the Sample Shop from, built once beside the sidecar.</summary>
-    private static string SampleBundle()
-    {
-        var bundle = Path.Combine(AppContext.BaseDirectory, "SampleShop");
-        if (!File.Exists(Path.Combine(bundle, "sample-manifest.json")))
-            using (var process = Sidecar.StartProcess("--build-sample-shop", bundle))
-                Assert.True(process.WaitForExit(120_000) && process.ExitCode == 0);
-        return bundle;
-    }
-
     private static JsonElement OpenSample(AppService service)
     {
-        SampleBundle();
+        // The build writes the Sample Shop bundle beside the sidecar (AllaVia.Tests.csproj).
         var context = Sidecar.Ok(service, "databaseAction", new { action = "openSample" });
         Assert.True(context.GetProperty("isSample").GetBoolean());
         return context;
