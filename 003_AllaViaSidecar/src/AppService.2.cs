@@ -26,11 +26,6 @@ namespace AllaVia.Sidecar;
 internal sealed partial class AppService : IDisposable
 {
     /// <summary>
-    /// Counts successful database opens. OpenStore increments it only after the shop check passes
-    /// and the new path is recorded.
-    /// </summary>
-
-    /// <summary>
     /// Dispatches one AI request by its action string. The read-only actions (state, notices,
     /// choosePack, openReference) return at once. The enable, status and cancel actions change or
     /// inspect the current job. The help, certificate and install actions validate their input,

@@ -136,7 +136,7 @@ internal sealed partial class AppService : IDisposable
     }
     private void DemandReminderAdministrator()
     {
-        // Unlike the other reads in this class, access here is read with domainUsable true.
+        // Unlike the other reads in this class, access here is read with includeAccounts true.
         var account = CurrentAccount(); var access = StoreReader.ReadAccessState(RequireOpenStorePath(), includeAccounts: true);
         // An invalidated session is refused even when the account would otherwise be allowed.
         if (sessionInvalidated || !ReminderAdministration.Allowed(access, account)) throw new SidecarRequestException("Access.AdministratorRequired", "Your shop's authorized administrator must manage email connections and recipients.");

@@ -120,7 +120,7 @@ internal sealed partial class AppService : IDisposable
         // access, and the business rules' CanAdminister verdict for this account and mode.
         var administrator = !IsSampleStore && !sessionInvalidated && state.Configured
             && state.BusinessRules.CanAdminister(account, state.Mode);
-        // When the caller is an administrator, state is re-read with authoritative: true, so the
+        // When the caller is an administrator, state is re-read with includeAccounts: true, so the
         // accounts and rules returned are the ones CurrentAccount checks against.
         if (administrator) state = StoreReader.ReadAccessState(RequireOpenStorePath(), includeAccounts: true);
         return new

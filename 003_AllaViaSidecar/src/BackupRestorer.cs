@@ -24,7 +24,7 @@ internal static class BackupRestorer
             var version = StoreFileValidation.ValidateForOpen(path);
             var shop = BackupInspector.ReadCurrentShopName(path)
                 ?? throw new SidecarRequestException("Backup.ValidationFailed", "The backup holds no shop.");
-            var hash = Hash(path);
+            var hash = BackupPublisher.HashFile(path);
             // BackupPublisher writes "<hash>  <name>" beside each backup; a copy that no longer
             // matches it is refused.
             var checksum = path + ".sha256";
@@ -144,7 +144,7 @@ internal static class BackupRestorer
                 input.CopyTo(output);
                 output.Flush(true);
             }
-            if (!StringComparer.OrdinalIgnoreCase.Equals(Hash(staged), preview.Sha256))
+            if (!StringComparer.OrdinalIgnoreCase.Equals(BackupPublisher.HashFile(staged), preview.Sha256))
                 throw new SidecarRequestException("Backup.ValidationFailed",
                     "The restored copy did not match the reviewed backup. Nothing was replaced.");
             return staged;
@@ -154,11 +154,5 @@ internal static class BackupRestorer
             if (File.Exists(staged)) File.Delete(staged);
             throw;
         }
-    }
-
-    private static string Hash(string path)
-    {
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        return Convert.ToHexStringLower(SHA256.HashData(stream));
     }
 }

@@ -49,21 +49,6 @@ internal static class DueReminderTask
     /// <summary>Deletes the task through the Task Scheduler COM service; a missing task is ignored.</summary>
     internal static void Remove(string directory)
     {
-        if (!OperatingSystem.IsWindows())
-        {
-            // Without the Task Scheduler COM service the task is deleted through schtasks, which
-            // Configure registered it with; an absent task is ignored as below.
-            var start = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "schtasks.exe")) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string value in new[] { "/Delete", "/TN", DueReminderState.TaskName(directory), "/F" }) start.ArgumentList.Add(value);
-            using var process = Process.Start(start) ?? throw new IOException("Windows Task Scheduler did not start.");
-            var output = process.StandardOutput.ReadToEndAsync();
-            var error = process.StandardError.ReadToEndAsync();
-            process.WaitForExit();
-            Task.WaitAll(output, error);
-            if (process.ExitCode != 0 && !error.Result.Contains("cannot find the file", StringComparison.OrdinalIgnoreCase))
-                throw new IOException("Windows refused to remove the reminder schedule. Check Task Scheduler.");
-            return;
-        }
         object? service = null;
         object? folder = null;
         try

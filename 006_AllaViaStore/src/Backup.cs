@@ -119,7 +119,7 @@ public static class BackupDestination
             return full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
         string? root = Path.GetPathRoot(full);
-        // Past this point the root is always a lettered form such as "C:\".
+        // On Windows, past this point the root is always a lettered form such as "C:\".
         if (string.IsNullOrWhiteSpace(root) || OperatingSystem.IsWindows() && (root.Length < 2 || root[1] != ':'))
             throw new BackupConfigurationException(
                 "The backup destination must be an absolute local, removable, or UNC path.");

@@ -114,15 +114,10 @@ public static partial class StoreReader
                         humanGageId));
                 }
             }
-            // The count is taken before the RestrictedOnly filter. A calibration whose only
-            // standards are filtered out therefore still counts as having standards.
             if (calibrationUses.Count == 0)
             {
                 calibrationsWithoutStandards++;
             }
-            // With RestrictedOnly off every use is kept. With it on, a use is kept only when its
-            // restricted-limited reason, owner and storage address all pass
-            // AccessPasswords.HasValue; two out of three is not enough.
             uses.AddRange(calibrationUses);
         }
         // Single throws unless exactly one current shop revision exists.

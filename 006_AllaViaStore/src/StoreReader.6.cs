@@ -121,7 +121,7 @@ public static partial class StoreReader {
     for (var entry = current; entry is not null; entry = entry.SupersedesRevisionId is null ? null :
       transactions.Single(t => t.RevisionId == entry.SupersedesRevisionId)) history.Add(entry);
     return (gage, new CustodyView(uuid, gage.HumanGageId, current?.RevisionId, checkout,
-      statusDefinition?.Name, dueDate, state, blockReason, history, legacy, usage.Summary));
+      statusDefinition?.Name, dueDate, state, blockReason, history, legacy, usage.Summary, reasons));
   }
 
   /// <summary>

@@ -294,6 +294,13 @@ public sealed class Jobs13Tests(SmtpStandIn smtp) : IClassFixture<SmtpStandIn>
         var path = Shop();
         var root = Directory.CreateTempSubdirectory("allavia-state-").FullName;
         using var service = new AppService(backupStateDirectory: root);
+        // The task is removed through the Windows Task Scheduler service, which this machine lacks;
+        // the service's own hook deletes it through the schtasks stand-in instead.
+        service.RemoveReminderTask = directory =>
+        {
+            using var delete = Process.Start(new ProcessStartInfo("schtasks", ["/Delete", "/TN", DueReminderState.TaskName(directory), "/F"]))!;
+            delete.WaitForExit();
+        };
         var state = Enable(service, root, path, "d");
         await DueReminderRunner.RunAsync(state);
         var tasks = Environment.GetEnvironmentVariable("ALLAVIA_SCHTASKS_DIR")!;

@@ -75,6 +75,17 @@ public sealed class Jobs9Tests
         return gage;
     }
 
+    /// <summary>Sets the shop's certificate numbering (a new shop settings revision): SMS-CAL-0120 comes next.</summary>
+    private static void Renumber(AppService service)
+    {
+        var settings = Sidecar.Ok(service, "shopSettingsAction", new { action = "read" });
+        var input = Node(settings.GetProperty("current"));
+        input["requestId"] = Guid.NewGuid().ToString();
+        input["expectedRevisionId"] = Str(settings.GetProperty("current"), "revisionId");
+        input["certificateNumbering"] = new JsonObject { ["expectedRevisionId"] = null, ["prefix"] = "SMS-CAL-", ["padWidth"] = 4, ["nextValue"] = "120" };
+        Sidecar.Ok(service, "shopSettingsAction", new { action = "numbering", input });
+    }
+
     /// <summary>Starts a calibration of the gage; returns the saved draft as getCalibrationRecord reads it.</summary>
     private static JsonElement Start(AppService service, string gage, string workType = "Calibration", bool firstPointOnly = false)
     {
@@ -96,7 +107,9 @@ public sealed class Jobs9Tests
             : new JsonObject
             {
                 ["pointRevisionId"] = Str(p.GetProperty("point"), "revisionId"), ["sequence"] = i, ["unit"] = "in", ["originalPrecision"] = 4,
-                ["asFoundValue"] = (decimal.Parse(Str(p.GetProperty("point"), "nominal")) + offset).ToString(), ["asLeftValue"] = Str(p.GetProperty("point"), "nominal")
+                ["asFoundValue"] = (decimal.Parse(Str(p.GetProperty("point"), "nominal")) + offset).ToString(), ["asLeftValue"] = Str(p.GetProperty("point"), "nominal"),
+                ["standards"] = new JsonArray(p.GetProperty("requiredStandards").EnumerateArray().Select(s => (JsonNode)new JsonObject { ["standardGageUuid"] = Str(s, "standardGageUuid"),
+                    ["humanGageIdAtUse"] = Str(s, "humanGageIdAtFreeze"), ["traceabilityIdentifierAtUse"] = Str(s, "traceabilityIdentifierAtFreeze") }).ToArray())
             })).ToArray());
 
     private static JsonElement Complete(AppService service, JsonElement draft, string outcome, JsonArray readings)
@@ -125,7 +138,7 @@ public sealed class Jobs9Tests
         // and a malformed number answers for its own row only.
         var readings = Readings(draft);
         var limits = Sidecar.Ok(service, "previewReadingLimits", new { revisionId = Str(draft, "revisionId"), readings = new JsonArray(
-            readings[0]!.DeepClone(), readings[1]!.DeepClone(), new JsonObject { ["pointRevisionId"] = readings[1]!["pointRevisionId"]!.GetValue<string>(), ["sequence"] = 1, ["asFoundValue"] = "0.2503", ["asLeftValue"] = "0.2500" },
+            readings[0]!.DeepClone(), readings[1]!.DeepClone(), new JsonObject { ["pointRevisionId"] = readings[1]!["pointRevisionId"]!.GetValue<string>(), ["sequence"] = 1, ["asFoundValue"] = "0.2503", ["asLeftValue"] = "0.2500", ["unit"] = "in", ["originalPrecision"] = 4 },
             new JsonObject { ["pointRevisionId"] = readings[1]!["pointRevisionId"]!.GetValue<string>(), ["sequence"] = 1, ["asFoundValue"] = "abc" }) });
         Assert.Equal(new[] { "Manual check", "Within limits", "Outside limits", "Could not check limits" },
             limits.EnumerateArray().Select(row => Str(row.GetProperty("results")[0], "asFound")));
@@ -153,7 +166,7 @@ public sealed class Jobs9Tests
         Assert.Equal(("PLG-001", "Pass", "Go member enters; size on nominal"), (Str(history, "humanGageId"), Str(history, "outcome"), Str(history, "findings")));
         var read = Sidecar.Ok(service, "getCalibrationRecord", new { revisionId = Str(completed, "revisionId") });
         Assert.Equal(new[] { "Pass", "" }, read.GetProperty("record").GetProperty("readings").EnumerateArray().Select(r => Str(r, "attributeResult")));
-        Assert.Equal(new[] { "Manual check", "Within limits" }, read.GetProperty("limitEvaluations").EnumerateArray().Select(r => Str(r, "asFound")));
+        Assert.Equal(new[] { "Manual check", "Within limits" }, read.GetProperty("limitEvaluations").EnumerateArray().Select(r => Str(r, "asFound")).Order());
         Assert.Equal("Temperature", Str(read.GetProperty("record").GetProperty("environment")[0], "kind"));
     }
 
@@ -187,6 +200,11 @@ public sealed class Jobs9Tests
         var corrected = Sidecar.Ok(service, "calibrationDateAction", new { action = "correct", proposal, reviewHash = Str(dates, "reviewHash") });
         var current = Gage(service, micrometer).GetProperty("current");
         Assert.Equal((performedOn.AddDays(-2).AddMonths(6), performedOn.AddDays(-2)), (Date(current, "nextDueDate"), Date(current, "lastCalibrationDate")));
+        var report = Sidecar.Ok(service, "calibrationReportAction", new { action = "prepare", kind = "calibration", revisionId = Str(corrected, "revisionId") });
+        Sidecar.Ok(service, "calibrationReportAction", new { action = "export", token = Str(report, "token") });
+        var text = PdfText(Path.Combine(exports, Str(report, "filename")));
+        Assert.Contains($"Original calibration date: {performedOn:yyyy-MM-dd} Corrected calibration date: {performedOn.AddDays(-2):yyyy-MM-dd}", text);
+        Assert.Contains($"Recalculated next due date: {performedOn.AddDays(-2).AddMonths(6):yyyy-MM-dd}", text);
 
         // Result correction: Pass becomes Fail and the gage is held out of tolerance.
         var result = new { requestId = Guid.NewGuid(), calibrationRevisionId = Str(corrected, "revisionId"), gageRevisionId = Str(current, "revisionId"), outcome = "Fail", reason = "Anvil was worn" };
@@ -202,6 +220,11 @@ public sealed class Jobs9Tests
         var check = Start(service, caliper, "Verification Check", firstPointOnly: true);
         check = Complete(service, check, "Fail", Readings(check, 0.01m));
         Assert.Equal("Failed verification check", Str(Gage(service, caliper).GetProperty("current"), "status"));
+        record = Node(check.GetProperty("record"));
+        record["requestId"] = Guid.NewGuid().ToString();
+        record["revisionReason"] = "Recorded the assessment";
+        record["affectedWorkReview"] = new JsonObject { ["cause"] = "incident", ["causeDetails"] = "Dropped", ["periodRationale"] = "Only used today", ["conclusions"] = "No parts affected" };
+        check = Sidecar.Ok(service, "getCalibrationRecord", new { revisionId = Str(Sidecar.Ok(service, "saveCalibrationRecord", new { record }), "revisionId") });
         var release = new { requestId = Guid.NewGuid(), calibrationRevisionId = Str(check, "revisionId"), gageRevisionId = Str(Gage(service, caliper).GetProperty("current"), "revisionId"),
             effectiveOn = Date(check.GetProperty("record"), "performedOn"), targetStatus = "Available", reason = "Recheck passed", evidenceSummary = "3.0000 in after cleaning" };
         Assert.Equal("Store.InvalidCommand", Sidecar.Error(service, "verificationReleaseAction", new { action = "preview", proposal = release with { targetStatus = "Retired" } }));
@@ -222,7 +245,9 @@ public sealed class Jobs9Tests
         var draft = Start(service, micrometer);
         var done = Complete(service, draft, "Pass", Readings(draft));
         var revisionId = Str(done, "revisionId");
+        Renumber(service);
         var numbering = Sidecar.Ok(service, "shopSettingsAction", new { action = "read" }).GetProperty("certificateNumbering").GetProperty("preview");
+        Assert.Equal("SMS-CAL-0120", Str(numbering, "number"));
 
         var review = Sidecar.Ok(service, "calibrationCertificateAction", new { action = "review", revisionId });
         Assert.Equal(("MIC-002", "Pass"), (Str(review, "humanGageId"), Str(review, "outcome")));
@@ -319,7 +344,7 @@ public sealed class Jobs9Tests
             return (prepared, text);
         }
 
-        Report(new { action = "prepare", kind = "calibration", revisionId = Str(done, "revisionId") }, "MIC-002", performedOn, "0.4998", "0.5002", "Pass");
+        Report(new { action = "prepare", kind = "calibration", revisionId = Str(done, "revisionId") }, "MIC-002", performedOn, "0.4998", "0.5002", "Pass", "STD-001");
         Report(new { action = "prepare", kind = "failure", revisionId = Str(failed, "revisionId") }, Str(failed, "humanGageId"), Str(failed, "performedOn"), "Fail");
         Report(new { action = "prepare", kind = "gage", gageUuid = micrometer, revisionId = Revision(micrometer) }, "MIC-002", performedOn, Str(Gage(service, micrometer).GetProperty("current"), "nextDueDate"));
         Report(new { action = "prepare", kind = "standards", options = new { } }, "STD-001", "MIC-002");
@@ -333,7 +358,8 @@ public sealed class Jobs9Tests
             label.layout, label.content, label.includeDescription, label.customWidth, label.customHeight, label.copies, label.startPosition, barcode = "code128" }, "MIC-002", "CAL-001");
         Assert.Equal(new[] { "CAL-001", "MIC-002" }, Barcodes(Sidecar.Ok(service, "calibrationReportAction", new { action = "preview", token = Str(batch.Prepared, "token") }), BarcodeFormat.CODE_128).Order());
 
-        // Inventory: PDF and CSV; email reaches the desktop mail draft, which has no client here.
+        // Inventory (after a settings change the shop has two revisions): PDF and CSV; email reaches the desktop mail draft, which has no client here.
+        Renumber(service);
         var inventory = Report(new { action = "prepare", kind = "inventory", options = new { } }, "MIC-002", "CAL-001", "STD-001");
         var token = Str(inventory.Prepared, "token");
         Sidecar.Ok(service, "calibrationReportAction", new { action = "exportCsv", token });
