@@ -3,30 +3,28 @@ using System.Text.Json;
 namespace AllaVia.Store;
 
 /// <summary>
-/// Keeps a ledger of the backups published into a destination folder and prunes the oldest ones
-/// of the same store beyond the retention count. Only files the ledger lists for that store, still
-/// carrying a published backup name and their recorded hash, are ever deleted.
+/// Writes a .retention.json receipt beside each published backup and prunes the oldest receipted
+/// backups of the same store beyond the retention count. Copies without a receipt, copies changed
+/// since their receipt and copies of other stores are left alone.
 /// </summary>
 internal static class BackupRetention
 {
-    private const string LedgerName = "AllaVia-backup-ledger.json";
+    private const string ReceiptSuffix = ".retention.json";
 
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
-    internal sealed record Entry(string Source, string Filename, string Sha256, DateTimeOffset PublishedUtc);
+    internal sealed record Receipt(string Source, string Sha256, DateTimeOffset PublishedUtc);
 
-    /// <summary>Adds one published backup of the source store to its destination's ledger.</summary>
+    /// <summary>Writes the receipt of one published backup of the source store.</summary>
     internal static void Record(string sourcePath, string finalPath, string sha256, DateTimeOffset attemptUtc)
     {
-        var directory = Path.GetDirectoryName(Path.GetFullPath(finalPath))!;
-        var entries = Load(directory).ToList();
-        entries.Add(new Entry(Path.GetFullPath(sourcePath), Path.GetFileName(finalPath), sha256, attemptUtc.ToUniversalTime()));
-        Save(directory, entries);
+        var receipt = new Receipt(Path.GetFullPath(sourcePath), sha256, attemptUtc.ToUniversalTime());
+        File.WriteAllText(finalPath + ReceiptSuffix, JsonSerializer.Serialize(receipt, Options), new System.Text.UTF8Encoding(false));
     }
 
     /// <summary>
-    /// Deletes this store's oldest recorded backups (and their .sha256 receipts) so that at most
-    /// retentionCount remain. Zero keeps every backup; the just-published file is always kept.
+    /// Deletes this store's oldest receipted backups (with their .sha256 and receipt files) so that
+    /// at most retentionCount remain. Zero keeps every backup; the just-published file is always kept.
     /// </summary>
     internal static void Prune(string sourcePath, string destinationDirectory, int retentionCount, string keepPath)
     {
@@ -34,61 +32,32 @@ internal static class BackupRetention
         if (retentionCount == 0) return;
         var source = Path.GetFullPath(sourcePath);
         var keep = Path.GetFileName(keepPath);
-        var entries = Load(destinationDirectory).ToList();
-        // Entries whose file is gone are dropped from the ledger; they no longer count.
-        entries.RemoveAll(entry => !File.Exists(Path.Combine(destinationDirectory, entry.Filename)));
-        var mine = entries
-            .Where(entry => string.Equals(entry.Source, source, StringComparison.OrdinalIgnoreCase)
-                && BackupFilename.IsPublishedBackupName(entry.Filename))
-            .OrderByDescending(entry => entry.PublishedUtc)
-            .ThenByDescending(entry => entry.Filename, StringComparer.Ordinal)
-            .ToList();
+        var mine = new List<(string Filename, Receipt Receipt)>();
+        foreach (var receiptPath in Directory.EnumerateFiles(destinationDirectory, "*" + ReceiptSuffix))
+        {
+            var filename = Path.GetFileName(receiptPath)[..^ReceiptSuffix.Length];
+            if (!BackupFilename.IsPublishedBackupName(filename) || !File.Exists(Path.Combine(destinationDirectory, filename))) continue;
+            Receipt? receipt;
+            try { receipt = JsonSerializer.Deserialize<Receipt>(File.ReadAllText(receiptPath), Options); }
+            catch (JsonException) { continue; }
+            if (receipt is not null && string.Equals(receipt.Source, source, StringComparison.OrdinalIgnoreCase))
+                mine.Add((filename, receipt));
+        }
         // The just-published file counts first, then the newest others until the count is reached.
         var survivors = new HashSet<string>(StringComparer.Ordinal) { keep };
-        foreach (var entry in mine)
+        foreach (var (filename, _) in mine.OrderByDescending(m => m.Receipt.PublishedUtc).ThenByDescending(m => m.Filename, StringComparer.Ordinal))
         {
             if (survivors.Count >= retentionCount) break;
-            survivors.Add(entry.Filename);
+            survivors.Add(filename);
         }
-        foreach (var entry in mine.Where(entry => !survivors.Contains(entry.Filename)))
+        foreach (var (filename, receipt) in mine.Where(m => !survivors.Contains(m.Filename)))
         {
-            var path = Path.Combine(destinationDirectory, entry.Filename);
-            // A file replaced since it was recorded is not ours to delete.
-            if (!string.Equals(BackupPublisher.HashFile(path), entry.Sha256, StringComparison.OrdinalIgnoreCase)) continue;
+            var path = Path.Combine(destinationDirectory, filename);
+            // A file replaced since its receipt was written is not ours to delete.
+            if (!string.Equals(BackupPublisher.HashFile(path), receipt.Sha256, StringComparison.OrdinalIgnoreCase)) continue;
             File.Delete(path);
             File.Delete(path + ".sha256");
-            entries.Remove(entry);
-        }
-        Save(destinationDirectory, entries);
-    }
-
-    private static IReadOnlyList<Entry> Load(string directory)
-    {
-        var path = Path.Combine(directory, LedgerName);
-        if (!File.Exists(path)) return [];
-        try
-        {
-            return JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(path), Options) ?? [];
-        }
-        catch (JsonException exception)
-        {
-            throw new BackupValidationException("The backup ledger in the destination could not be read.", exception);
-        }
-    }
-
-    private static void Save(string directory, IReadOnlyList<Entry> entries)
-    {
-        var path = Path.Combine(directory, LedgerName);
-        // Written beside the ledger and moved over it, so a reader never sees a partial ledger.
-        var temporaryPath = path + ".new-" + Guid.NewGuid().ToString("N");
-        try
-        {
-            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(entries, Options), new System.Text.UTF8Encoding(false));
-            File.Move(temporaryPath, path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temporaryPath)) File.Delete(temporaryPath);
+            File.Delete(path + ReceiptSuffix);
         }
     }
 }
