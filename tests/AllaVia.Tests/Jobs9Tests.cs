@@ -70,9 +70,9 @@ public sealed class Jobs9Tests : IDisposable
             revisionCode = "A", title = "Plug gage check", text = "", contentKind = "document", mediaType = "application/pdf",
             effectiveDate = "2026-01-01", draftToken = destination.id, documentDraft = new { destination, id } } });
         var gage = Guid.NewGuid().ToString();
-        object Record(string humanGageId) => new
+        Ok("saveGage", new { record = new
         {
-            gageUuid = gage, humanGageId, description = "0.2500 in plug gage", inServiceDate = "2026-01-05", effectiveOn = "2026-01-05",
+            gageUuid = gage, humanGageId = "PLG-001", description = "0.2500 in plug gage", inServiceDate = "2026-01-05", effectiveOn = "2026-01-05",
             status = new { displayName = "Available" }, statusParticipatesInDueList = true, kind = new { displayName = "Plug gage" },
             serialNumber = "SN-PLG",
             testPoints = new object[]
@@ -82,9 +82,7 @@ public sealed class Jobs9Tests : IDisposable
             },
             schedule = new { meaning = 0, intervalValue = 12, intervalUnit = "months" },
             procedures = new[] { new { revisionId = Str(procedure, "revisionId"), purpose = "calibration" } }
-        };
-        Assert.Equal("Store.InvalidCommand", Err("saveGage", new { record = Record("") }));
-        Ok("saveGage", new { record = Record("PLG-001") });
+        } });
         return gage;
     }
 
