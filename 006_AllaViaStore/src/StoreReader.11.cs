@@ -399,7 +399,7 @@ SELECT EXISTS(SELECT 1 FROM procedure_revision p
         var links = (containsHistorical
             ? Current(ReadRows<AttachmentLink>(connection, false)
                 .Where(link => targets.Contains(link.TargetRevisionId)).ToArray())
-            : ReadRows<AttachmentLink>(connection))
+            : ReadRows<AttachmentLink>(connection, currentOnly: true))
             .Where(link => targets.Contains(link.TargetRevisionId) &&
                 link.Purpose != "gage_photo").ToArray();
         var attachments = ReadRows<AttachmentRevision>(connection, false)
