@@ -274,7 +274,8 @@ namespace Windows.Graphics.Imaging
             this.stream = stream;
         }
 
-        public static Guid PngEncoderId { get; } = new("1b7cfaf4-713f-473c-bbcd-6137425faeaf");
+        // The stand-in's own id for its PNG encoder; callers only hand it back to CreateAsync.
+        public static Guid PngEncoderId { get; } = Guid.NewGuid();
 
         public static IAsyncOperation<BitmapEncoder> CreateAsync(Guid encoderId, InMemoryRandomAccessStream stream)
         {
