@@ -142,13 +142,9 @@ public static partial class StoreReader
                 .SingleOrDefault(d => d.CalibrationRevisionId == revisionId)?.ToInput(),
             Environment = Child<EnvironmentObservation>("calibration_revision_id=$revision")
                 .Select(e => new CalibrationEnvironmentInput(e.Kind, e.Value, e.Unit, e.Note)).ToArray(),
-            Readings = readings.Select(r => new CalibrationReadingInput
+            Readings = readings.Select(r => CalibrationReadingInput.FromReading(r) with
             {
-                PointRevisionId = r.CalibrationPlanPointRevisionId, ReadingRevisionId = r.RevisionId, Sequence = r.Sequence,
-                AsFoundValue = r.AsFoundValue, AsLeftValue = r.AsLeftValue, AttributeResult = r.AttributeResult ?? "",
                 AttributeReadings = attributes.GetValueOrDefault((r.RevisionId, (int?)null))?.ToInput(),
-                OriginalPrecision = r.OriginalPrecision, Unit = r.Unit, EvaluatedResult = r.EvaluatedResult,
-                LimitedUseMinimum = r.LimitedUseMinimum, LimitedUseMaximum = r.LimitedUseMaximum, LimitedUseReason = r.LimitedUseReason,
                 Repeats = repeats.Where(p => p.ReadingRevisionId == r.RevisionId).OrderBy(p => p.RepeatNumber)
                     .Select(p => new CalibrationRepeatInput(p.RepeatNumber, p.AsFoundValue, p.AsLeftValue, p.AttributeResult ?? "")
                     { AttributeReadings = attributes.GetValueOrDefault((r.RevisionId, p.RepeatNumber))?.ToInput() }).ToArray(),
