@@ -540,7 +540,7 @@ internal static class SampleShopData
                     {
                         ["key"] = "id", ["id"] = "label",
                         ["description"] = "description", ["serial"] = "serial",
-                        ["nextDue"] = "due", ["intervalValue"] = "interval",
+                        ["nextDue"] = "due", ["interval"] = "interval",
                         ["intervalUnit"] = "unit"
                     }
                 },

@@ -118,7 +118,9 @@ public static partial class StoreReader
             {
                 calibrationsWithoutStandards++;
             }
-            uses.AddRange(calibrationUses);
+            // The counts above are taken before the filter, so a calibration hidden by the search
+            // still counts as selected and supported.
+            uses.AddRange(calibrationUses.Where(item => MatchesStandard(item, options)));
         }
         // Single throws unless exactly one current shop revision exists.
         return new StandardsTraceabilitySnapshot(
@@ -127,6 +129,19 @@ public static partial class StoreReader
             matchingCalibrations.Length,
             calibrationsWithoutStandards,
             uses);
+    }
+
+    // Earlier versions pass only with IncludeEarlier. An empty query keeps every use; otherwise
+    // the standard ID, traceability number or certificate must contain it, ignoring case, or it
+    // must be the standard's record number, which finds the standard even if its ID changed.
+    static bool MatchesStandard(StandardUseEvidence item, StandardsTraceabilityOptions options)
+    {
+        var query = options.Query ?? "";
+        var standard = item.Standard;
+        return (options.IncludeEarlier || item.IsCurrent) && (query.Length == 0
+            || new[] { standard.HumanGageIdAtUse, standard.TraceabilityIdentifierAtUse, standard.CertificateNumberAtUse }
+                .Any(text => text?.Contains(query, StringComparison.OrdinalIgnoreCase) == true)
+            || standard.StandardGageUuid is { } uuid && Guid.TryParse(query, out var record) && uuid == record);
     }
 
     public static StatusRuleView ReadStatusRule(

@@ -194,7 +194,7 @@ public static partial class StoreReader
         // Each request is shown with its decision, and matches the current evidence while it still
         // names the current gage revision and the calibration's files version.
         var decisions = ReadRows<ManagerApprovalDecision>(connection).ToDictionary(d => d.RequestRevisionId);
-        var filesVersion = ReadRecordFiles(connection, "calibration", revisionId, false, false).Version;
+        var filesVersion = ReadRecordFiles(connection, "calibration", revisionId, false, true).Version;
         ApprovalHistoryView ApprovalView(ManagerApprovalRequest a) => new(a, decisions.GetValueOrDefault(a.RevisionId),
             a.GageRevisionId == currentGage.RevisionId && a.FilesVersion == filesVersion);
         // Frozen gage ID and description fall back to the gage's own values when not frozen. The

@@ -204,7 +204,11 @@ public sealed class Jobs10Tests
         Assert.Equal(12, created.GetProperty("mappedCounts").GetProperty("GageRevision").GetInt32());
         var register = StoreReader.ReadGageRegister(target, DateOnly.FromDateTime(DateTime.Today));
         Assert.Equal(Enumerable.Range(1, 12).Select(i => $"LEG-{i:000}"), register.Rows.Select(r => r.HumanGageId).Order());
-        Assert.Equal(12, StoreReader.ReadSnapshot(target).Calibrations.Count);
+        var snapshot = StoreReader.ReadSnapshot(target);
+        Assert.Equal(12, snapshot.Calibrations.Count);
+        // The practice mapping's interval amount is kept beside its unit for review.
+        var amount = snapshot.CustomFieldDefinitions.Single(d => d.Name == "Interval amount (source; not activated)");
+        Assert.Equal(Enumerable.Repeat("6", 12), snapshot.CustomFieldValues.Where(v => v.DefinitionRevisionId == amount.RevisionId).Select(v => v.TextValue));
     }
 
     [Fact]

@@ -190,6 +190,23 @@ public sealed class Jobs9Tests : IDisposable
         Assert.Contains(review.GetProperty("changes").EnumerateArray(), c => Str(c, "field") == "Findings" && Str(c, "after") == "Spindle cleaned");
         var saved = Ok("saveCalibrationRecord", new { record });
 
+        // The completed version, listed under savedVersions, still opens and reports; the standards
+        // report keeps only the current version unless earlier ones are asked for, and applies its search.
+        var earlier = Str(done, "revisionId");
+        Assert.Contains(earlier, Read(Str(saved, "revisionId")).GetProperty("savedVersions").EnumerateArray().Select(v => Str(v, "revisionId")));
+        Assert.Equal(earlier, Str(Read(earlier), "revisionId"));
+        Ok("calibrationReportAction", new { action = "prepare", kind = "calibration", revisionId = earlier });
+        string Matching(object options)
+        {
+            var prepared = Ok("calibrationReportAction", new { action = "prepare", kind = "standards", options });
+            Ok("calibrationReportAction", new { action = "export", token = Str(prepared, "token") });
+            var text = PdfText(Path.Combine(exports, Str(prepared, "filename")));
+            return text[(text.IndexOf("Matching calibrations and checks:") + 34)..].Split(' ')[0];
+        }
+        var day = Date(done.GetProperty("record"), "performedOn");
+        Assert.Equal(("1", "2", "0"), (Matching(new { fromDate = day, throughDate = day }), Matching(new { fromDate = day, throughDate = day, includeEarlier = true }),
+            Matching(new { query = "NO-SUCH-STANDARD", includeEarlier = true })));
+
         // Date correction: moving the latest calibration two days back recalculates its due date.
         var performedOn = Date(done.GetProperty("record"), "performedOn");
         var proposal = new { requestId = Guid.NewGuid(), calibrationRevisionId = Str(saved, "revisionId"),
