@@ -40,8 +40,9 @@ internal static class AiPrivacy
 internal sealed partial class AppService
 {
     /// <summary>
-    /// Records how a background AI job ended. Only InvalidDataException messages are shown as
-    /// written; other failures get a general message.
+    /// Records how a background AI job ended. A failure keeps only its code, and each code gets a
+    /// fixed message: one for a cancellation, one for an InvalidDataException (the file or answer
+    /// could not be used), and a general one for every other failure.
     /// </summary>
     private static class AiReply
     {

@@ -1,3 +1,10 @@
+/*
+ * Checks the writer runs before it saves: the gage form's ID and text limits, that an edited or
+ * merged directory entry is still active, that a custom field value fills only its own type's
+ * slot, and (CalibrationAdjustmentChecks) that an adjusted calibration records as-found and
+ * as-left results. Also finds the stored spreadsheet receipt of a batch or review, and an
+ * organization's display name.
+ */
 using Microsoft.Data.Sqlite;
 
 namespace AllaVia.Store;

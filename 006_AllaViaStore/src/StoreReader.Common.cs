@@ -1,5 +1,9 @@
 /*
- * Reader helpers the StoreReader chunks call and no chunk defines.
+ * Reader pieces the StoreReader files share. Current keeps the head revision of each entity in a
+ * row list; Name and AssignmentDisplay turn revision ids into saved display names; Wc compares a
+ * view's text with an expected word; ApplySkipCalendar moves a raw due date off the closed days of
+ * its skip calendar; ReadImportedCompletionContext and ReadImportedCompletionEvidence decide and
+ * read back the availability an imported calibration returns the gage to when it is completed.
  */
 using System.Text.Json;
 using Microsoft.Data.Sqlite;

@@ -1,5 +1,6 @@
 /*
- * Small shapes the readers name and no other file defines.
+ * The people, organizations and places of a register, each keyed by revision id.
+ * StoreReader.SnapshotVersion looks one of them up by its type and revision id.
  */
 namespace AllaVia.Store;
 
