@@ -141,12 +141,12 @@ public static partial class StoreReader
             AffectedWorkReview = ReadRows<AffectedWorkReviewRevision>(connection)
                 .SingleOrDefault(d => d.CalibrationRevisionId == revisionId)?.ToInput(),
             Environment = Child<EnvironmentObservation>("calibration_revision_id=$revision")
-                .Select(e => new CalibrationEnvironmentInput(e.Kind, e.Value, e.Unit, e.Note)).ToArray(),
+                .Select(CalibrationEnvironmentInput.FromRow).ToArray(),
             Readings = readings.Select(r => CalibrationReadingInput.FromReading(r) with
             {
                 AttributeReadings = attributes.GetValueOrDefault((r.RevisionId, (int?)null))?.ToInput(),
                 Repeats = repeats.Where(p => p.ReadingRevisionId == r.RevisionId).OrderBy(p => p.RepeatNumber)
-                    .Select(p => new CalibrationRepeatInput(p.RepeatNumber, p.AsFoundValue, p.AsLeftValue, p.AttributeResult ?? "")
+                    .Select(p => CalibrationRepeatInput.FromRow(p) with
                     { AttributeReadings = attributes.GetValueOrDefault((r.RevisionId, p.RepeatNumber))?.ToInput() }).ToArray(),
                 Standards = standards.Where(s => s.ReadingRevisionId == r.RevisionId).Select(CalibrationStandardInput.FromReading).ToArray()
             }).ToArray()

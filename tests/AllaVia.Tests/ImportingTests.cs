@@ -1,3 +1,4 @@
+using System.Text.Json;
 using AllaVia.Importing;
 using AllaVia.Store;
 using Microsoft.Data.Sqlite;
@@ -141,40 +142,13 @@ public sealed class ImportingTests
         Assert.Throws<ImportValidationException>(() => SpreadsheetReader.Read("gages.csv"));
     }
 
-    /// <summary>The Sample Shop's legacy database and the mapping profile the Sidecar writes beside it.</summary>
+    /// <summary>The Sample Shop's legacy database and the mapping profile the build writes beside it.</summary>
     private static (string Database, ImportProfile Profile) SampleLegacyDatabase(string folder)
     {
         var database = Path.Combine(folder, "sample-legacy.db3");
         StoreWriter.CreateSampleImportExample(database, Today);
-        return (database, new ImportProfile
-        {
-            SourceLineage = Guid.Parse("20000000-0000-0000-0000-000000000001"),
-            DisplayName = "Sample Machine Shop - practice import",
-            ShopTimeZoneId = "America/New_York",
-            Outcomes = new Dictionary<string, string> { ["P"] = "Pass" },
-            IntervalUnits = new Dictionary<string, string> { ["M"] = "months" },
-            Tables = new()
-            {
-                ["gages"] = new()
-                {
-                    Table = "instruments",
-                    Fields = new()
-                    {
-                        ["key"] = "id", ["id"] = "label", ["description"] = "description", ["serial"] = "serial",
-                        ["nextDue"] = "due", ["intervalValue"] = "interval", ["intervalUnit"] = "unit"
-                    }
-                },
-                ["calibrations"] = new()
-                {
-                    Table = "history",
-                    Fields = new()
-                    {
-                        ["key"] = "id", ["gageKey"] = "instrument", ["performedAt"] = "performed",
-                        ["outcome"] = "result", ["completed"] = "completed", ["performer"] = "person"
-                    }
-                }
-            }
-        });
+        var profile = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "SampleShop", "sample-legacy-profile.json"));
+        return (database, JsonSerializer.Deserialize<ImportProfile>(profile, new JsonSerializerOptions(JsonSerializerDefaults.Web))!);
     }
 
     [Fact]
