@@ -323,9 +323,9 @@ public sealed class CalibrationEvidenceReport : IPrintableReport
         foreach (var correction in earlierCorrections)
         {
             Heading("Date correction recorded on this record");
-            // The snapshot must be valid JSON holding originalDate, originalDueDate and
-            // nextDueDate; a missing property throws and stops rendering. The corrected date comes
-            // from the record itself, not from the snapshot.
+            // The snapshot must be valid JSON holding calibrationPerformedOn, originalDueDate and
+            // correctedDueDate or recordedDueDate; a missing property throws and stops rendering.
+            // The corrected date comes from the record itself, not from the snapshot.
             using var snapshot = JsonDocument.Parse(correction.SnapshotJson);
             var values = snapshot.RootElement;
             Line("Original calibration date", values.GetProperty("calibrationPerformedOn").GetString());

@@ -281,7 +281,7 @@ internal sealed partial class AppService : IDisposable
             current.Status,
             current.TestPoints,
             current.Procedures,
-            warnings = StoreReader.ReadCustody(path, gageUuid).ProductionBlockReasons,
+            warnings = StoreReader.ReadCustody(path, gageUuid).CheckoutWarnings,
             inProgressRevisionId = gage.Calibrations?.FirstOrDefault(r => r.State == CalibrationState.InProgress)?.RevisionId
         }, CalibrationJson);
     }

@@ -25,7 +25,7 @@ public sealed record DueClassificationRow(
     bool IsInDueList,
     bool HasOpenDraftCalibration,
     GagePhoto? PrimaryPhoto,
-    int? GracePeriodDays = null)
+    int? GracePeriodDays)
 {
     /// <summary>
     /// Gets the stable content hash for the display-first primary photo, when this gage has one.

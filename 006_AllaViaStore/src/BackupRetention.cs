@@ -28,7 +28,6 @@ internal static class BackupRetention
     /// </summary>
     internal static void Prune(string sourcePath, string destinationDirectory, int retentionCount, string keepPath)
     {
-        BackupTiming.ValidateRetention(retentionCount);
         if (retentionCount == 0) return;
         var source = Path.GetFullPath(sourcePath);
         var keep = Path.GetFileName(keepPath);

@@ -66,4 +66,4 @@ public sealed record CustodyView(
     IReadOnlyList<CustodyTransaction> History,
     IReadOnlyList<LegacyCustodyFact> Legacy,
     UsageSummary? Usage = null,
-    IReadOnlyList<string>? ProductionBlockReasons = null);
+    IReadOnlyList<string>? CheckoutWarnings = null);

@@ -13,7 +13,7 @@ public sealed record GageTestPointRecord
     public string? RevisionId { get; init; }
     public required string Name { get; init; }
     /// <summary>
-    /// Unless set, a point is a numeric measurement with an unspecified tolerance kind.
+    /// Unless set, a point is a numeric measurement with an absolute tolerance.
     /// </summary>
     public TestPointKind Kind { get; init; } = TestPointKind.Variable;
     public string? Unit { get; init; }

@@ -177,14 +177,6 @@ public static partial class StoreReader
     internal static string? Actor(string? id,Dictionary<string,string> values)=>id is null?null:values.GetValueOrDefault(id);
 
     /// <summary>
-    /// An unknown type or a null id yields null instead of throwing.
-    /// </summary>
-    static RegisterRow? SnapshotVersion(string? id,string type,ref RegistrySnapshot registry)=>id is null?null:type switch{
-        "person"=>registry.people.GetValueOrDefault(id),
-        "organization"=>registry.organizations.GetValueOrDefault(id),
-        "place"=>registry.places.GetValueOrDefault(id),_=>null};
-
-    /// <summary>
     /// A blank label yields no selection. The id may stay null while the label is kept.
     /// </summary>
     internal static GageTermSelection? TermOption(string? label,string? id)=>string.IsNullOrWhiteSpace(label)?null:new GageTermSelection{DisplayName=label,RevisionId=id,TargetType="pick_list_item"};

@@ -123,9 +123,9 @@ public sealed partial class StoreWriter : IDisposable
         CalibrationRevision candidate, CalibrationRecordInput input,
         bool preserveEvaluations = false)
     {
-        // For a first revision, the plan is frozen from test point rows that are Active and whose
-        // procedure is Approved. The blank leading ids are replaced when the rows are inserted.
-        // For a later revision, the previous revision's frozen points are reused.
+        // For a first revision, the plan is frozen from the current test point rows of the
+        // calibration's template, each keeping its source row's id. For a later revision, the
+        // previous revision's frozen points are reused.
         var points = previous is null
             ? ReadCurrentRows<TestPointRevision>(transaction).Where(row => row.TemplateRevisionId == candidate.TemplateRevisionId)
                 .Select(row => new CalibrationPlanPointFreeze {
@@ -327,8 +327,9 @@ public sealed partial class StoreWriter : IDisposable
         // The indexer below throws if a link names a procedure revision that is not in this table.
         Dictionary<string, ProcedureRevision> sourceProcedures = ReadRows<ProcedureRevision>(transaction)
             .ToDictionary(procedure => procedure.RevisionId);
-        // A first revision freezes the links whose procedure is Approved, together with the
-        // procedure's document details. A later revision reuses the previous frozen procedures.
+        // A first revision freezes the gage revision's links whose procedure is not retired,
+        // together with the procedure's document details. A later revision reuses the previous
+        // frozen procedures.
         IEnumerable<CalibrationProcedureFreeze> procedures = previous is null
             ? ReadCurrentRows<GageProcedureLink>(transaction)
                 .Where(link => link.GageRevisionId == candidate.GageRevisionId && sourceProcedures[link.ProcedureRevisionId].RetiredDate is null)

@@ -1,5 +1,5 @@
 /*
- * Checks the writer runs before it saves: the gage form's ID and text limits, that an edited or
+ * Checks the writer runs before it saves: the gage form's ID, that an edited or
  * merged directory entry is still active, that a custom field value fills only its own type's
  * slot, and (CalibrationAdjustmentChecks) that an adjusted calibration records as-found and
  * as-left results. Also finds the stored spreadsheet receipt of a batch or review, and an
@@ -13,18 +13,13 @@ public sealed partial class StoreWriter
 {
     /// <summary>
     /// Checks the gage form before any transaction opens: the Gage ID must be present, trimmed and
-    /// free of control characters, and the free-text fields must fit their limits.
+    /// free of control characters.
     /// </summary>
     private static void ValidateGageInput(GageRecordInput input)
     {
         if (string.IsNullOrWhiteSpace(input.HumanGageId) || input.HumanGageId != input.HumanGageId.Trim()
             || input.HumanGageId.Length > 80 || input.HumanGageId.Any(char.IsControl))
             throw new InvalidStoreCommandException("Enter a Gage ID of up to 80 characters without leading or trailing spaces.");
-        OptionalShortText(input.Description, "Description");
-        OptionalShortText(input.Model, "Model");
-        OptionalShortText(input.SerialNumber, "Serial number");
-        OptionalShortText(input.AssetNumber, "Asset number");
-        OptionalText(input.Notes, 5000, "Notes", multiline: true);
     }
 
     /// <summary>
