@@ -42,7 +42,8 @@ internal sealed partial class AppService
     /// <summary>
     /// Records how a background AI job ended. A failure keeps only its code, and each code gets a
     /// fixed message: one for a cancellation, one for an InvalidDataException (the file or answer
-    /// could not be used), and a general one for every other failure.
+    /// could not be used), and a general one for every other failure. An install that finishes
+    /// keeps its result even after a cancel, because its files are already in place.
     /// </summary>
     private static class AiReply
     {
@@ -50,7 +51,7 @@ internal sealed partial class AppService
         {
             lock (job)
             {
-                if (job.CancelRequested)
+                if (job.CancelRequested && job.Kind != "install")
                 {
                     job.State = "cancelled";
                     job.Message = "Request cancelled. Your record work is unchanged.";

@@ -119,8 +119,6 @@ internal sealed partial class AppService
                 byte[] bytes;
                 try { bytes = Convert.FromBase64String(RequiredString(parameters, "bytes")); }
                 catch (FormatException) { throw new SidecarRequestException("Logo.Invalid", "The logo file is not readable."); }
-                if (bytes.Length == 0 || bytes.Length > 10 * 1024 * 1024)
-                    throw new SidecarRequestException("Logo.Invalid", "Choose a PNG or JPEG logo no larger than 10 MB.");
                 return new { logoPng = Convert.ToBase64String(PrepareCompanyLogoAsync(bytes).GetAwaiter().GetResult()) };
             }
             case "company" or "numbering":
@@ -131,7 +129,7 @@ internal sealed partial class AppService
                 using var writer = StoreWriter.Open(path, Program.CurrentActor());
                 return writer.SaveShopSettings(input, Recorder());
             }
-            case "calendar" or "calendars":
+            case "calendar":
             {
                 RequirePhoneClosed();
                 using var writer = StoreWriter.Open(path, Program.CurrentActor());
@@ -152,10 +150,9 @@ internal sealed partial class AppService
             ?? throw new SidecarRequestException("InvalidRequest", "Supply the settings input.");
 
     /// <summary>
-    /// The identity comparison form of a settings text: trimmed, and null when blank, as the Store
-    /// saves it.
+    /// The identity comparison form of a settings text, as the Store saves it.
     /// </summary>
-    private static string? ack(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+    private static string? ack(string? value) => StoreWriter.TrimOrNull(value);
 
     /// <summary>
     /// A required JSON number; an absent, non-number or non-finite value fails with InvalidRequest

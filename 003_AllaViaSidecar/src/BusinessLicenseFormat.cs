@@ -22,8 +22,6 @@ internal static class BusinessLicenseFormat
     /// </summary>
     internal static BusinessLicense Verify(byte[] bytes, string publicKey)
     {
-        if (string.IsNullOrWhiteSpace(publicKey))
-            throw new InvalidDataException("This build has no license issuer configured.");
         byte[] payload, signature;
         try
         {
@@ -48,10 +46,9 @@ internal static class BusinessLicenseFormat
             using var document = JsonDocument.Parse(payload, new JsonDocumentOptions { MaxDepth = 4 });
             var root = document.RootElement;
             var company = root.GetProperty("company").GetString()?.Trim();
-            if (string.IsNullOrWhiteSpace(company) || company.Length > 200 || company.Any(char.IsControl))
+            if (string.IsNullOrWhiteSpace(company))
                 throw new InvalidDataException("The license names no business.");
             var id = Guid.ParseExact(root.GetProperty("licenseId").GetString()!, "D");
-            if (id == Guid.Empty) throw new InvalidDataException("The license has no identity.");
             var issued = DateOnly.ParseExact(root.GetProperty("issuedOn").GetString()!, "yyyy-MM-dd", CultureInfo.InvariantCulture);
             return new BusinessLicense(id, company, issued);
         }

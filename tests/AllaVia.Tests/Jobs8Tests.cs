@@ -265,7 +265,7 @@ public sealed class Jobs8Tests
             requestId = Guid.NewGuid(), expectedRevisionId = (string?)null, name = "Main shop", weeklySkipDayMask = 65, defaultDirection = "forward",
             isRetired = false, dates = new object[] { new { localDate = "2026-12-25", name = "Christmas" }, new { localDate = "2027-01-01" } }
         };
-        Ok(s, "shopSettingsAction", new { action = "calendars", input = calendar });
+        Ok(s, "shopSettingsAction", new { action = "calendar", input = calendar });
         Assert.Equal(Invalid, Err(s, "shopSettingsAction", new { action = "calendar", input = calendar with { requestId = Guid.NewGuid(), name = "Closed", weeklySkipDayMask = 127 } }));
         var calendars = Ok(s, "shopSettingsAction", new { action = "readCalendars" });
         Assert.Equal(2, calendars.EnumerateArray().Single().GetProperty("current").GetProperty("dates").GetArrayLength());
