@@ -79,9 +79,8 @@ namespace System.Security.Cryptography
                         if (!create) throw new CryptographicException("No protection key exists for this account.");
                         MakeKey(directory, path);
                     }
-                    if (!OperatingSystem.IsWindows() &&
-                        (File.GetUnixFileMode(path) & (UnixFileMode.GroupRead | UnixFileMode.GroupWrite |
-                            UnixFileMode.OtherRead | UnixFileMode.OtherWrite)) != 0)
+                    if ((File.GetUnixFileMode(path) & (UnixFileMode.GroupRead | UnixFileMode.GroupWrite |
+                        UnixFileMode.OtherRead | UnixFileMode.OtherWrite)) != 0)
                         throw new CryptographicException("The protection key is readable by other accounts.");
                     byte[] key = File.ReadAllBytes(path);
                     if (key.Length != KeySize) throw new CryptographicException("The protection key is damaged.");
@@ -96,17 +95,16 @@ namespace System.Security.Cryptography
 
         private static void MakeKey(string directory, string path)
         {
-            if (OperatingSystem.IsWindows())
-                Directory.CreateDirectory(directory);
-            else
-                Directory.CreateDirectory(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Directory.CreateDirectory(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             byte[] key = RandomNumberGenerator.GetBytes(KeySize);
             string temp = Path.Combine(directory, "key-" + Guid.NewGuid().ToString("N") + ".tmp");
             try
             {
-                var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None };
-                if (!OperatingSystem.IsWindows())
-                    options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                var options = new FileStreamOptions
+                {
+                    Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None,
+                    UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
+                };
                 using (var stream = new FileStream(temp, options))
                 {
                     stream.Write(key);

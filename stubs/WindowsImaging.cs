@@ -9,30 +9,26 @@ using Windows.Storage.Streams;
 
 namespace Windows.Foundation
 {
-    /// <summary>An asynchronous operation with a result; awaitable directly or through AsTask.</summary>
+    /// <summary>An asynchronous operation with a result, awaited through AsTask.</summary>
     public interface IAsyncOperation<TResult>
     {
         Task<TResult> AsTask(CancellationToken cancellationToken = default);
-        System.Runtime.CompilerServices.TaskAwaiter<TResult> GetAwaiter();
     }
 
-    /// <summary>An asynchronous operation without a result; awaitable directly or through AsTask.</summary>
+    /// <summary>An asynchronous operation without a result, awaited through AsTask.</summary>
     public interface IAsyncAction
     {
         Task AsTask(CancellationToken cancellationToken = default);
-        System.Runtime.CompilerServices.TaskAwaiter GetAwaiter();
     }
 
     internal sealed class AsyncOperation<TResult>(Task<TResult> task) : IAsyncOperation<TResult>
     {
         public Task<TResult> AsTask(CancellationToken cancellationToken = default) => task.WaitAsync(cancellationToken);
-        public System.Runtime.CompilerServices.TaskAwaiter<TResult> GetAwaiter() => task.GetAwaiter();
     }
 
     internal sealed class AsyncAction(Task task) : IAsyncAction
     {
         public Task AsTask(CancellationToken cancellationToken = default) => task.WaitAsync(cancellationToken);
-        public System.Runtime.CompilerServices.TaskAwaiter GetAwaiter() => task.GetAwaiter();
     }
 }
 
@@ -259,7 +255,7 @@ namespace Windows.Graphics.Imaging
         }
 
         private static InvalidDataException NotAnImage() =>
-            new("The data is not an image format this computer can read.") { HResult = unchecked((int)0x88982F50) };
+            new("The data is not an image format this computer can read.");
     }
 
     public sealed class BitmapEncoder

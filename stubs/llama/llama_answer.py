@@ -64,10 +64,6 @@ def message_text(content):
     return ""
 
 
-def has_image(content):
-    return isinstance(content, list) and any(isinstance(p, dict) and p.get("type") == "image_url" for p in content)
-
-
 # ---- the tasks ----------------------------------------------------------------------------------------
 def choose_topics(system, question):
     listed = trailing_json(system, '[{"topic":') or []

@@ -13,14 +13,12 @@ uploads one file encrypted the way PhoneCipher expects:
 Each decrypted answer ({"requestId","result"}) is printed as one JSON line.
 
 The pairing secrets come from the QR code's address (PhoneStatus.QrUrl): the session id (64 hex), the phone
-capability (43 URL-safe characters) and the 32-byte master key (URL-safe base64 or 64 hex), read from the
-address's fragment or query as s=/session=/id=, c=/cap=/capability=, k=/key=; the relay is the address's
-origin. They can also be given one by one.
+capability (43 URL-safe characters) and the 32-byte master key (URL-safe base64), read from the address's
+fragment as s=, c= and k=; the relay is the address's origin.
 
-  python3 stubs/phone-relay/phone.py (--qr URL | --relay http://127.0.0.1:8787/ --session ID --cap CAP --key KEY)
-                                     [--transport ws|http] [--filename NAME] [--mime TYPE] [--sha256 HEX] FILE
+  python3 stubs/phone-relay/phone.py --qr URL [--transport ws|http] [--sha256 HEX] FILE
 
---filename/--mime/--sha256 replace what is sent (to try a refused name or a wrong hash).
+--sha256 replaces the hash sent (to try a wrong hash).
 Needs the 'cryptography' package. Exit 0 when the desktop answers the finish with received=true.
 """
 import argparse, base64, hashlib, json, os, socket, sys, time, urllib.parse, urllib.request, urllib.error, uuid
@@ -34,6 +32,8 @@ sys.dont_write_bytecode = True
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 from relay import encode_frame, GUID  # noqa: E402  (WebSocket framing shared with the relay stand-in)
 
+TIMEOUT = 30  # seconds to wait for each of the desktop's answers
+
 
 def b64url(text):
     return base64.urlsafe_b64decode(text + "=" * (-len(text) % 4))
@@ -41,19 +41,13 @@ def b64url(text):
 
 def pairing_from_qr(url):
     parsed = urllib.parse.urlsplit(url)
-    fields = {}
-    for part in (parsed.query, parsed.fragment):
-        for name, value in urllib.parse.parse_qsl(part, keep_blank_values=True):
-            fields[name.lower()] = value
+    fields = dict(urllib.parse.parse_qsl(parsed.fragment))
 
-    def pick(*names):
-        for name in names:
-            if fields.get(name):
-                return fields[name]
-        raise SystemExit(f"the QR address carries no {names[0]}= field: {url}")
+    def pick(name):
+        return fields.get(name) or sys.exit(f"the QR address carries no {name}= field: {url}")
 
     relay = f"{parsed.scheme}://{parsed.netloc}/"
-    return relay, pick("s", "session", "id"), pick("c", "cap", "capability", "phone"), pick("k", "key")
+    return relay, pick("s"), pick("c"), pick("k")
 
 
 class Cipher:
@@ -197,28 +191,15 @@ class PollLink:
 def main():
     parser = argparse.ArgumentParser(description="Phone stand-in: pairs through the relay and uploads one file.")
     parser.add_argument("file")
-    parser.add_argument("--qr")
-    parser.add_argument("--relay", default="http://127.0.0.1:8787/")
-    parser.add_argument("--session")
-    parser.add_argument("--cap")
-    parser.add_argument("--key")
+    parser.add_argument("--qr", required=True)
     parser.add_argument("--transport", choices=("ws", "http"), default="ws")
-    parser.add_argument("--filename")
-    parser.add_argument("--mime")
     parser.add_argument("--sha256")
-    parser.add_argument("--timeout", type=float, default=30)
     options = parser.parse_args()
-    if options.qr:
-        relay, session, cap, key = pairing_from_qr(options.qr)
-    else:
-        if not (options.session and options.cap and options.key):
-            parser.error("give --qr, or --session, --cap and --key")
-        relay, session, cap, key = options.relay, options.session, options.cap, options.key
-    master = bytes.fromhex(key) if len(key) == 64 and all(c in "0123456789abcdefABCDEF" for c in key) else b64url(key)
-    cipher = Cipher(master, session)
+    relay, session, cap, key = pairing_from_qr(options.qr)
+    cipher = Cipher(b64url(key), session)
     data = open(options.file, "rb").read()
-    filename = options.filename or os.path.basename(options.file)
-    mime = options.mime or mimetypes.guess_type(filename)[0] or "application/octet-stream"
+    filename = os.path.basename(options.file)
+    mime = mimetypes.guess_type(filename)[0] or "application/octet-stream"
     link = SocketLink(relay, session, cap) if options.transport == "ws" else PollLink(relay, session, cap)
 
     def ask(action, **fields):
@@ -238,7 +219,7 @@ def main():
             answer.update(value)
             return True
 
-        link.exchange(envelope, wanted, options.timeout)
+        link.exchange(envelope, wanted, TIMEOUT)
         if answer.get("requestId") != request_id:
             raise SystemExit("the answer carries another request id")
         print(json.dumps({"action": action, "answer": answer}), flush=True)

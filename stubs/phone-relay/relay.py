@@ -11,27 +11,25 @@ speaking the routes PhoneTransfer uses against its trial endpoint http://127.0.0
                                    400 bad body, 403 bearer not the desktop capability, 409 capability reused,
                                    429 too many open sessions
   GET  /api/sessions/{id}/socket   WebSocket. First text frame {"role":"desktop"|"phone","cap":<capability>};
-                                answer {"connected":true,"peer":<other side present>} or {"connected":false}.
+                                answer {"connected":true} or {"connected":false}.
                                 After that every text frame goes to the other side.
   GET  /api/sessions/{id}/poll     (Bearer <cap>, X-GK-Role: <role>) the oldest message waiting for that role,
                                 or an empty body. It stays at the head, and is given again, until the
                                 same role posts its next message (its answer) — then it is dropped.
   POST /api/sessions/{id}/message  (Bearer, X-GK-Role) the body goes to the other side (its socket, or its
                                 poll queue). 413 over 512 KiB.
-  GET  /api/sessions/{id}          (Bearer, X-GK-Role) {"desktop":bool,"phone":bool,"waiting":{role:n},"expires":ms}
-  DELETE /api/sessions/{id}        (Bearer, X-GK-Role) closes the session for both sides.
 
 The capability of each role is checked against the SHA-256 hash the desktop registered; a session past its
-expiry answers 410, an unknown one 404. Each session allows --request-limit relayed messages; past that the
-answer is 429 {"error":"SessionRequestLimit"} (over the socket, that frame).
+expiry (30 minutes) answers 410, an unknown one 404. Each session allows 10000 relayed messages; past that
+the answer is 429 {"error":"SessionRequestLimit"} (over the socket, that frame). At most 20 sessions are open.
 
-  python3 stubs/phone-relay/relay.py [--host 127.0.0.1] [--port 8787] [--ttl-minutes 30]
-                                     [--request-limit 10000] [--max-sessions 20]
-Prints "listening http://HOST:PORT/" once ready; logs one line per request on stderr.
+  python3 stubs/phone-relay/relay.py [--port 8787]
+Prints "listening http://127.0.0.1:PORT/" once ready; logs one line per request on stderr.
 """
 import argparse, asyncio, base64, hashlib, json, os, re, secrets, struct, sys, time
 
 MAX_MESSAGE = 512 * 1024
+TTL_MINUTES, REQUEST_LIMIT, MAX_SESSIONS = 30, 10000, 20
 GUID = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
 HEX64 = re.compile(r"^[0-9a-f]{64}$")
 ROLES = ("desktop", "phone")
@@ -119,20 +117,17 @@ class Session:
         self.queues = {r: [] for r in ROLES}       # messages waiting for each role's poll
         self.delivered = {r: False for r in ROLES} # head of the queue already handed to a poll
         self.sockets = {}                          # role -> (writer, lock)
-        self.seen = {r: 0.0 for r in ROLES}        # last time each role showed up
         self.count = 0
-        self.closed = False
 
 
 class Relay:
-    def __init__(self, options):
-        self.options = options
+    def __init__(self):
         self.sessions = {}
         self.registered = set()                    # capability hashes ever registered (no reuse)
 
     def live(self):
         now = time.time()
-        for sid in [s for s, v in self.sessions.items() if v.closed or v.expires <= now]:
+        for sid in [s for s, v in self.sessions.items() if v.expires <= now]:
             del self.sessions[sid]
         return self.sessions
 
@@ -155,7 +150,7 @@ class Relay:
 
     def take_request(self, session):
         session.count += 1
-        return session.count <= self.options.request_limit
+        return session.count <= REQUEST_LIMIT
 
     # -- HTTP ---------------------------------------------------------------------------------------
     async def handle(self, reader, writer):
@@ -207,10 +202,10 @@ class Relay:
                 pass
 
     async def reply(self, writer, status, value, content_type="application/json"):
-        reasons = {200: "OK", 201: "Created", 204: "No Content", 400: "Bad Request", 401: "Unauthorized",
-                   403: "Forbidden", 404: "Not Found", 405: "Method Not Allowed", 409: "Conflict", 410: "Gone",
-                   413: "Payload Too Large", 429: "Too Many Requests"}
-        data = value if isinstance(value, bytes) else (b"" if value is None else json.dumps(value).encode("utf-8"))
+        reasons = {200: "OK", 201: "Created", 400: "Bad Request", 403: "Forbidden", 404: "Not Found",
+                   405: "Method Not Allowed", 409: "Conflict", 410: "Gone", 413: "Payload Too Large",
+                   429: "Too Many Requests"}
+        data = value if isinstance(value, bytes) else json.dumps(value).encode("utf-8")
         head = f"HTTP/1.1 {status} {reasons.get(status, 'Status')}\r\nContent-Length: {len(data)}\r\n"
         if data:
             head += f"Content-Type: {content_type}\r\n"
@@ -243,13 +238,13 @@ class Relay:
                 return await self.reply(writer, 403, {"error": "Forbidden"})
             if hashes["desktop"] in self.registered or hashes["phone"] in self.registered:
                 return await self.reply(writer, 409, {"error": "CapabilityReused"})
-            if len(self.live()) >= self.options.max_sessions:
+            if len(self.live()) >= MAX_SESSIONS:
                 return await self.reply(writer, 429, {"error": "TooManySessions"})
             self.registered.update(hashes.values())
             sid = secrets.token_hex(32)
-            expires = time.time() + self.options.ttl_minutes * 60
+            expires = time.time() + TTL_MINUTES * 60
             self.sessions[sid] = Session(sid, hashes, expires)
-            log(f"session {sid[:12]}… created, expires in {self.options.ttl_minutes} min"
+            log(f"session {sid[:12]}… created, expires in {TTL_MINUTES} min"
                 + (" (license enclosed)" if isinstance(request.get("license"), str) else ""))
             return await self.reply(writer, 201, {"version": 1, "id": sid, "expires": int(expires * 1000)})
         if len(parts) < 3 or parts[:2] != ["api", "sessions"] or not HEX64.match(parts[2]) or len(parts) > 4:
@@ -257,24 +252,11 @@ class Relay:
         session = self.sessions.get(parts[2])
         if session is None:
             return await self.reply(writer, 404, {"error": "UnknownSession"})
-        if session.closed or session.expires <= time.time():
+        if session.expires <= time.time():
             return await self.reply(writer, 410, {"error": "SessionExpired"})
         if not self.authorize(session, role, cap):
             return await self.reply(writer, 403, {"error": "Forbidden"})
-        session.seen[role] = time.time()
         action = parts[3] if len(parts) == 4 else None
-        if action is None and method == "GET":
-            return await self.reply(writer, 200, {
-                "desktop": self.present(session, "desktop"), "phone": self.present(session, "phone"),
-                "waiting": {r: len(q) for r, q in session.queues.items()}, "expires": int(session.expires * 1000)})
-        if action is None and method == "DELETE":
-            session.closed = True
-            for w, _ in session.sockets.values():
-                try:
-                    w.write(encode_frame(0x8, struct.pack(">H", 1000), False))
-                except Exception:
-                    pass
-            return await self.reply(writer, 204, None)
         if action == "poll" and method == "GET":
             queue = session.queues[role]
             if not queue:
@@ -300,9 +282,6 @@ class Relay:
             return await self.reply(writer, 200, {"relayed": len(text)})
         return await self.reply(writer, 405 if action in ("poll", "message", "socket") else 404, {"error": "NotFound"})
 
-    def present(self, session, role):
-        return role in session.sockets or time.time() - session.seen[role] < 10
-
     # -- WebSocket ----------------------------------------------------------------------------------
     async def socket(self, path, headers, reader, writer):
         parts = [p for p in path.split("/") if p]
@@ -312,7 +291,7 @@ class Relay:
         if session is None or not key:
             await self.reply(writer, 404, {"error": "UnknownSession"})
             return
-        if session.closed or session.expires <= time.time():
+        if session.expires <= time.time():
             await self.reply(writer, 410, {"error": "SessionExpired"})
             return
         accept = base64.b64encode(hashlib.sha1((key + GUID).encode()).digest()).decode()
@@ -344,9 +323,8 @@ class Relay:
             except Exception:
                 pass
         session.sockets[role] = (writer, lock)
-        session.seen[role] = time.time()
         log(f"socket {session.id[:12]}… {role} connected")
-        await send({"connected": True, "peer": self.present(session, other(role))})
+        await send({"connected": True})
         # Messages queued for this role while it had no socket go out now, oldest first.
         waiting, session.queues[role] = session.queues[role], []
         session.delivered[role] = False
@@ -355,11 +333,10 @@ class Relay:
                 writer.write(encode_frame(0x1, text.encode("utf-8"), False))
             await writer.drain()
         try:
-            while not session.closed:
+            while True:
                 text = await read_message(reader, writer, False)
                 if text is None:
                     break
-                session.seen[role] = time.time()
                 if not self.take_request(session):
                     await send({"error": "SessionRequestLimit"})
                     continue
@@ -375,16 +352,12 @@ class Relay:
 
 async def main():
     parser = argparse.ArgumentParser(description=__doc__.split("\n")[0])
-    parser.add_argument("--host", default="127.0.0.1")
     parser.add_argument("--port", type=int, default=8787)
-    parser.add_argument("--ttl-minutes", type=float, default=30)
-    parser.add_argument("--request-limit", type=int, default=10000)
-    parser.add_argument("--max-sessions", type=int, default=20)
     options = parser.parse_args()
-    relay = Relay(options)
-    server = await asyncio.start_server(relay.handle, options.host, options.port, limit=MAX_MESSAGE + 8192)
+    relay = Relay()
+    server = await asyncio.start_server(relay.handle, "127.0.0.1", options.port, limit=MAX_MESSAGE + 8192)
     port = server.sockets[0].getsockname()[1]
-    print(f"listening http://{options.host}:{port}/", flush=True)
+    print(f"listening http://127.0.0.1:{port}/", flush=True)
     async with server:
         await server.serve_forever()
 

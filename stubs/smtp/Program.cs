@@ -1,18 +1,16 @@
 // Stand-in for the shop's SMTP mail server, which these machines lack. Built on the SmtpServer NuGet
-// package: it listens on 127.0.0.1 with STARTTLS (and, when asked, implicit TLS on a second port) on a
-// certificate given on the command line, signs in a user when one is given (only over TLS), refuses the
-// recipients named with --refuse (550), and keeps every message it accepts in the mail folder as
+// package: it listens on 127.0.0.1 with STARTTLS on a certificate given on the command line, signs in a
+// user when one is given (only over TLS), and keeps every message it accepts in the mail folder as
 // <time>-<n>.eml (the message exactly as received) beside <time>-<n>.json (the envelope: sender,
 // recipients, signed-in user, whether TLS was on), so a test can read recipients, subject and body back.
 // With --crl it also serves the test authority's revocation list over HTTP on 127.0.0.1:<crl-port>, the
 // address the server certificate names, because MailKit checks revocation (as it should) and a
 // certificate with no reachable list fails that check.
 //
-//   dotnet AllaVia.SmtpStub.dll --dir MAILDIR --cert server.pfx [--cert-password P] [--port N]
-//       [--tls-port N] [--user NAME --password SECRET] [--refuse ADDRESS]... [--crl FILE --crl-port N]
+//   dotnet AllaVia.SmtpStub.dll --dir MAILDIR --cert server.pfx [--cert-password P]
+//       [--user NAME --password SECRET] [--crl FILE --crl-port N]
 //
-// Port 0 (the default) takes a free port; the chosen ports are printed as
-// "listening 127.0.0.1:PORT starttls" / "listening 127.0.0.1:PORT tls".
+// It takes a free port and prints it as "listening 127.0.0.1:PORT starttls".
 using System.Buffers;
 using System.Net;
 using System.Net.Sockets;
@@ -26,8 +24,7 @@ using SmtpServer.Protocol;
 using SmtpServer.Storage;
 
 string? dir = null, certPath = null, certPassword = null, user = null, password = null, crl = null;
-int port = 0, tlsPort = -1, crlPort = 0;
-var refused = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+int crlPort = 0;
 for (var i = 0; i < args.Length; i++)
 {
     string Next() => i + 1 < args.Length ? args[++i] : throw new ArgumentException("missing value after " + args[i]);
@@ -36,11 +33,8 @@ for (var i = 0; i < args.Length; i++)
         case "--dir": dir = Next(); break;
         case "--cert": certPath = Next(); break;
         case "--cert-password": certPassword = Next(); break;
-        case "--port": port = int.Parse(Next()); break;
-        case "--tls-port": tlsPort = int.Parse(Next()); break;
         case "--user": user = Next(); break;
         case "--password": password = Next(); break;
-        case "--refuse": refused.Add(Next()); break;
         case "--crl": crl = Next(); break;
         case "--crl-port": crlPort = int.Parse(Next()); break;
         default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
@@ -48,24 +42,18 @@ for (var i = 0; i < args.Length; i++)
 }
 if (dir is null || certPath is null)
 {
-    Console.Error.WriteLine("usage: --dir MAILDIR --cert server.pfx [--cert-password P] [--port N] [--tls-port N] [--user U --password P] [--refuse ADDRESS]...");
+    Console.Error.WriteLine("usage: --dir MAILDIR --cert server.pfx [--cert-password P] [--user U --password P] [--crl FILE --crl-port N]");
     return 2;
 }
 if ((user is null) != (password is null)) { Console.Error.WriteLine("--user and --password go together"); return 2; }
 Directory.CreateDirectory(dir);
 var certificate = X509CertificateLoader.LoadPkcs12FromFile(certPath, certPassword);
 
-// SmtpServer binds the port it is given; a free one is found first when 0 is asked.
-static int FreePort()
-{
-    var probe = new TcpListener(IPAddress.Loopback, 0);
-    probe.Start();
-    var free = ((IPEndPoint)probe.LocalEndpoint).Port;
-    probe.Stop();
-    return free;
-}
-if (port == 0) port = FreePort();
-if (tlsPort == 0) tlsPort = FreePort();
+// SmtpServer binds the port it is given, so a free one is found first.
+var probe = new TcpListener(IPAddress.Loopback, 0);
+probe.Start();
+var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+probe.Stop();
 
 var builder = new SmtpServerOptionsBuilder()
     .ServerName("localhost")
@@ -75,17 +63,9 @@ var builder = new SmtpServerOptionsBuilder()
         .SupportedSslProtocols(SslProtocols.Tls12 | SslProtocols.Tls13)
         .AllowUnsecureAuthentication(false)
         .AuthenticationRequired(user is not null));
-if (tlsPort > 0)
-    builder = builder.Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, tlsPort))
-        .IsSecure(true)
-        .Certificate(certificate)
-        .SupportedSslProtocols(SslProtocols.Tls12 | SslProtocols.Tls13)
-        .AllowUnsecureAuthentication(false)
-        .AuthenticationRequired(user is not null));
 
 var services = new SmtpServer.ComponentModel.ServiceProvider();
 services.Add(new FolderStore(dir));
-services.Add(new RecipientFilter(refused));
 if (user is not null)
     services.Add(new DelegatingUserAuthenticator((name, secret) => name == user && secret == password));
 
@@ -127,7 +107,6 @@ if (crl is not null)
     }
 }
 Console.WriteLine($"listening 127.0.0.1:{port} starttls");
-if (tlsPort > 0) Console.WriteLine($"listening 127.0.0.1:{tlsPort} tls");
 Console.WriteLine("mail folder " + Path.GetFullPath(dir));
 try { await running; } catch (OperationCanceledException) { }
 return 0;
@@ -135,16 +114,6 @@ return 0;
 static class Address
 {
     public static string Of(IMailbox box) => box.Host is { Length: > 0 } ? box.User + "@" + box.Host : box.User;
-}
-
-/// <summary>Refuses (550) each recipient named with --refuse; every other sender and recipient is taken.</summary>
-sealed class RecipientFilter(HashSet<string> refused) : IMailboxFilter
-{
-    public Task<bool> CanAcceptFromAsync(SmtpServer.ISessionContext context, IMailbox from, int size, CancellationToken token)
-        => Task.FromResult(true);
-
-    public Task<bool> CanDeliverToAsync(SmtpServer.ISessionContext context, IMailbox to, IMailbox from, CancellationToken token)
-        => Task.FromResult(!refused.Contains(Address.Of(to)));
 }
 
 /// <summary>Writes each accepted message as .eml and its envelope as .json in the mail folder.</summary>

@@ -3,10 +3,10 @@
 # It makes a test certificate authority and a server certificate for localhost / 127.0.0.1 with openssl,
 # installs the authority into the machine trust store (/usr/local/share/ca-certificates +
 # update-ca-certificates, so the sidecar's MailKit trusts the server with no bypass in the code), builds
-# the server, starts it in the background and prints its ports and process id:
-#   SMTP_HOST=127.0.0.1 SMTP_PORT=<starttls port> SMTP_TLS_PORT=<tls port> SMTP_PID=<pid> SMTP_MAIL=<folder> SMTP_LOG=<log>
+# the server, starts it in the background and prints its port and process id:
+#   SMTP_PORT=<starttls port> SMTP_PID=<pid>
 #
-#   stubs/smtp/start.sh MAILDIR [--user NAME --password SECRET] [--refuse ADDRESS]... [--port N]
+#   stubs/smtp/start.sh MAILDIR [--user NAME --password SECRET]
 #
 # Each received message lands in MAILDIR as .eml (with a .json envelope). Stop it with: kill <SMTP_PID>.
 # Files it makes (certificates, build, log) go to $SMTP_STUB_STATE (default /tmp/allavia-smtp-stub).
@@ -72,7 +72,7 @@ dotnet build "$here/AllaVia.SmtpStub.csproj" --artifacts-path "$state/build" -no
 dll="$(find "$state/build/bin" -name AllaVia.SmtpStub.dll | head -n1)"
 
 log="$state/server-$$.log"
-nohup dotnet "$dll" --dir "$mail" --cert "$state/server.pfx" --cert-password "" --tls-port 0 \
+nohup dotnet "$dll" --dir "$mail" --cert "$state/server.pfx" --cert-password "" \
   --crl "$state/ca.crl" --crl-port "$(cat "$state/crl-port")" "$@" >"$log" 2>&1 &
 pid=$!
 for _ in $(seq 1 100); do
@@ -81,6 +81,5 @@ for _ in $(seq 1 100); do
   sleep 0.1
 done
 port="$(sed -n 's/^listening 127.0.0.1:\([0-9]*\) starttls$/\1/p' "$log")"
-tls="$(sed -n 's/^listening 127.0.0.1:\([0-9]*\) tls$/\1/p' "$log")"
 [ -n "$port" ] || { cat "$log" >&2; exit 1; }
-echo "SMTP_HOST=127.0.0.1 SMTP_PORT=$port SMTP_TLS_PORT=$tls SMTP_PID=$pid SMTP_MAIL=$mail SMTP_LOG=$log"
+echo "SMTP_PORT=$port SMTP_PID=$pid"
