@@ -343,14 +343,13 @@ JOIN action_log a ON a.command_id = c.command_id;
         /// The revision id of the measurement-unit pick list item with the gage's unit name, or
         /// null when the unit is not on that list.
         /// </summary>
-        static string? UnitRevision(string? unit, Dictionary<string, PickListItemRevision> items, SqliteConnection connection)
-        {
-            if (unit is null) return null;
-            var unitLists = Current(ReadRows<PickListRevision>(connection)).Where(list => list.Purpose == "measurement_unit")
-                .Select(list => list.RevisionId).ToHashSet(StringComparer.Ordinal);
-            return Current(items.Values).Where(item => unitLists.Contains(item.PickListRevisionId) && item.DisplayName == unit)
-                .Select(item => item.RevisionId).FirstOrDefault();
-        }
+        string? UnitRevision(string? unit) => unit is null ? null : Current(kinds.Values)
+            .Where(item => unitLists.Contains(item.PickListRevisionId) && item.DisplayName == unit)
+            .Select(item => item.RevisionId).FirstOrDefault();
+
+        /// <summary>The current measurement-unit pick lists, read once per gage record.</summary>
+        readonly HashSet<string> unitLists = Current(ReadRows<PickListRevision>(connection))
+            .Where(list => list.Purpose == "measurement_unit").Select(list => list.RevisionId).ToHashSet(StringComparer.Ordinal);
     }
 
     private sealed partial class GageVersionProjection
@@ -362,14 +361,14 @@ JOIN action_log a ON a.command_id = c.command_id;
         internal GageRecordVersion ToVersion(GageRevision gage)
         {
             // The newest status event wins: first by greatest EffectiveOn, with no cutoff against
-            // any date, then by recorded timestamp compared as an ordinal string. For example, two
-            // events on the same day resolve to the one whose timestamp string sorts last.
+            // any date, then by revision id compared as an ordinal string. For example, two events
+            // on the same day resolve to the one whose revision id sorts last.
             var currentStatus = statusEvents.Where(row => StringComparer.Ordinal.Equals(row.GageRevisionId, gage.RevisionId)).OrderByDescending(row => row.EffectiveOn).ThenByDescending(row => row.RevisionId, StringComparer.Ordinal).FirstOrDefault();
             // A missing event or unknown definition leaves status null. Status then becomes null
             // and due-list participation defaults to true.
             StatusDefinitionRevision status = currentStatus != null && statusDefinitions.TryGetValue(currentStatus.StatusDefinitionRevisionId, out var statusDefinition) ? statusDefinition : null;
-            // Chosen by the same ordering as status: latest EffectiveOn, then latest recorded
-            // timestamp string.
+            // Chosen by the same ordering as status: latest EffectiveOn, then the revision id that
+            // sorts last.
             var currentAssignment = assignments.Where(row => StringComparer.Ordinal.Equals(row.GageRevisionId, gage.RevisionId)).OrderByDescending(row => row.EffectiveOn).ThenByDescending(row => row.RevisionId, StringComparer.Ordinal).FirstOrDefault();
             // An assignment whose EffectiveThrough is earlier than its EffectiveOn, such as one
             // starting on day 10 and ending on day 5, is treated as no assignment. The display,
@@ -395,10 +394,10 @@ JOIN action_log a ON a.command_id = c.command_id;
             // Looked up with no fallback, unlike the optional lookups around it; the record's
             // timestamp, actor and reason come from this entry.
             var recordAction = attribution[gage.RevisionId];
-            var unitRevisionId = UnitRevision(gage.MeasurementUnit, kinds, connection);
+            var unitRevisionId = UnitRevision(gage.MeasurementUnit);
             TemplateRevision template = gage.TemplateRevisionId != null && templates.TryGetValue(gage.TemplateRevisionId, out var templateRevision) ? templateRevision : null;
             // Test points come from the revision's template, not from the gage row. They are
-            // ordered by DictionaryOrder, then by name. Required standards are kept only if their
+            // ordered by DisplayOrder, then by name. Required standards are kept only if their
             // gage has a current revision, and their due date comes from CurrentDueOn. Without a
             // template the array is empty.
             var versionTestPoints = template == null ? Array.Empty<GageTestPointRecord>() : testPoints.Where(row => StringComparer.Ordinal.Equals(row.TemplateRevisionId, template.RevisionId)).OrderBy(row => row.DisplayOrder).ThenBy(row => row.Name, StringComparer.Ordinal).Select(row => new GageTestPointRecord

@@ -141,16 +141,11 @@ public static partial class StoreReader
         // The history walks the supersedes links back from the current revision, current first.
         IEnumerable<ShopCalendarVersion> History(SkipCalendarRevision c)
         {
-            for (var (row, count) = (c, 0); row is not null && count < all.Count; row = all.FirstOrDefault(h => h.RevisionId == row.SupersedesRevisionId), count++)
+            for (var row = c; row is not null; row = all.FirstOrDefault(h => h.RevisionId == row.SupersedesRevisionId))
                 yield return new ShopCalendarVersion(row, CalendarDates(row.RevisionId, dates));
         }
         return Current(all).OrderBy(c => c.IsRetired).ThenBy(c => c.Name, StringComparer.OrdinalIgnoreCase).Select(c => new ShopCalendarView(new ShopCalendarVersion(c, CalendarDates(c.RevisionId, dates)), schedules.Count(s => s.SkipCalendarRevisionId == c.RevisionId), History(c).ToArray())).ToArray();
     }
-    /// <summary>
-    /// A saved term of the template's source gage as a selection; a missing name stays blank.
-    /// </summary>
-    static GageTermSelection SetupTerm(string? displayName, string? revisionId) =>
-        new() { DisplayName = displayName ?? "", RevisionId = revisionId, TargetType = "pick_list_item" };
     /// <summary>
     /// Returns the calendar's closures sorted by local date, or an empty array when it has none.
     /// </summary>

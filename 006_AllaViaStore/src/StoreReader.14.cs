@@ -169,15 +169,15 @@ public static partial class StoreReader
     /// Both sides are compared case-insensitively after the value is trimmed. A null value matches
     /// only a null expected text.
     /// </summary>
-    internal static bool IsDateReason(string? value,string expected)=>string.Equals(value?.Trim(),expected,StringComparison.OrdinalIgnoreCase);
+    internal static bool Wc(string? value,string expected)=>string.Equals(value?.Trim(),expected,StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// A null id or an id missing from the map both yield null.
     /// </summary>
-    internal static string? Actor(string? id,Dictionary<string,string> values)=>id is null?null:values.GetValueOrDefault(id);
+    internal static string? Name(string? id,Dictionary<string,string> values)=>id is null?null:values.GetValueOrDefault(id);
 
     /// <summary>
     /// A blank label yields no selection. The id may stay null while the label is kept.
     /// </summary>
-    internal static GageTermSelection? TermOption(string? label,string? id)=>string.IsNullOrWhiteSpace(label)?null:new GageTermSelection{DisplayName=label,RevisionId=id,TargetType="pick_list_item"};
+    internal static GageTermSelection? SetupTerm(string? label,string? id)=>string.IsNullOrWhiteSpace(label)?null:new GageTermSelection{DisplayName=label,RevisionId=id,TargetType="pick_list_item"};
 }

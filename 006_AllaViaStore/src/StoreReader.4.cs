@@ -20,8 +20,7 @@ public static partial class StoreReader
 {
     /// <summary>
     /// Throws InvalidStoreCommandException when no calibration revision has the given ID. The
-    /// transaction argument is used only for ReadImportedCalibrationInstructionReferences at the
-    /// end.
+    /// transaction argument is used for the frozen instruction reads.
     /// </summary>
     static CalibrationRecordView ReadCalibrationRecord(SqliteConnection connection, SqliteTransaction transaction, string revisionId)
     {
@@ -249,7 +248,8 @@ public static partial class StoreReader
                 .Select(ApprovalView).ToArray(),
             ReadImportedCompletionEvidence(row.DueInputsSnapshot),
             restrictedUse,
-            statusName);
+            statusName,
+            ReadImportedCalibrationInstructionReferences(connection, transaction, revisions.Where(r => r.EntityId == row.EntityId)));
     }
 
     /// <summary>

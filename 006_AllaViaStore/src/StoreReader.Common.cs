@@ -1,9 +1,9 @@
 /*
  * Reader pieces the StoreReader files share. Current keeps the head revision of each entity in a
- * row list; Name and AssignmentDisplay turn revision ids into saved display names; Wc compares a
- * view's text with an expected word; ApplySkipCalendar moves a raw due date off the closed days of
- * its skip calendar; ReadImportedCompletionContext and ReadImportedCompletionEvidence decide and
- * read back the availability an imported calibration returns the gage to when it is completed.
+ * row list; AssignmentDisplay turns an assignment's revision ids into saved display names;
+ * ApplySkipCalendar moves a raw due date off the closed days of its skip calendar;
+ * ReadImportedCompletionContext and ReadImportedCompletionEvidence decide and read back the
+ * availability an imported calibration returns the gage to when it is completed.
  */
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
@@ -22,19 +22,6 @@ public static partial class StoreReader
             .Select(row => row.SupersedesRevisionId!).ToHashSet(StringComparer.Ordinal);
         return all.Where(row => !superseded.Contains(row.RevisionId)).ToArray();
     }
-
-    /// <summary>
-    /// The display name saved for a revision id, or null when the id is unset or unknown.
-    /// </summary>
-    static string? Name(string? revisionId, IReadOnlyDictionary<string, string> names) =>
-        revisionId is not null && names.TryGetValue(revisionId, out var name) ? name : null;
-
-    /// <summary>
-    /// Trimmed, case-insensitive comparison of a view's text with the expected word; null never
-    /// matches.
-    /// </summary>
-    internal static bool Wc(string? value, string expected) =>
-        value is not null && string.Equals(value.Trim(), expected, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Moves a raw due date off the days its skip calendar closes: weekly skip days and the

@@ -2,7 +2,8 @@
  * Import review: the read-only view of what a foreign-database import kept for review. The import
  * archives every selected source row whole ("source_record") and the profile fields shown to a
  * reviewer ("review_fields") as unmapped leftovers, one pair per area and source key, and records
- * its notices as import warnings keyed by area and source key.
+ * its notices as import warnings keyed by area and source key. A calibration record reads its
+ * archived historical instruction links from the same rows.
  */
 using System.Text.Json;
 
@@ -44,7 +45,6 @@ public static partial class StoreReader
     public static ImportReviewPage ReadImportReviewPage(string path, string area, int offset, string? search,
         string? parentField, string? parentKey)
     {
-        if (offset < 0) throw new InvalidStoreCommandException("The review page offset cannot be negative.");
         var rows = ImportReviewRows(path, area, "review_fields")
             .Where(row => parentField is null || (row.Fields.GetValueOrDefault(parentField)?.Value ?? "") == (parentKey ?? ""))
             .Where(row => string.IsNullOrWhiteSpace(search) || row.Key.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase)
@@ -69,6 +69,34 @@ public static partial class StoreReader
             .Where(row => row.AffectedEntityType == area && row.AffectedExternalKey == key)
             .Select(row => row.Message).ToArray();
         return new ImportReviewRecord(original, warnings);
+    }
+
+    /// <summary>
+    /// The historical instruction links an import archived for these calibration versions: the
+    /// "calibrationInstructions" review rows whose calibration key is the one a version was
+    /// imported under, with the instruction's identity and title from its archived
+    /// "procedures" row when there is one.
+    /// </summary>
+    static IReadOnlyList<ImportedCalibrationInstructionReference> ReadImportedCalibrationInstructionReferences(
+        Microsoft.Data.Sqlite.SqliteConnection connection, Microsoft.Data.Sqlite.SqliteTransaction transaction,
+        IEnumerable<CalibrationRevision> revisions)
+    {
+        var keys = revisions.Where(r => r.ExternalKey.StartsWith("calibration:", StringComparison.Ordinal))
+            .Select(r => r.ExternalKey["calibration:".Length..]).ToHashSet(StringComparer.Ordinal);
+        var archived = ReadRows<UnmappedLeftover>(connection)
+            .Where(row => row.SourceFieldName == "review_fields" && row.RawValue is not null)
+            .ToLookup(row => row.SourceEntityType, row => (Key: row.SourceExternalKey,
+                Fields: JsonSerializer.Deserialize<Dictionary<string, ImportReviewStoredCell?>>(row.RawValue!) ?? []));
+        var procedures = archived["procedures"].ToDictionary(row => row.Key, row => row.Fields, StringComparer.Ordinal);
+        static string? Cell(Dictionary<string, ImportReviewStoredCell?>? fields, string name) => fields?.GetValueOrDefault(name)?.Value;
+        return archived["calibrationInstructions"].Where(link => keys.Contains(Cell(link.Fields, "calibrationKey") ?? ""))
+            .OrderBy(link => link.Key, StringComparer.Ordinal)
+            .Select(link =>
+            {
+                var instruction = Cell(link.Fields, "procedureKey");
+                var procedure = instruction is null ? null : procedures.GetValueOrDefault(instruction);
+                return new ImportedCalibrationInstructionReference(link.Key, instruction, Cell(procedure, "identity"), Cell(procedure, "title"));
+            }).ToArray();
     }
 
     /// <summary>The archived rows of one area and kind, ordered by source key.</summary>

@@ -163,7 +163,9 @@ public sealed class ImportingTests
         {
             connection.Open();
             using var command = connection.CreateCommand();
-            command.CommandText = "UPDATE instruments SET serial = 'CHANGED-7' WHERE id = 7; DELETE FROM history WHERE id = 12;";
+            command.CommandText = "UPDATE instruments SET serial = 'CHANGED-7' WHERE id = 7; DELETE FROM history WHERE id = 12;"
+                + "CREATE TABLE procs (id INTEGER PRIMARY KEY, identity TEXT, title TEXT); INSERT INTO procs VALUES (5, 'WI-7', 'Micrometer check');"
+                + "CREATE TABLE callinks (id INTEGER PRIMARY KEY, cal INTEGER, proc INTEGER); INSERT INTO callinks VALUES (1, 3, 5);";
             command.ExecuteNonQuery();
         }
 
@@ -176,6 +178,12 @@ public sealed class ImportingTests
         Assert.Equal(("serial", "SAMPLE-LEG-007", "CHANGED-7"), (serial.MappedField, serial.Left.Text, serial.Right.Text));
         Assert.Equal("only-left", Assert.Single(comparison.Differences, d => d.Area == "calibrations").State);
 
+        // The copy also holds instructions and historical instruction links, which stay archived.
+        profile = profile with { Tables = new(profile.Tables)
+        {
+            ["procedures"] = new() { Table = "procs", Fields = new() { ["key"] = "id", ["identity"] = "identity", ["title"] = "title" } },
+            ["calibrationInstructions"] = new() { Table = "callinks", Fields = new() { ["key"] = "id", ["calibrationKey"] = "cal", ["procedureKey"] = "proc" } }
+        } };
         var reviewedAt = DateTimeOffset.UtcNow;
         var plan = TrialImporter.Preview(source, profile, reviewedAt);
         Assert.Contains(plan.CodeValues, v => v.Map == "Outcomes" && v.Code == "P" && v.Count == 11 && v.Meaning == "Pass");
@@ -191,6 +199,9 @@ public sealed class ImportingTests
         Assert.Equal(11, history.Count);
         var r1 = register.Rows.Single(r => r.HumanGageId == "LEG-001");
         Assert.Equal((Today.AddMonths(-3), Today.AddMonths(3)), (r1.LastCalibrationDate, r1.NextDueDate));
+        var linked = StoreReader.ReadCalibrationRecord(target, history.Single(c => c.ExternalKey == "calibration:3").RevisionId);
+        Assert.Equal(new ImportedCalibrationInstructionReference("1", "5", "WI-7", "Micrometer check"), Assert.Single(linked.ImportedInstructionReferences!));
+        Assert.Empty(StoreReader.ReadCalibrationRecord(target, history.Single(c => c.ExternalKey == "calibration:4").RevisionId).ImportedInstructionReferences!);
     }
 
     [Fact]
