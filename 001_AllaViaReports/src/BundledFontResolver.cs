@@ -15,9 +15,6 @@ internal sealed class BundledFontResolver : IFontResolver
 
     internal static BundledFontResolver Instance { get; } = new();
 
-    private readonly Dictionary<string, byte[]> faces = new(StringComparer.Ordinal);
-    private readonly object facesLock = new();
-
     private BundledFontResolver() { }
 
     public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic) =>
@@ -26,14 +23,10 @@ internal sealed class BundledFontResolver : IFontResolver
     public byte[]? GetFont(string faceName)
     {
         if (faceName != RegularFace && faceName != BoldFace) return null;
-        lock (facesLock)
-        {
-            if (faces.TryGetValue(faceName, out var cached)) return cached;
-            using var stream = typeof(BundledFontResolver).Assembly.GetManifestResourceStream(faceName)
-                ?? throw new InvalidOperationException($"The bundled font '{faceName}' is missing from the report assembly.");
-            using var copy = new MemoryStream();
-            stream.CopyTo(copy);
-            return faces[faceName] = copy.ToArray();
-        }
+        using var stream = typeof(BundledFontResolver).Assembly.GetManifestResourceStream(faceName)
+            ?? throw new InvalidOperationException($"The bundled font '{faceName}' is missing from the report assembly.");
+        using var copy = new MemoryStream();
+        stream.CopyTo(copy);
+        return copy.ToArray();
     }
 }
