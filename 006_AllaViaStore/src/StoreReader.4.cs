@@ -202,8 +202,8 @@ public static partial class StoreReader
         // matches no definition makes Single throw. The first known-good list uses current
         // calibrations on any revision of this gage with a different work type, newest first.
         // Saved versions put unsuperseding rows first, then newest recorded, then ordinal ID, and
-        // mark the loaded one. The second known-good list takes current calibrations on any other
-        // gage revision. Exactly one shop row must exist for the temperature unit.
+        // mark the loaded one. The release evidence list takes this gage's current completed passing
+        // records performed on or after this one, as the verification release accepts. Exactly one shop row must exist for the temperature unit.
         return new CalibrationRecordView(
             input, row.RevisionId, row.State, row.FrozenHumanGageId ?? gage.HumanGageId,
             row.FrozenDescription ?? gage.Description, actorName, row.RecordedAtUtc,
@@ -236,7 +236,8 @@ public static partial class StoreReader
                 "reading_revision_id IN (SELECT revision_id FROM reading WHERE calibration_revision_id=$revision)"),
             dateCorrections,
             ReadRows<VerificationCheckRelease>(connection).Where(r => r.CalibrationRevisionId == revisionId).ToArray(),
-            Current(rows).Where(r => r.GageRevisionId != row.GageRevisionId)
+            Current(rows).Where(r => gageRevisionIds.Contains(r.GageRevisionId) && r.State == CalibrationState.Completed
+                    && r.Outcome == "Pass" && r.PerformedOn >= row.PerformedOn)
                 .OrderByDescending(r => r.PerformedOn)
                 .Select(r => new KnownGoodPointView(r.RevisionId, r.PerformedOn, r.WorkType, r.CertificateNumber))
                 .ToArray(),

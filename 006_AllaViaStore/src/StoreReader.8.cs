@@ -24,10 +24,10 @@ public static partial class StoreReader
         var gageRows = Current(rows);
         var custodyRows = ReadRows<CustodyTransaction>(connection);
         var custodyById = custodyRows.ToDictionary(row => row.RevisionId);
-        // Only custody rows with a checkout revision count as open custody; ToDictionary throws if
-        // two such rows share a gage UUID.
+        // Only custody rows with a checkout revision count as open custody; holder and destination
+        // come from that checkout revision. ToDictionary throws if two such rows share a gage UUID.
         var currentCustody = Current(custodyRows).Where(row => row.CheckoutRevisionId is not null)
-            .ToDictionary(row => row.GageUuid, row => row);
+            .ToDictionary(row => row.GageUuid, row => custodyById[row.CheckoutRevisionId!]);
         var status = Current(ReadRows<StatusEvent>(connection));
         // ToDictionary throws on a duplicate revision ID here, and likewise for usages, pick-list
         // items and details below.

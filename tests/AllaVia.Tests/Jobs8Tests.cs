@@ -320,6 +320,15 @@ public sealed class Jobs8Tests
         custody = Ok(s, "custodyAction", new { action = "read", gageUuid = Mic1 });
         Assert.Equal(JsonValueKind.Null, custody.GetProperty("checkout").ValueKind);
         Assert.Equal(2, custody.GetProperty("history").GetArrayLength());
+
+        // Voiding the return reopens the checkout; the register names its holder again.
+        Ok(s, "custodyAction", new
+        {
+            action = "record",
+            input = checkout with { requestId = Guid.NewGuid(), expectedTransactionId = Str(custody, "latestTransactionId"), kind = "void", holder = null, destination = null, jobReference = null, note = "Not returned" }
+        });
+        var row = Ok(s, "getGageRegister").GetProperty("rows").EnumerateArray().Single(r => Str(r, "gageUuid") == Mic1);
+        Assert.Equal(("Sam Rivera", "Lathe 2"), (Str(row, "custodyHolder"), Str(row, "custodyDestination")));
     }
 
     [Fact]

@@ -242,6 +242,7 @@ public sealed class Jobs9Tests : IDisposable
         record["revisionReason"] = "Recorded the assessment";
         record["affectedWorkReview"] = new JsonObject { ["cause"] = "incident", ["causeDetails"] = "Dropped", ["periodRationale"] = "Only used today", ["conclusions"] = "No parts affected" };
         check = Read(Str(Ok("saveCalibrationRecord", new { record }), "revisionId"));
+        Assert.Empty(check.GetProperty("releaseEvidenceCandidates").EnumerateArray());
         var release = new { requestId = Guid.NewGuid(), calibrationRevisionId = Str(check, "revisionId"), gageRevisionId = Str(Current(caliper), "revisionId"),
             effectiveOn = Date(check.GetProperty("record"), "performedOn"), targetStatus = "Available", reason = "Recheck passed", evidenceSummary = "3.0000 in after cleaning" };
         Assert.Equal("Store.InvalidCommand", Err("verificationReleaseAction", new { action = "preview", proposal = release with { targetStatus = "Retired" } }));
