@@ -17,9 +17,6 @@ public static partial class StoreReader
     /// <summary>Longer cell text is cut on a page; the record view shows it whole.</summary>
     const int ImportReviewCellLength = 500;
 
-    /// <summary>One archived cell as the import serialized it.</summary>
-    sealed record ImportReviewStoredCell(string Kind, string? Value);
-
     /// <summary>
     /// Archived rows per area, in area order, and the warnings grouped by code and area with the
     /// first message of each group.
@@ -86,9 +83,9 @@ public static partial class StoreReader
         var archived = ReadRows<UnmappedLeftover>(connection)
             .Where(row => row.SourceFieldName == "review_fields" && row.RawValue is not null)
             .ToLookup(row => row.SourceEntityType, row => (Key: row.SourceExternalKey,
-                Fields: JsonSerializer.Deserialize<Dictionary<string, ImportReviewStoredCell?>>(row.RawValue!) ?? []));
+                Fields: JsonSerializer.Deserialize<Dictionary<string, ImportReviewCell?>>(row.RawValue!) ?? []));
         var procedures = archived["procedures"].ToDictionary(row => row.Key, row => row.Fields, StringComparer.Ordinal);
-        static string? Cell(Dictionary<string, ImportReviewStoredCell?>? fields, string name) => fields?.GetValueOrDefault(name)?.Value;
+        static string? Cell(Dictionary<string, ImportReviewCell?>? fields, string name) => fields?.GetValueOrDefault(name)?.Value;
         return archived["calibrationInstructions"].Where(link => keys.Contains(Cell(link.Fields, "calibrationKey") ?? ""))
             .OrderBy(link => link.Key, StringComparer.Ordinal)
             .Select(link =>
@@ -105,6 +102,6 @@ public static partial class StoreReader
             .Where(row => row.SourceEntityType == area && row.SourceFieldName == fieldName && row.RawValue is not null)
             .OrderBy(row => row.SourceExternalKey, StringComparer.Ordinal)
             .Select(row => new ImportReviewRow(row.SourceExternalKey,
-                (JsonSerializer.Deserialize<Dictionary<string, ImportReviewStoredCell?>>(row.RawValue!) ?? [])
+                (JsonSerializer.Deserialize<Dictionary<string, ImportReviewCell?>>(row.RawValue!) ?? [])
                     .ToDictionary(cell => cell.Key, cell => new ImportReviewCell(cell.Value?.Kind ?? "null", cell.Value?.Value ?? ""))));
 }
