@@ -331,6 +331,8 @@ public sealed class ReportRenderer
                             top += lineHeight;
                         }
                     }
+                    // With fewer than three fields, the QR panel starts 4 pt below the text.
+                    if (qr is not null && label.Lines.Count < 3) { top += 4; beside = top; }
                     var sampleFont = LabelFont(6.5 * scale);
                     string[] sampleLines = sampleWatermark
                         ? WrapLabel(graphics, SamplePageMark, sampleFont, innerWidth).ToArray()
