@@ -13,7 +13,7 @@ public static class ImportFiles
             throw new ArgumentException("Select an exact relative file inside the copied attachment folder; absolute paths and parent segments are refused.");
         var base_ = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         var path = Path.GetFullPath(Path.Combine(base_, relative));
-        if (!path.StartsWith(base_ + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        if (!path.StartsWith(Path.EndsInDirectorySeparator(base_) ? base_ : base_ + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("The attachment must stay inside its selected copy folder.");
         for (string? probe = path; probe is not null; probe = Path.GetDirectoryName(probe))
             if ((File.Exists(probe) || Directory.Exists(probe)) && File.GetAttributes(probe).HasFlag(FileAttributes.ReparsePoint))
