@@ -314,7 +314,7 @@ public static class TrialImporter
             var historyByGage = calibrations.Values
                 .Where(cal => !VerificationChecks.IsCheck(cal.WorkType))
                 .ToLookup(cal => cal.GageRevisionId);
-            foreach (var (_, g) in gages)
+            foreach (var (key, g) in gages)
             {
                 var history = historyByGage[g.RevisionId].ToArray();
                 if (history.Length == 0)
@@ -328,7 +328,7 @@ public static class TrialImporter
                     continue;
                 }
 
-                var previous = rows.GetValueOrDefault(Revision("gage-status", g.GageUuid)) as StatusEvent;
+                var previous = rows.GetValueOrDefault(Revision("gage-status", key)) as StatusEvent;
                 var priorStatus = previous is null
                     ? null
                     : (StatusDefinitionRevision)rows[previous.StatusDefinitionRevisionId];
@@ -341,7 +341,7 @@ public static class TrialImporter
                 // overwritten, so the observed status stays visible.
                 if (priorStatus is not null)
                 {
-                    TextField(g, g.GageUuid, "Status observed in source copy", priorStatus.Name);
+                    TextField(g, key, "Status observed in source copy", priorStatus.Name);
                 }
                 // The hold definition has a fixed family and key, so Add creates it once and every
                 // restricted gage shares it.
@@ -351,7 +351,7 @@ public static class TrialImporter
                     Color = "#b63c36",
                     ParticipatesInDueList = false
                 });
-                var status = (previous ?? New<StatusEvent>("gage-status", g.GageUuid)) with
+                var status = (previous ?? New<StatusEvent>("gage-status", key)) with
                 {
                     GageRevisionId = g.RevisionId,
                     StatusDefinitionRevisionId = restricted.RevisionId,
@@ -367,7 +367,7 @@ public static class TrialImporter
                 source.Issues.Add(new ImportIssue(
                     "IMPORTED_FAILURE_REVIEW",
                     "gages",
-                    g.GageUuid,
+                    key,
                     "Use is withheld as Out of Tolerance because the latest " +
                     "verified non-check calibration date includes Fail. Review " +
                     "return to service separately. Source status and dates are " +
