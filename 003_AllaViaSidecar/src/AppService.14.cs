@@ -349,10 +349,10 @@ internal sealed partial class AppService : IDisposable {
         if (action == "decide") {
             ManagerApprovalRequest request = StoreReader.ReadHistory<ManagerApprovalRequest>(storePath).Single(r => r.RevisionId == RequiredString(parameters, "requestId"));
             DemandNoApprovalFileDrafts(request.CalibrationRevisionId, request.GageRevisionId);
-            // allowDisabled is true here, unlike every other AuthenticateAccess call in this file.
+            // allowDisabled is false here, as in every other AuthenticateAccess call in this file.
             // The deciding manager is identified by these credentials, not by the signed-in
             // session.
-            AccessAccountView manager = writer.AuthenticateAccess(Credentials(parameters), Program.CurrentActor(), allowDisabled: true);
+            AccessAccountView manager = writer.AuthenticateAccess(Credentials(parameters), Program.CurrentActor(), allowDisabled: false);
             return writer.DecideManagerApproval(request.RevisionId, RequiredString(parameters, "decision"), RequiredString(parameters, "reason"), manager.RevisionId, Program.CurrentActor());
         }
         throw new SidecarRequestException("InvalidRequest", "Unknown approval action.");
