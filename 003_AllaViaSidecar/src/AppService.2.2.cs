@@ -201,6 +201,8 @@ internal sealed partial class AppService : IDisposable
             // Starting a job replaces any finished earlier operation. A background task that still
             // holds the old job then fails every ReferenceEquals check and never writes into the
             // new one.
+            if (aiOperation is { Finished: false }) throw new SidecarRequestException("AI.Busy",
+                "Finish or cancel the current AI request first.");
             job = aiOperation = new AiOperation(action, context);
             job.RevisionId = revisionId;
             job.AttachmentId = attachmentId;
