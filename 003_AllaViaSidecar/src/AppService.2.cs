@@ -175,7 +175,11 @@ internal sealed partial class AppService : IDisposable
         AiOperation job;
         // RevisionId and AttachmentId are kept on the job so that later status polls can detect
         // when the calibration or its file has changed.
-        lock (aiLock) { aiOperation = job = new(action, context); job.RevisionId = revisionId; job.AttachmentId = attachmentId; }
+        lock (aiLock)
+        {
+            if (aiOperation is { Finished: false }) throw new SidecarRequestException("AI.Busy", "Finish or cancel the current AI request first.");
+            aiOperation = job = new(action, context); job.RevisionId = revisionId; job.AttachmentId = attachmentId;
+        }
         // The job runs in the background without being awaited. Progress callbacks write
         // job.Message, which status polls read back, and the job's cancellation token lets cancel
         // or StopAi interrupt the work.
