@@ -168,7 +168,7 @@ internal sealed partial class AppService : IDisposable
     {
         DemandBackupBelongsToOpenStore();
         disableBackup(backupStateDirectory, BackupStatusPath());
-        return new { ok = false, automaticBackupEnabled = false };
+        return new { ok = true, automaticBackupEnabled = false };
     }
 
     internal BackupPreview PreviewRestore(JsonElement parameters) =>
