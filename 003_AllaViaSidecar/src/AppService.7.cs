@@ -497,14 +497,14 @@ internal sealed partial class AppService : IDisposable
                 || entry.Key.EndsWith(".date-correction", StringComparison.Ordinal)
                 || entry.Key.EndsWith(".result-correction", StringComparison.Ordinal)
                 || entry.Key.EndsWith(".check-release", StringComparison.Ordinal)
-                || (root.TryGetProperty("attempt", out var legacyAttempt)
+                || (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("attempt", out var legacyAttempt)
                     && legacyAttempt.ValueKind is not (JsonValueKind.False or JsonValueKind.Null));
             var settingsDraft = entry.Key is "shop-settings.draft" or "shop-calendar.draft";
             if (settingsDraft)
             {
                 // A company or calendar draft must carry a GUID requestId; without one it cannot
                 // be matched to a saved settings change.
-                if (!root.TryGetProperty("requestId", out var requestId)
+                if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("requestId", out var requestId)
                     || !requestId.TryGetGuid(out var id))
                 {
                     throw DraftTransferFormat.Invalid(
