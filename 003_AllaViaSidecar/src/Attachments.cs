@@ -57,6 +57,7 @@ internal sealed class AttachmentDraftStore : IDisposable
     private readonly Dictionary<Guid, FileDraft> _files = new();
     private readonly string _root;
     private bool _closed;
+    private bool _swept;
 
     public AttachmentDraftStore(string persistentRoot)
     {
@@ -146,9 +147,13 @@ internal sealed class AttachmentDraftStore : IDisposable
             throw new SidecarRequestException("Files.Invalid", "The computer's file hash or size was invalid.");
         lock (_gate)
         {
-            // A scope with no drafts yet calls CloseAll, which deletes other scopes' drafts the
-            // first time it runs. Once _closed is set, CloseAll returns at once.
-            if (!_files.Values.Any(existing => existing.Scope == scope)) CloseAll();
+            // A scope with no drafts yet deletes other scopes' drafts the first time this runs.
+            // Once _swept is set, the sweep is skipped.
+            if (!_swept && !_files.Values.Any(existing => existing.Scope == scope))
+            {
+                _swept = true;
+                foreach (var existingId in _files.Keys.ToArray()) Close(existingId);
+            }
             // The count covers every draft in the scope, whatever its purpose. A photo request
             // fails if any draft already exists, and an evidence request fails at 20 drafts.
             if (_files.Values.Count(existing => existing.Scope == scope) >= (purpose == "photo" ? 1 : 20))
@@ -284,8 +289,8 @@ internal sealed class AttachmentDraftStore : IDisposable
             _files.Remove(id);
             var directory = Path.GetDirectoryName(file.Path)!;
             TryDelete(file.Path);
-            // The directory is deleted only when it has no entries left.
-            if (Directory.Exists(directory) && !Directory.EnumerateFileSystemEntries(directory).Any())
+            // The directory is deleted only when session.json is its only entry left.
+            if (Directory.Exists(directory) && !Directory.EnumerateFileSystemEntries(directory).Any(entry => Path.GetFileName(entry) != "session.json"))
             {
                 TryDelete(Path.Combine(directory, "session.json"));
                 Directory.Delete(directory);
