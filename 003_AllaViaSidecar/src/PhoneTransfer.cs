@@ -643,5 +643,11 @@ internal sealed partial class PhoneTransfer : IDisposable
             _stop.Cancel();
             _status = _status with { State = "ended", QrUrl = null, Message = "Transfer closed. Received drafts remain available." };
         }
+        Completion.ContinueWith(_ =>
+        {
+            _client.Dispose();
+            _socketHttp.Dispose();
+            _stop.Dispose();
+        }, TaskScheduler.Default);
     }
 }
