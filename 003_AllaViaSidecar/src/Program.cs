@@ -144,8 +144,8 @@ internal static class Program
         {
             try
             {
-                actorId = System.Security.Principal.WindowsIdentity
-                    .GetCurrent().User?.Value ?? actorId;
+                using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                actorId = identity.User?.Value ?? actorId;
             }
             catch (System.Security.SecurityException)
             {
@@ -222,7 +222,7 @@ internal static class Program
         using var service = new AppService();
         while (true)
         {
-            var request = await Protocol.ReadFrameAsync(input, cancellationToken).ConfigureAwait(false);
+            using var request = await Protocol.ReadFrameAsync(input, cancellationToken).ConfigureAwait(false);
             // Null means the input closed cleanly between frames. A stream that ends inside a
             // frame throws instead.
             if (request is null) break;
