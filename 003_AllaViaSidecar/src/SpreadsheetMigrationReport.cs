@@ -122,7 +122,7 @@ internal sealed class SpreadsheetMigrationReport(SpreadsheetImportReceipt receip
         Row(new[] { "Row", "Gage ID", "Action", "Field", "Source", "Imported / normalized", "Reason" });
         foreach (var row in preview.Rows)
         {
-            Row(new[] { row.Row.ToString(), row.Values.GetValueOrDefault("HumanGageId"), row.Action, "Original row", JsonSerializer.Serialize(row.Source) });
+            Row(new[] { row.Row.ToString(), row.Values.GetValueOrDefault("HumanGageId"), ActionLabel(row.Action), "Original row", JsonSerializer.Serialize(row.Source) });
             foreach (var change in row.Changes) Row(new[] { row.Row.ToString(), row.Values.GetValueOrDefault("HumanGageId"), ActionLabel(row.Action), Label(change.Field), change.Source, change.Result, change.Reason });
             foreach (var flag in row.Flags) Row(new[] { row.Row.ToString(), row.Values.GetValueOrDefault("HumanGageId"), ActionLabel(row.Action), Label(flag.Field), row.Values.GetValueOrDefault(flag.Field), "", flag.Message });
         }
