@@ -182,10 +182,18 @@ internal static class StagedSqliteDatabase
             result.Add(new(
                 reader.GetString(0),
                 reader.GetString(1),
-                DateTimeOffset.ParseExact(reader.GetString(2), "O", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
+                ParseInstantWithOffset(reader.GetString(2)),
                 reader.GetString(3),
                 reader.GetString(4)));
         return result;
+    }
+
+    private static DateTimeOffset ParseInstantWithOffset(string text)
+    {
+        // A round-trip value without an offset suffix parses as unspecified and is rejected.
+        if (DateTime.ParseExact(text, "O", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).Kind == DateTimeKind.Unspecified)
+            throw new FormatException("The timestamp has no offset suffix.");
+        return DateTimeOffset.ParseExact(text, "O", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
     }
 
     private static List<ForeignReading> ReadReadings(SqliteConnection connection)
