@@ -73,6 +73,10 @@ internal static class StoreMigrator
             // No third file is kept here, because the SQLite backup taken above is the retained
             // copy.
             File.Replace(candidatePath, path, null, ignoreMetadataErrors: true);
+            // The original's -wal and -shm files describe the replaced database and must not be
+            // replayed onto the migrated one.
+            File.Delete(path + "-wal");
+            File.Delete(path + "-shm");
             return backupPath;
         }
         catch (StoreException exception)
