@@ -156,13 +156,16 @@ internal sealed class WindowsStorePathProbe : IStorePathProbe
     public IEnumerable<string> ExistingAncestors(string fullPath)
     {
         // The walk starts at the directory itself, or the file's containing directory, and climbs
-        // to the root. It stops at the first level that does not exist.
+        // to the root. Levels that do not exist are skipped.
         DirectoryInfo? current = Directory.Exists(fullPath)
             ? new DirectoryInfo(fullPath)
             : new FileInfo(fullPath).Directory;
-        while (current is not null && current.Exists)
+        while (current is not null)
         {
-            yield return current.FullName;
+            if (current.Exists)
+            {
+                yield return current.FullName;
+            }
             current = current.Parent;
         }
     }
