@@ -195,7 +195,7 @@ public static partial class StoreReader
                     includeHistoricalPhotoBytes || r.RevisionId == current.RevisionId);
                 return new GageAttachmentSummary(
                     l.AttachmentUuid, photo.Filename, photo.MimeType, photo.ByteLength, photo.ContentSha256,
-                    photo.IsMissing);
+                    photo.IsMissing) with { Bytes = photo.Bytes };
             }).ToArray(),
             people,
             organizations,
@@ -217,7 +217,7 @@ public static partial class StoreReader
                         includeHistoricalPhotoBytes);
                     return new GageAttachmentSummary(
                         l.AttachmentUuid, photo.Filename, photo.MimeType, photo.ByteLength, photo.ContentSha256,
-                        photo.IsMissing);
+                        photo.IsMissing) with { Bytes = photo.Bytes };
                 }).ToArray();
             // The saved name is the person revision recorded on a Completed calibration; every
             // other result, or an id that does not resolve, gives null.
