@@ -144,14 +144,14 @@ JOIN action_log a ON a.command_id=p.command_id WHERE p.entity_id=$entity
                 DateTimeOffset.Parse(reader.GetString(2), CultureInfo.InvariantCulture));
         }
         var ordered = new List<ProcedureRevision>();
-        // This needs exactly one row from Current. Each step adds the row whose
-        // SupersedesRevisionId names the previous one. The count cap ends the walk even if the
-        // links form a cycle. SingleOrDefault throws if two rows supersede the same revision.
+        // This needs exactly one row from Current. Each step adds the row named by the previous
+        // one's SupersedesRevisionId, so the list runs newest first. The count cap ends the walk
+        // even if the links form a cycle. SingleOrDefault throws if two rows share a revision id.
         var cursor = Current(selected).Single();
         while (cursor is not null && ordered.Count < selected.Length)
         {
             ordered.Add(cursor);
-            cursor = selected.SingleOrDefault(row => row.SupersedesRevisionId == cursor.RevisionId);
+            cursor = selected.SingleOrDefault(row => row.RevisionId == cursor.SupersedesRevisionId);
         }
         return ordered.Select(row =>
         {
