@@ -379,6 +379,7 @@ WHERE b.correlation_id=$id AND a.command_type='register.import' AND a.outcome='a
         bool includeImportEvidence = true)
     {
         using var connection = Open(path);
+        using var transaction = connection.BeginTransaction(deferred: true);
         var snapshot = new RegisterSnapshot();
         // Every public instance property of RegisterSnapshot is filled through ReadRows<T>, with T
         // taken from the property's single generic argument. A property that is not generic with
