@@ -175,9 +175,8 @@ public static partial class StoreReader
         IEnumerable<TestPointRequiredStandard> RequiredStandardsFor(string testPointRevisionId)
             => requiredStandardsByPoint.TryGetValue(testPointRevisionId, out var rows)
                 ? rows : Array.Empty<TestPointRequiredStandard>();
-        // ToDictionary keyed on GageUuid throws if ReadGages yields more than one row for any
-        // gage.
-        var currentGagesByUuid = ReadGages(connection).ToDictionary(row => row.GageUuid);
+        // Keyed on GageUuid, holding the revision of each gage that no other revision supersedes.
+        var currentGagesByUuid = CurrentGagesByUuid(connection);
         var procedureLinks = ReadProcedureLinks(connection).Where(row => revisionIds.Contains(row.GageRevisionId)).ToArray();
         var procedures = ReadProcedures(connection).ToDictionary(row => row.RevisionId, StringComparer.Ordinal);
         var customValues = ReadCustomFieldValues(connection).Where(row => revisionIds.Contains(row.TargetRevisionId)).ToArray();
@@ -261,14 +260,14 @@ public static partial class StoreReader
                 .Select(row =>
                 {
                     var definition = customDefinitions[row.DefinitionRevisionId];
-                    customAllowedItems.TryGetValue(row.AllowedItemRevisionId, out var allowedItem);
+                    var allowedItem = row.AllowedItemRevisionId is not null ? customAllowedItems.GetValueOrDefault(row.AllowedItemRevisionId) : null;
                     // A value tied to a known allowed item shows that item's display name.
                     // Otherwise the stored value is shown.
                     return new GageCustomFieldRecord(definition.Name, definition.FieldType, definition.Unit,
                         allowedItem?.DisplayName ?? row.Value);
                 })
                 .OrderBy(row => row.Name, StringComparer.OrdinalIgnoreCase).ToArray();
-            var latestCalibration = calibrationHistory.FirstOrDefault(row => VerificationChecks.IsCheck(row.WorkType));
+            var latestCalibration = calibrationHistory.Where(row => row.GageRevisionId == gage.RevisionId && row.State == CalibrationState.Completed && !VerificationChecks.IsCheck(row.WorkType)).OrderByDescending(row => row.PerformedOn).FirstOrDefault();
             var isCurrent = StringComparer.Ordinal.Equals(gage.RevisionId, current.RevisionId);
             // The expected due date is chosen in this order: the interval determination, then the
             // posted due row, then the schedule's manual date. Only for the current revision does
@@ -537,7 +536,7 @@ public static partial class StoreReader
     /// </summary>
     private static StoreTransferRecord[] ReadTestPointRecords(SqliteConnection connection, string templateRevisionId)
     {
-        var gages = ReadGages(connection).ToDictionary(row => row.GageUuid);
+        var gages = CurrentGagesByUuid(connection);
         return [.. ReadTestPoints(connection).Where(row => row.TemplateRevisionId == templateRevisionId)
             .OrderBy(row => row.DisplayOrder).ThenBy(row => row.Ordinal, StringComparer.Ordinal)
             .Select(row => new StoreTransferRecord
@@ -561,6 +560,13 @@ public static partial class StoreReader
                     })
                     .OrderBy(row => row.HumanGageId, StringComparer.OrdinalIgnoreCase)]
             })];
+    }
+
+    private static Dictionary<Guid, GageRevision> CurrentGagesByUuid(SqliteConnection connection)
+    {
+        var gages = ReadGages(connection).ToArray();
+        var superseded = gages.Select(row => row.SupersedesRevisionId).Where(id => id is not null).Select(id => id!).ToHashSet(StringComparer.Ordinal);
+        return gages.Where(row => !superseded.Contains(row.RevisionId)).ToDictionary(row => row.GageUuid);
     }
 
     /// <summary>
@@ -875,7 +881,7 @@ public static partial class StoreReader
                     row.RevisionId, row.ListKey, reservedLabels.GetValueOrDefault(row.ListKey) ?? VisibleName(row.DisplayName),
                     row.ListKey is "statuses" or "localities" or "departments" or "plants" or "cell_teams", row.Visibility == "system",
                     visible.Select(item => item.RevisionId).Order(StringComparer.Ordinal).SequenceEqual(current, StringComparer.Ordinal),
-                    current.Contains(row.ListKey, StringComparer.Ordinal), state.State, state.EffectiveDate, state.ChangeReason,
+                    current.Contains(row.PickListRevisionId, StringComparer.Ordinal), state.State, state.EffectiveDate, state.ChangeReason,
                     supersededByRevisionId, RevisionIsSupersededOnCurrentSpine(connection, superseded),
                     visible.Select(item => new StorePickListCode(item.RevisionId, row.ListKey, item.Code, item.DisplayName)).ToArray()));
             }).OrderBy(row => row.SystemManaged ? 2 : row.IsCurrentHead ? 0 : 1).ThenBy(row => row.VisibleName, StringComparer.OrdinalIgnoreCase)];
