@@ -309,9 +309,15 @@ WHERE p.calibration_revision_id=$calibration AND p.revision_id=$instruction;
             throw new InvalidStoreCommandException(
                 "Newer or in-progress work exists without a later completed full calibration. This result-only correction cannot override that work.");
         }
-        // At most one status event may exist for the current gage revision. More than one throws.
-        var status = ReadRows<StatusEvent>(connection, immutableOnly: true).SingleOrDefault(
-            row => row.GageRevisionId == gage.RevisionId);
+        // The latest status effective on or before today applies. Same-day ties go to the highest
+        // revision id. Future-dated events are kept aside for the in-progress check below.
+        var statusEvents = ReadRows<StatusEvent>(connection, immutableOnly: true)
+            .Where(row => row.GageRevisionId == gage.RevisionId).ToArray();
+        var status = statusEvents
+            .Where(row => row.EffectiveOn <= today)
+            .OrderByDescending(row => row.EffectiveOn)
+            .ThenByDescending(row => row.RevisionId, StringComparer.Ordinal)
+            .FirstOrDefault();
         var statusDefinition = status is null
             ? null
             : ReadRows<StatusDefinitionRevision>(connection, immutableOnly: false)
@@ -324,7 +330,7 @@ WHERE p.calibration_revision_id=$calibration AND p.revision_id=$instruction;
         // && binds tighter than ||, so a future performed date always blocks. The status checks
         // apply only when no later full calibration replaces this one.
         if (cal.PerformedOn > today || !laterCompletedFullCalibration &&
-            (status?.EffectiveOn > today || statusDefinition?.Name == "Out for Calibration"))
+            (statusEvents.Any(row => row.EffectiveOn > today) || statusDefinition?.Name == "Out for Calibration"))
         {
             throw new InvalidStoreCommandException(
                 "Future-dated or unresolved in-progress availability needs separate review before correcting this result.");
