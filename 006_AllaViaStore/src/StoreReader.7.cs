@@ -44,6 +44,7 @@ public static partial class StoreReader
                 used.Add(reader.GetString(0));
             }
         }
+        used.UnionWith(ReadRows<GageHumanIdAlias>(connection, false).Select(row => row.HumanGageId));
         // FindAvailableNumber receives the used set along with the prefix, width, starting
         // counter, pattern and the store's numbering date, and uses the set to pass over IDs that
         // are taken.
