@@ -36,8 +36,8 @@ public static class StoreReader
         IReadOnlyList<CalibrationRevision> allCalibrations = ReadRows<CalibrationRevision>(connection);
         IReadOnlyList<CalibrationRevision> calibrations = Current(allCalibrations);
         // ToDictionary throws if two usage rows share a gage.
-        IReadOnlyDictionary<Guid, UsageRevision> usages = ReadRows<UsageRevision>(connection,
-            preferDescendingWithinObject: true).ToDictionary(row => row.GageUuid);
+        IReadOnlyDictionary<Guid, UsageRevision> usages = Current(ReadRows<UsageRevision>(connection,
+            preferDescendingWithinObject: true)).ToDictionary(row => row.GageUuid);
         IReadOnlyList<AssignmentEvent> assignments = Current(ReadRows<AssignmentEvent>(connection));
         Dictionary<string, PersonRevision> persons = CurrentSavedNames<PersonRevision>(connection);
         Dictionary<string, OrganizationRevision> organizations = CurrentSavedNames<OrganizationRevision>(connection);
