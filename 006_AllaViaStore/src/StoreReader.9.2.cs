@@ -55,8 +55,8 @@ public static partial class StoreReader
         // below then adds the names it wants through AddSynthetic, which is handed the full kinds
         // array.
         var kindTerms = kinds.Where(option => includeRetired
-            || option.IsRetired
-            || option.TermRevisionId is not null).ToList();
+            || (!option.IsRetired
+            && option.TermRevisionId is not null)).ToList();
         if (!includeRetired)
         {
             // Fallback kinds are the catalog's kinds followed by the fixed names. They are added
@@ -91,8 +91,8 @@ public static partial class StoreReader
             .ToArray();
         GageTermOption[] units = TermsForPickList(items, purposeByRevision, "measurement_unit", true).ToArray();
         var unitTerms = units.Where(option => includeRetired
-            || option.IsRetired
-            || option.TermRevisionId is not null).ToList();
+            || (!option.IsRetired
+            && option.TermRevisionId is not null)).ToList();
         if (!includeRetired)
         {
             foreach (string name in new[] { "in", "mm", "°F", "°C", "psi" })
