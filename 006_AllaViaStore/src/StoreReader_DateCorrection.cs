@@ -43,6 +43,7 @@ public static partial class StoreReader
         // Only completed calibrations whose outcome is exactly "Pass" or "Fail" qualify, and only
         // when VerificationChecks does not classify the work type as a check.
         if (calibration is null ||
+            calibration.DeletedAt is not null ||
             calibration.State != CalibrationState.Completed ||
             calibration.Outcome is not ("Pass" or "Fail") ||
             VerificationChecks.IsCheck(calibration.WorkType))
