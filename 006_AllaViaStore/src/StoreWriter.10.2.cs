@@ -268,9 +268,9 @@ public sealed partial class StoreWriter : IDisposable
                     .Select((point, index) =>
                     {
                         var requested = input.TestPoints[index];
-                        return point.Name == requested.Name &&
+                        return point.Name == requested.Name.Trim() &&
                             point.Kind == requested.Kind &&
-                            point.Unit == requested.Unit &&
+                            point.Unit == Clean(requested.Unit) &&
                             point.DecimalPrecision == requested.DecimalPrecision &&
                             point.Nominal == requested.Nominal &&
                             point.Minimum == requested.Minimum &&
@@ -278,12 +278,13 @@ public sealed partial class StoreWriter : IDisposable
                             point.LowerTolerance == requested.LowerTolerance &&
                             point.UpperTolerance == requested.UpperTolerance &&
                             point.ToleranceKind == requested.ToleranceKind &&
-                            point.Comments == requested.Comments &&
+                            point.Comments == Clean(requested.Comments) &&
                             links[point.RevisionId]
                                 .Select(static link => new GageTestPointStandardInput(link.StandardGageUuid, link.RequirementNote))
                                 .OrderBy(static link => link.StandardGageUuid)
                                 .ThenBy(static link => link.RequirementNote, StringComparer.Ordinal)
                                 .SequenceEqual(requested.Standards
+                                    .Select(static link => new GageTestPointStandardInput(link.StandardGageUuid, Clean(link.RequirementNote)))
                                     .OrderBy(static link => link.StandardGageUuid)
                                     .ThenBy(static link => link.RequirementNote, StringComparer.Ordinal));
                     })
