@@ -261,9 +261,9 @@ public sealed partial class StoreWriter : IDisposable
                 existingPoints.Select((point, index) =>
                 {
                     var requested = input.TestPoints[index];
-                    return point.Name == requested.Name &&
+                    return point.Name == requested.Name.Trim() &&
                         point.Kind == requested.Kind &&
-                        point.Unit == requested.Unit &&
+                        point.Unit == Clean(requested.Unit) &&
                         point.DecimalPrecision == requested.DecimalPrecision &&
                         point.Nominal == requested.Nominal &&
                         point.Minimum == requested.Minimum &&
@@ -271,12 +271,13 @@ public sealed partial class StoreWriter : IDisposable
                         point.LowerTolerance == requested.LowerTolerance &&
                         point.UpperTolerance == requested.UpperTolerance &&
                         point.ToleranceKind == requested.ToleranceKind &&
-                        point.Comments == requested.Comments &&
+                        point.Comments == Clean(requested.Comments) &&
                         existingLinks[point.RevisionId]
                             .Select(link => new GageTestPointStandardInput(link.StandardGageUuid, link.RequirementNote))
                             .OrderBy(link => link.StandardGageUuid)
                             .ThenBy(link => link.RequirementNote, StringComparer.Ordinal)
                             .SequenceEqual(requested.Standards
+                                .Select(link => new GageTestPointStandardInput(link.StandardGageUuid, Clean(link.RequirementNote)))
                                 .OrderBy(link => link.StandardGageUuid)
                                 .ThenBy(link => link.RequirementNote, StringComparer.Ordinal));
                 }).All(unchanged => unchanged))

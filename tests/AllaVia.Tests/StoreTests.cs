@@ -43,6 +43,23 @@ public sealed class StoreTests
         Assert.Equal("Test Technician", row.RecordedBy);
     }
 
+    /// <summary>Resaving a gage whose test point has a padded name, a blank comment and a blank standard note keeps its template.</summary>
+    [Fact]
+    public void ResavingAnUnchangedGageKeepsItsTestPointTemplate()
+    {
+        var path = TestStore.CreateShop();
+        var standard = Guid.NewGuid();
+        var gage = TestStore.Gage(Guid.NewGuid(), "CAL-001", Today.AddYears(-1), standard: standard);
+        var point = gage.TestPoints[0];
+        gage = gage with { TestPoints = [point with { Name = " 1.0000 in ", Comments = " ", Standards = [point.Standards[0] with { RequirementNote = "" }] }] };
+        using var writer = StoreWriter.Open(path, TestStore.Actor);
+        writer.SaveGage(TestStore.Gage(standard, "STD-001", Today.AddYears(-1), referenceStandard: true), TestStore.Actor);
+        var first = writer.SaveGage(gage, TestStore.Actor);
+        writer.SaveGage(gage with { ExpectedRevisionId = first.RevisionId }, TestStore.Actor);
+
+        Assert.Equal(2, StoreReader.ReadHistory<TemplateRevision>(path).Count);
+    }
+
     [Fact]
     public void OpeningAnOlderStoreMigratesItToTheCurrentVersion()
     {
