@@ -272,7 +272,7 @@ public sealed partial class StoreWriter : IDisposable
             CalibrationRevisionId = cal.RevisionId, GageRevisionId = gage.RevisionId, FilesVersion = files.Version,
             SnapshotJson = snapshot, RequestHash = proposedHash,
             RequestedBy = requester.DisplayName, RequesterWindowsSid = requester.WindowsSid, RequesterAccountRevisionId = requester.AccountRevisionId,
-            Reason = input.Reason.Trim(), TargetStatus = input.TargetStatus.Trim(), EffectiveOn = input.EffectiveOn
+            Reason = input.Reason.Trim(), TargetStatus = input.TargetStatus?.Trim(), EffectiveOn = input.EffectiveOn
         };
         return new OpenCalibrationReleaseReview(request, proposedHash);
     }
