@@ -98,7 +98,7 @@ public sealed partial class StoreWriter : IDisposable
     var supersededRevision = snapshot.SingleOrDefault(row => row.RevisionId == input.ExpectedRevisionId && row.EntityId == entityId);
     // A null effective date passes the check above and is accepted here only when the replaced
     // revision has one. A new instruction must give its own date.
-    _ = input.EffectiveDate ?? supersededRevision?.EffectiveDate ?? throw new InvalidStoreCommandException("Enter an effective date. A known instruction date cannot be removed.");
+    var effectiveDate = input.EffectiveDate ?? supersededRevision?.EffectiveDate ?? throw new InvalidStoreCommandException("Enter an effective date. A known instruction date cannot be removed.");
     // Without an upload, a document instruction keeps the bytes of the revision it replaces. That
     // revision must exist and must itself be a document, so text cannot become a document without
     // a file.
@@ -125,7 +125,7 @@ public sealed partial class StoreWriter : IDisposable
       RevisionCode = input.RevisionCode.Trim(),
       Title = input.Title.Trim(),
       MediaType = mediaType,
-      EffectiveDate = input.EffectiveDate,
+      EffectiveDate = effectiveDate,
       RetiredDate = input.RetiredDate,
       FrozenContentSha256 = contentSha256,
     };
@@ -322,7 +322,7 @@ public sealed partial class StoreWriter : IDisposable
       }
       // Each attachment is renamed at most once per save, which also keeps the SingleOrDefault
       // lookup in the loop from throwing.
-      if (renames.Select(rename => rename.AttachmentRevisionId).Distinct().Count() != renames.Count || renames.Any(rename => changes.Remove.Contains(rename.AttachmentRevisionId) || links.All(link => link.AttachmentRevisionId != rename.AttachmentRevisionId)))
+      if (renames.Select(rename => rename.AttachmentRevisionId).Distinct().Count() != renames.Count || renames.Any(rename => links.Any(link => link.AttachmentRevisionId == rename.AttachmentRevisionId && changes.Remove.Contains(link.RevisionId)) || links.All(link => link.AttachmentRevisionId != rename.AttachmentRevisionId)))
       {
         throw new InvalidStoreCommandException(
           "Choose a current file on this record to rename, without also removing it."
