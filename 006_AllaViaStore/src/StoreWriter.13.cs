@@ -199,8 +199,9 @@ public sealed partial class StoreWriter : IDisposable
         if (input.Operation == "edit")
         {
             // The new name is compared, ignoring case, with the trimmed label of every row of that
-            // type, superseded rows and the source itself included.
-            if (rows.Any(r => string.Equals(SavedTermNames.Label(r).Trim(), input.DisplayName,
+            // type that belongs to another entry, superseded rows included.
+            if (rows.Any(r => r.EntityId != source.EntityId &&
+                    string.Equals(SavedTermNames.Label(r).Trim(), input.DisplayName,
                     StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidStoreCommandException("Another entry already has that name. Use Merge to combine them.");
             // An edit copies every field of the source and changes only DisplayName.
