@@ -176,8 +176,16 @@ public sealed partial class StoreWriter : IDisposable
         var modeValue = create ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite;
         var connection = new SqliteConnection(new SqliteConnectionStringBuilder
         { DataSource = path, Mode = modeValue, Pooling = false, Cache = SqliteCacheMode.Private }.ConnectionString);
-        connection.Open();
-        StoreSchema.ConfigureWritable(connection);
+        try
+        {
+            connection.Open();
+            StoreSchema.ConfigureWritable(connection);
+        }
+        catch
+        {
+            connection.Dispose();
+            throw;
+        }
         return connection;
     }
 
