@@ -29,9 +29,17 @@ public sealed partial class StoreWriter : IDisposable
             Cache = SqliteCacheMode.Private,
         };
         var connection = new SqliteConnection(builder.ConnectionString);
-        connection.Open();
-        StoreSchema.ConfigureWritable(connection);
-        return connection;
+        try
+        {
+            connection.Open();
+            StoreSchema.ConfigureWritable(connection);
+            return connection;
+        }
+        catch
+        {
+            connection.Dispose();
+            throw;
+        }
     }
 
     /// <summary>
