@@ -156,7 +156,7 @@ public sealed partial class StoreWriter : IDisposable
             reading.CalibrationPlanPointRevisionId, reading.Sequence, reading.AsFoundValue, reading.AsLeftValue,
             reading.AttributeResult, reading.OriginalPrecision, reading.Unit, reading.EvaluatedResult,
             reading.LimitedUseMinimum, reading.LimitedUseMaximum, reading.LimitedUseReason,
-            null, [], [])).ToArray();
+            null, null, null) with { ReadingRevisionId = reading.RevisionId }).ToArray();
         // Only saved readings carry an id. Any number of new readings may have none.
         var editedIds = readingInputs.Where(reading => reading.ReadingRevisionId is not null).Select(reading => reading.ReadingRevisionId).ToArray();
         if (editedIds.Distinct(StringComparer.Ordinal).Count() != editedIds.Length)
