@@ -25,13 +25,13 @@ internal sealed partial class AppService : IDisposable
                 || entry.Key.EndsWith(".date-correction", StringComparison.Ordinal)
                 || entry.Key.EndsWith(".result-correction", StringComparison.Ordinal)
                 || entry.Key.EndsWith(".check-release", StringComparison.Ordinal)
-                || (root.TryGetProperty("attempt", out var attempt)
+                || (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("attempt", out var attempt)
                     && attempt.ValueKind is not (JsonValueKind.False or JsonValueKind.Null));
             // Local settings/calendar drafts carry their save request id. If that request has
             // become the effective committed value, it is no longer portable draft content.
             if (entry.Key is "shop-settings.draft" or "shop-calendar.draft")
             {
-                if (!root.TryGetProperty("requestId", out var requestId) || !requestId.TryGetGuid(out var id))
+                if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("requestId", out var requestId) || !requestId.TryGetGuid(out var id))
                 {
                     throw DraftTransferFormat.Invalid("The company/calendar draft is unreadable. Keep it on this PC for recovery.");
                 }
