@@ -348,7 +348,11 @@ internal sealed partial class AppService : IDisposable
         var job = new AiOperation("spreadsheet", RequiredString(parameters, "context"));
         // The job is published before the task starts, so the busy check and progress updates see
         // it at once.
-        lock (aiLock) aiOperation = job;
+        lock (aiLock)
+        {
+            if (aiOperation is { Finished: false }) throw new SidecarRequestException("AI.Busy", "Finish or cancel the current AI request first.");
+            aiOperation = job;
+        }
         _ = Task.Run(async () =>
         {
             var entered = false;
