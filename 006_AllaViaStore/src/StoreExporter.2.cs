@@ -163,6 +163,6 @@ internal static partial class StoreExporter
     /// <summary>
     /// For example, a"b,c becomes "a""b,c" because it contains both a comma and a quote.
     /// </summary>
-    private static string Csv(string value) => value.AsSpan().ContainsAny([',', '"', '\n', '\r']) ? "\"" + value.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"" : value;
+    private static string Csv(string value) => value.AsSpan().ContainsAny([',', '"', '\n', '\r']) || value == NullToken ? "\"" + value.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"" : value;
     private static string Quote(string identifier) => "\"" + identifier.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";
 }
