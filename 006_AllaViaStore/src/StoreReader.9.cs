@@ -37,9 +37,9 @@ public static partial class StoreReader
                 statuses.Add(new GageTermOption("status", null, "Awaiting initial calibration", "status", false, true));
         }
         var kinds = TermsForPickList(pickListItems, purposeByPickList, "kind", true).ToArray();
-        // Only options whose Source is "pick_list_item" are kept for the kind list. AddSynthetic
-        // receives both this list and the full kinds array.
-        var intervalKinds = kinds.Where(row => row.TargetType == "pick_list_item").ToList();
+        // Only options whose Source is "pick_list_item", and unless includeRetired only unretired ones,
+        // are kept for the kind list. AddSynthetic receives both this list and the full kinds array.
+        var intervalKinds = kinds.Where(row => row.TargetType == "pick_list_item" && (includeRetired || !row.IsRetired)).ToList();
         if (!includeRetired)
             foreach (var kind in IntervalReferenceCatalog.Rows.Select(row => row.Kind).Concat(new[] { "Micrometer", "Caliper", "Dial indicator", "Torque wrench", "Fixture", "Other" }))
                 AddSynthetic(intervalKinds, kinds, "kind", kind, "pick_list_item");
@@ -56,7 +56,7 @@ public static partial class StoreReader
         // Calibrators, owners and suppliers below take organizations of every Kind.
         var manufacturers = activeOrganizations.Where(row => StringComparer.OrdinalIgnoreCase.Equals(row.Kind, "manufacturer")).Where(row => includeRetired || row.IsActive).Select(row => new GageTermOption("manufacturer", row.RevisionId, row.DisplayName, "organization", !row.IsActive)).ToArray();
         var measurements = TermsForPickList(pickListItems, purposeByPickList, "measurement_unit", true).ToArray();
-        var intervalUnits = measurements.Where(row => row.TargetType == "pick_list_item").ToList();
+        var intervalUnits = measurements.Where(row => row.TargetType == "pick_list_item" && (includeRetired || !row.IsRetired)).ToList();
         if (!includeRetired)
             foreach (var unit in new[] { "in", "mm", "°F", "°C", "psi" })
                 AddSynthetic(intervalUnits, measurements, "measurement_unit", unit, "pick_list_item");
