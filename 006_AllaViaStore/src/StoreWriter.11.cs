@@ -451,7 +451,7 @@ public sealed partial class StoreWriter : IDisposable
       RequesterWindowsSid = requester.WindowsSid,
       RequesterAccountRevisionId = requester.AccountRevisionId,
       Reason = input.Reason.Trim(),
-      TargetStatus = input.TargetStatus.Trim(),
+      TargetStatus = input.TargetStatus?.Trim(),
       EffectiveOn = input.EffectiveOn,
     },
     snapshotSubject);
