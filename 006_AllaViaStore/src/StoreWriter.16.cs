@@ -30,8 +30,10 @@ public sealed partial class StoreWriter : IDisposable
     {
         var revisionIds = new HashSet<string>(StringComparer.Ordinal);
         var definitions = rows.Select(item => item.Row).OfType<CustomFieldDefinitionRevision>()
+            .DistinctBy(definition => definition.RevisionId, StringComparer.Ordinal)
             .ToDictionary(definition => definition.RevisionId, StringComparer.Ordinal);
         var listItems = rows.Select(item => item.Row).OfType<CustomFieldAllowedItem>()
+            .DistinctBy(item => item.RevisionId, StringComparer.Ordinal)
             .ToDictionary(item => item.RevisionId, StringComparer.Ordinal);
         var contents = rows.Select(item => item.Row).OfType<AttachmentContent>()
             .ToDictionary(content => content.ContentSha256, StringComparer.OrdinalIgnoreCase);
