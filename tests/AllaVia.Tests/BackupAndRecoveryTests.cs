@@ -7,10 +7,10 @@ using AllaVia.Store;
 namespace AllaVia.Tests;
 
 /// <summary>
-/// Issue 12: backup, restore, full export and recovery, draft transfer, scheduled backup. The task
+/// Backup, restore, full export and recovery, draft transfer, scheduled backup. The task
 /// scheduler is the stand-in stubs/schtasks, found on PATH, keeping its tasks in a folder per test.
 /// </summary>
-public sealed class Jobs12Tests
+public sealed class BackupAndRecoveryTests
 {
     private static readonly string Repo = RepoRoot();
     private readonly string tasks = Directory.CreateTempSubdirectory("allavia-tasks-").FullName;
@@ -18,7 +18,7 @@ public sealed class Jobs12Tests
     private static string RepoRoot([CallerFilePath] string file = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 
-    public Jobs12Tests()
+    public BackupAndRecoveryTests()
     {
         var stubs = Path.Combine(Repo, "stubs");
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";

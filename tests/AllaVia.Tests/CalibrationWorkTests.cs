@@ -9,16 +9,16 @@ using ZXing;
 namespace AllaVia.Tests;
 
 /// <summary>
-/// Issue 9: calibration work, corrections, certificates, instructions and reports, tried in the
+/// Calibration work, corrections, certificates, instructions and reports, tried in the
 /// Sample Shop. Saves ("Save a copy") go to a test folder in place of the Windows save dialog.
 /// </summary>
-public sealed class Jobs9Tests : IDisposable
+public sealed class CalibrationWorkTests : IDisposable
 {
     private readonly string exports = Directory.CreateTempSubdirectory("allavia-jobs9-out-").FullName;
     private const string Micrometer = "10000000-0000-0000-0000-000000000003"; // MIC-002, every 6 months
     private readonly AppService service;
 
-    public Jobs9Tests() => service = new(Directory.CreateTempSubdirectory("allavia-state-").FullName,
+    public CalibrationWorkTests() => service = new(Directory.CreateTempSubdirectory("allavia-state-").FullName,
         new AttachmentAccess(Directory.CreateTempSubdirectory("allavia-cache-").FullName, chooseCopy: name => Path.Combine(exports, name)));
 
     public void Dispose() => service.Dispose();

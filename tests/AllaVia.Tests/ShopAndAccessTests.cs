@@ -5,8 +5,8 @@ using UglyToad.PdfPig;
 
 namespace AllaVia.Tests;
 
-/// <summary>Issue 7: shop database, Sample Shop, sign-in and access, approvals, licence.</summary>
-public sealed class Jobs7Tests
+/// <summary>Shop database, Sample Shop, sign-in and access, approvals, licence.</summary>
+public sealed class ShopAndAccessTests
 {
     private static readonly DateOnly Day = new(2026, 3, 2);
 

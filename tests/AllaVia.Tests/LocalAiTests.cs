@@ -13,7 +13,7 @@ namespace AllaVia.Tests;
 /// chosen through the code's own trial settings (ALLAVIA_TEST_HOOKS, ALLAVIA_TEST_AI_*). The
 /// stand-in model and projector are small files: the pack's size and SHA-256 checks stay in force.
 /// </summary>
-public sealed class Jobs15Tests : IDisposable
+public sealed class LocalAiTests : IDisposable
 {
     private static readonly string Repo = Path.GetFullPath(Path.Combine(SourceFolder(), "..", ".."));
     private static readonly string[] Settings = ["ALLAVIA_TEST_HOOKS", "ALLAVIA_TEST_AI_RUNTIME", "ALLAVIA_TEST_AI_MODEL", "ALLAVIA_TEST_AI_PROFILE", "ALLAVIA_TEST_AI_PROJECTOR"];

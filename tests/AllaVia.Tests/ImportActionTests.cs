@@ -6,8 +6,8 @@ using NPOI.HSSF.UserModel;
 
 namespace AllaVia.Tests;
 
-/// <summary>Issue 10: spreadsheetAction, the databaseAction foreign-database import, importReview.</summary>
-public sealed class Jobs10Tests
+/// <summary>The spreadsheetAction, the databaseAction foreign-database import, importReview.</summary>
+public sealed class ImportActionTests
 {
     private static string TempFolder() => Directory.CreateTempSubdirectory("allavia-jobs10-").FullName;
 

@@ -8,8 +8,8 @@ using AllaVia.Store;
 
 namespace AllaVia.Tests;
 
-/// <summary>Issue 11: record files (fileAction) and phone upload (phoneAction, PhoneTransfer).</summary>
-public sealed class Jobs11Tests
+/// <summary>Record files (fileAction) and phone upload (phoneAction, PhoneTransfer).</summary>
+public sealed class RecordFileTests
 {
     private static readonly string Repo = RepoRoot();
 

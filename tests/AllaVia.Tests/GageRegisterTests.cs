@@ -8,10 +8,10 @@ using UglyToad.PdfPig;
 namespace AllaVia.Tests;
 
 /// <summary>
-/// Issue 8: gages, due board, shop settings, custody, usage, schedules, templates and procedures,
+/// Gages, due board, shop settings, custody, usage, schedules, templates and procedures,
 /// tried in the Sample Shop as the desktop app sends them.
 /// </summary>
-public sealed class Jobs8Tests
+public sealed class GageRegisterTests
 {
     private const string Mic1 = "10000000-0000-0000-0000-000000000001";
     private const string Mic2 = "10000000-0000-0000-0000-000000000003";

@@ -54,7 +54,7 @@ public sealed class SmtpStandIn : IDisposable
 /// licensed work, and the Sample Shop does not lift that), the --due-reminders helper the send and
 /// the daily task start, and DueReminderRunner.RunAsync with its transport, as Program runs it.
 /// </summary>
-public sealed class Jobs13Tests(SmtpStandIn smtp) : IClassFixture<SmtpStandIn>
+public sealed class DueReminderTests(SmtpStandIn smtp) : IClassFixture<SmtpStandIn>
 {
     private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.UtcNow);
 

@@ -6,8 +6,8 @@ using AllaVia.Store;
 
 namespace AllaVia.Tests;
 
-/// <summary>Issue 14: the live read-only viewer (viewerAction) between two sidecars on 127.0.0.1.</summary>
-public sealed class Jobs14Tests
+/// <summary>The live read-only viewer (viewerAction) between two sidecars on 127.0.0.1.</summary>
+public sealed class LiveViewerTests
 {
     private static JsonElement OpenSample(AppService service)
     {
