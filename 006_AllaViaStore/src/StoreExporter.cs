@@ -321,7 +321,8 @@ internal static partial class StoreExporter
             : Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty);
 
     /// <summary>
-    /// A field is quoted only when it holds a comma, quote, CR or LF or equals NullToken, and inner quotes are doubled:
+    /// A field is quoted only when it holds a comma, quote, CR or LF or equals NullToken, and inner
+    /// quotes are doubled:
     /// a"b,c becomes "a""b,c" while abc stays as is.
     /// </summary>
     private static string Csv(string value)

@@ -565,7 +565,7 @@ public static partial class StoreReader
     private static Dictionary<Guid, GageRevision> CurrentGagesByUuid(SqliteConnection connection)
     {
         var gages = ReadGages(connection).ToArray();
-        var superseded = gages.Select(row => row.SupersedesRevisionId).Where(id => id is not null).Select(id => id!).ToHashSet(StringComparer.Ordinal);
+        var superseded = gages.Select(row => row.SupersedesRevisionId).OfType<string>().ToHashSet(StringComparer.Ordinal);
         return gages.Where(row => !superseded.Contains(row.RevisionId)).ToDictionary(row => row.GageUuid);
     }
 

@@ -203,7 +203,8 @@ public static partial class StoreReader
         // calibrations on any revision of this gage with a different work type, newest first.
         // Saved versions put unsuperseding rows first, then newest recorded, then ordinal ID, and
         // mark the loaded one. The release evidence list takes this gage's current completed passing
-        // records performed on or after this one, as the verification release accepts. Exactly one shop row must exist for the temperature unit.
+        // records performed on or after this one, as the verification release accepts. Exactly one
+        // shop row must exist for the temperature unit.
         return new CalibrationRecordView(
             input, row.RevisionId, row.State, row.FrozenHumanGageId ?? gage.HumanGageId,
             row.FrozenDescription ?? gage.Description, actorName, row.RecordedAtUtc,

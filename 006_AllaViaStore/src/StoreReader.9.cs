@@ -37,8 +37,9 @@ public static partial class StoreReader
                 statuses.Add(new GageTermOption("status", null, "Awaiting initial calibration", "status", false, true));
         }
         var kinds = TermsForPickList(pickListItems, purposeByPickList, "kind", true).ToArray();
-        // Only options whose Source is "pick_list_item", and unless includeRetired only unretired ones,
-        // are kept for the kind list. AddSynthetic receives both this list and the full kinds array.
+        // Only options whose Source is "pick_list_item", and unless includeRetired only unretired
+        // ones, are kept for the kind list. AddSynthetic receives both this list and the full kinds
+        // array.
         var intervalKinds = kinds.Where(row => row.TargetType == "pick_list_item" && (includeRetired || !row.IsRetired)).ToList();
         if (!includeRetired)
             foreach (var kind in IntervalReferenceCatalog.Rows.Select(row => row.Kind).Concat(new[] { "Micrometer", "Caliper", "Dial indicator", "Torque wrench", "Fixture", "Other" }))
