@@ -274,7 +274,7 @@ public sealed partial class StoreWriter : IDisposable
         // current row. They continue the same entity under the new calibration, unlike the other
         // copies here, which start new entities with no supersedes link.
         foreach (var service in ReadCurrentRows<ServiceEvent>(transaction)
-            .Where(row => row.CalibrationRevisionId == previous?.RevisionId))
+            .Where(row => previous is not null && row.CalibrationRevisionId == previous.RevisionId))
             InsertValidatedRow(transaction, commandId, service with
             {
                 RevisionId = NewRevisionId("cal-service"), SupersedesRevisionId = service.RevisionId, CalibrationRevisionId = candidate.RevisionId,

@@ -353,10 +353,10 @@ public sealed partial class StoreWriter : IDisposable
                 CalibrationRevisionId = candidate.RevisionId
             });
         }
-        // A null Environment carries the previous observations forward. The null-forgiving
-        // operator relies on previous being set in that case.
+        // A null Environment carries the previous observations forward; a first revision has
+        // none to carry.
         IEnumerable<CalibrationEnvironmentInput> observations = input.Environment ?? ReadRows<EnvironmentObservation>(transaction)
-            .Where(row => row.CalibrationRevisionId == previous!.RevisionId)
+            .Where(row => row.CalibrationRevisionId == previous?.RevisionId)
             .Select(CalibrationEnvironmentInput.FromRow);
         foreach (CalibrationEnvironmentInput observation in observations)
         {
@@ -380,7 +380,7 @@ public sealed partial class StoreWriter : IDisposable
         }
         // Unlike the copies above, service events keep their EntityId and supersede the old row,
         // so they become new revisions of the same event pointed at candidate.
-        foreach (ServiceEvent existing in ReadCurrentRows<ServiceEvent>(transaction).Where(row => row.CalibrationRevisionId == previous?.RevisionId))
+        foreach (ServiceEvent existing in ReadCurrentRows<ServiceEvent>(transaction).Where(row => previous is not null && row.CalibrationRevisionId == previous.RevisionId))
         {
             InsertValidatedRow(transaction, commandId, existing with
             {

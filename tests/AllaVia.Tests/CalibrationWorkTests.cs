@@ -172,6 +172,11 @@ public sealed class CalibrationWorkTests : IDisposable
         Assert.Equal(new[] { "Pass", "" }, read.GetProperty("record").GetProperty("readings").EnumerateArray().Select(r => Str(r, "attributeResult")));
         Assert.Equal(new[] { "Manual check", "Within limits" }, read.GetProperty("limitEvaluations").EnumerateArray().Select(r => Str(r, "asFound")).Order());
         Assert.Equal("Temperature", Str(read.GetProperty("record").GetProperty("environment")[0], "kind"));
+
+        // A first save that sends no environment notes, while another record holds some, starts with none.
+        var next = Node(Ok("getCalibrationStart", new { gageUuid = Micrometer }).GetProperty("record"));
+        (next["performer"], next["workType"], next["environment"]) = (new JsonObject { ["displayName"] = "Alex Morgan" }, "Calibration", null);
+        Assert.Empty(Read(Str(Ok("startCalibration", new { record = next }), "revisionId")).GetProperty("record").GetProperty("environment").EnumerateArray());
     }
 
     [Fact]

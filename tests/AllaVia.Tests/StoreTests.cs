@@ -60,6 +60,22 @@ public sealed class StoreTests
         Assert.Equal(2, StoreReader.ReadHistory<TemplateRevision>(path).Count);
     }
 
+    /// <summary>A first calibration leaves a service event that belongs to no calibration as it was.</summary>
+    [Fact]
+    public void AFirstCalibrationLeavesServiceWithoutACalibrationAlone()
+    {
+        var path = TestStore.CreateShop();
+        var gage = Guid.NewGuid();
+        using var writer = StoreWriter.Open(path, TestStore.Actor);
+        var saved = writer.SaveGage(TestStore.Gage(gage, "CAL-001", Today.AddYears(-1)), TestStore.Actor);
+        writer.Import(new RegisterSnapshot { ServiceEvents = [new ServiceEvent { RevisionId = "service-1", EntityId = "service-1", ExternalKey = "service-1",
+            GageRevisionId = saved.RevisionId, Kind = "Repair", PerformedOn = Today, Description = "New jaw" }] },
+            new ImportDescriptor("test", "1", new Dictionary<string, string> { ["service"] = new('A', 64) }, new('B', 64)), TestStore.Actor);
+        TestStore.Calibrate(writer, path, gage, Today);
+
+        Assert.Null(Assert.Single(StoreReader.ReadCurrent<ServiceEvent>(path)).CalibrationRevisionId);
+    }
+
     [Fact]
     public void OpeningAnOlderStoreMigratesItToTheCurrentVersion()
     {
