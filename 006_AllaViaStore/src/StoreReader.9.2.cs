@@ -147,9 +147,8 @@ public static partial class StoreReader
         GageReferenceStandardOption[] referenceStandards = gageRows.Where(row => row.IsReferenceStandard)
             .Select(row => referenceStandardOption(row, gageUuidByRevision, allScheduleRows, latestDueList, latestCalibrationDue))
             .OrderBy(row => row.HumanGageId, StringComparer.OrdinalIgnoreCase).ToArray();
-        // Retired procedures are always excluded, whatever includeRetired says. Every current,
-        // non-retired procedure must have IntermediateCheckIntervalDays set, or .Value throws and
-        // the whole read fails.
+        // Retired procedures are always excluded, whatever includeRetired says. A procedure that
+        // needs no intermediate check has no IntermediateCheckIntervalDays, and null is passed on.
         GageProcedureOption[] procedures = Current(ReadRows<ProcedureRevision>(connection, false))
             .Where(row => !row.IsRetired)
             .OrderBy(row => row.Title, StringComparer.OrdinalIgnoreCase)
@@ -157,7 +156,7 @@ public static partial class StoreReader
             .Select(row => new GageProcedureOption(
                 row.RevisionId, row.RevisionCode, row.Title,
                 row.ReferenceStandardRevisionIds,
-                row.RequiresCalibration, row.RequiresIntermediateCheck, row.IntermediateCheckIntervalDays!.Value,
+                row.RequiresCalibration, row.RequiresIntermediateCheck, row.IntermediateCheckIntervalDays,
                 row.ProcedureRevisionUuid, row.AttachedFile?.ToAttachedFile()))
             .ToArray();
         IReadOnlyList<CustomFieldAllowedItem> customAllowed = Current(ReadRows<CustomFieldAllowedItem>(connection, false));
