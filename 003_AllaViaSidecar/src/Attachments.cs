@@ -132,10 +132,10 @@ internal sealed class AttachmentDraftStore : IDisposable
     {
         if (purpose != "photo" && purpose != "evidence")
             throw new SidecarRequestException("Files.Invalid", "Unsupported destination category.");
-        // Photos must target a gage and use one of four image MIME types. Evidence may target a
-        // gage or a calibration. The filename must be 1 to 255 characters, must have no directory
-        // part and must contain no control characters.
-        if (purpose == "photo" && (destination.Kind != "gage" || mimeType is not ("image/jpeg" or "image/png" or "image/webp" or "image/gif")) ||
+        // Photos must target a gage or an evidence draft and use one of four image MIME types.
+        // Evidence may target a gage or a calibration. The filename must be 1 to 255 characters,
+        // must have no directory part and must contain no control characters.
+        if (purpose == "photo" && (destination.Kind is not ("gage" or "evidence") || mimeType is not ("image/jpeg" or "image/png" or "image/webp" or "image/gif")) ||
             purpose == "evidence" && destination.Kind is not ("gage" or "calibration") ||
             filename.Length is < 1 or > 255 || filename != Path.GetFileName(filename) ||
             filename.Any(ch => ch < 32 || ch == 127))
